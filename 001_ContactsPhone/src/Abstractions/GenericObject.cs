@@ -1,0 +1,9 @@
+namespace ContactsPhone.Abstractions
+{
+	/// <summary>
+	/// Concrete SyncedObject with no extra columns.
+	/// </summary>
+	public class GenericObject : SyncedObject
+	{
+	}
+}
