@@ -119,12 +119,12 @@ namespace Plugin.JmContacts
 		}
 
 		/// <summary>
-		/// Personal maps to Android's Home kind; any unlisted value becomes Other.
+		/// Home maps to Android's Home kind; any unlisted value becomes Other.
 		/// </summary>
 		private Android.Provider.EmailDataKind CommonEmailTypeToAndroidEmailType (Plugin.JmContacts.DTOs.EmailType commonEmailType)
 		{
 			switch (commonEmailType) {
-			case Plugin.JmContacts.DTOs.EmailType.Personal:
+			case Plugin.JmContacts.DTOs.EmailType.Home:
 				return Android.Provider.EmailDataKind.Home;
 			case Plugin.JmContacts.DTOs.EmailType.Work:
 				return Android.Provider.EmailDataKind.Work;
@@ -136,13 +136,13 @@ namespace Plugin.JmContacts
 		}
 
 		/// <summary>
-		/// Android's Home kind maps back to Personal; every other kind becomes Other.
+		/// Android's Home kind maps back to Home; every other kind becomes Other.
 		/// </summary>
 		private Plugin.JmContacts.DTOs.EmailType AndroidEmailTypeToCommonEmailType (Android.Provider.EmailDataKind androidEmailType)
 		{
 			switch (androidEmailType) {
 			case Android.Provider.EmailDataKind.Home:
-				return EmailType.Personal;
+				return EmailType.Home;
 			case Android.Provider.EmailDataKind.Work:
 				return EmailType.Work;
 			default:
