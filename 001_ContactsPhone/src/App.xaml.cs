@@ -104,7 +104,7 @@ namespace ContactsPhone
             CrossSimpleLogger.Current.Debug("ConnectivityChanged to " + e.IsConnected.ToString());
             // Only regaining a connection starts a sync; losing one is just logged.
             if (e.IsConnected)
-                QuickDataSynchronizer.Instance.Synchronize(sync_with_odin: false);
+                QuickDataSynchronizer.Instance.Synchronize(forceSync: false);
         }
 
         private void Instance_OnApiGenericError(string message)

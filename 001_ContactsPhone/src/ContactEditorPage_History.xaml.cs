@@ -9,6 +9,7 @@ using System.Collections.Generic;
 using System.Linq;
 using Xamarin.Forms;
 using Xamarin.Forms.Xaml;
+using CalendarEvent = ContactsPhone.DAL.Tables.CalendarEvent;
 
 namespace ContactsPhone
 {

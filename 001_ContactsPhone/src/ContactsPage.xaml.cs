@@ -231,7 +231,7 @@ namespace ContactsPhone
         {
             // On success NearmeSearchRunning is left true; clearing it after the search is up to
             // the view model. On failure it is cleared here so the user can retry.
-            if (result.Result == GPSLocatorResult.OK)
+            if (result.Result == GpsResult.OK)
             {
                 ViewModel.RunNearMeSearch(result.Position);
             }

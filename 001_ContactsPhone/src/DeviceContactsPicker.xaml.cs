@@ -1,6 +1,5 @@
 using ContactsPhone.Connector;
 using ContactsPhone.DAL.Tables;
-using ContactsPhone.Helper;
 using ContactsPhone.ViewModel;
 using Plugin.JmContacts;
 using Plugin.JmContacts.DTOs;
@@ -21,7 +20,7 @@ namespace ContactsPhone
 
         public DeviceContactsPicker()
         {
-            CrossSimpleLogger.Current.Debug(string.Format(Resources.Strings.MethodEntered, nameof(DeviceContactsPicker)));
+            CrossSimpleLogger.Current.Debug(string.Format(ContactsPhone.Resources.Strings.MethodEntered, nameof(DeviceContactsPicker)));
 
             InitializeComponent();
             BindingContext = new DeviceContactsPickerViewModel();
@@ -30,7 +29,7 @@ namespace ContactsPhone
 
         private async void PopulateViewModel()
         {
-            CrossSimpleLogger.Current.Debug(string.Format(Resources.Strings.MethodEntered, nameof(PopulateViewModel)));
+            CrossSimpleLogger.Current.Debug(string.Format(ContactsPhone.Resources.Strings.MethodEntered, nameof(PopulateViewModel)));
 
             try
             {
@@ -72,11 +71,11 @@ namespace ContactsPhone
                 }
                 ViewModel.DeviceContacts = viewModelContactList;
 
-                CrossSimpleLogger.Current.Debug(string.Format(Resources.Strings.MethodFinished, nameof(PopulateViewModel)));
+                CrossSimpleLogger.Current.Debug(string.Format(ContactsPhone.Resources.Strings.MethodFinished, nameof(PopulateViewModel)));
             }
             catch (Exception ex)
             {
-                CrossSimpleLogger.Current.Error(string.Format(Resources.Strings.MethodException, nameof(PopulateViewModel)), ex);
+                CrossSimpleLogger.Current.Error(string.Format(ContactsPhone.Resources.Strings.MethodException, nameof(PopulateViewModel)), ex);
             }
         }
 
@@ -84,12 +83,12 @@ namespace ContactsPhone
         {
             if (App.ContactsDatabaseReady == false)
             {
-                DisplayAlert(Resources.Strings.Warning, Resources.Strings.ContactsDatabaseNotReady, Resources.Strings.OK);
+                DisplayAlert(ContactsPhone.Resources.Strings.Warning, ContactsPhone.Resources.Strings.ContactsDatabaseNotReady, ContactsPhone.Resources.Strings.OK);
                 CrossSimpleLogger.Current.Warning("Contacts Database not ready in UploadContacts.");
                 return;
             }
 
-            CrossSimpleLogger.Current.Debug(string.Format(Resources.Strings.MethodEntered, nameof(UploadContacts_Clicked)));
+            CrossSimpleLogger.Current.Debug(string.Format(ContactsPhone.Resources.Strings.MethodEntered, nameof(UploadContacts_Clicked)));
 
             try
             {
@@ -103,31 +102,31 @@ namespace ContactsPhone
                 }
                 if (selection.Count==0)
                 {
-                    DisplayAlert(Resources.Strings.Info, Resources.Strings.NoDeviceContactSelectedForUpload, Resources.Strings.OK);
+                    DisplayAlert(ContactsPhone.Resources.Strings.Info, ContactsPhone.Resources.Strings.NoDeviceContactSelectedForUpload, ContactsPhone.Resources.Strings.OK);
                     return;
                 }
                 ViewModel.Busy = true;
                 try
                 {
                     QuickDataSynchronizer.Instance.UploadContacts(selection);
-                    DisplayAlert(Resources.Strings.Success, Resources.Strings.DeviceContactsSyncFinished, Resources.Strings.OK);
+                    DisplayAlert(ContactsPhone.Resources.Strings.Success, ContactsPhone.Resources.Strings.DeviceContactsSyncFinished, ContactsPhone.Resources.Strings.OK);
                 }
                 finally
                 {
                     ViewModel.Busy = false;
                 }
 
-                CrossSimpleLogger.Current.Debug(string.Format(Resources.Strings.MethodFinished, nameof(UploadContacts_Clicked)));
+                CrossSimpleLogger.Current.Debug(string.Format(ContactsPhone.Resources.Strings.MethodFinished, nameof(UploadContacts_Clicked)));
             }
             catch (Exception ex)
             {
-                CrossSimpleLogger.Current.Error(string.Format(Resources.Strings.MethodException, nameof(UploadContacts_Clicked)), ex);
+                CrossSimpleLogger.Current.Error(string.Format(ContactsPhone.Resources.Strings.MethodException, nameof(UploadContacts_Clicked)), ex);
             }
         }
 
         private void SyncMgr_OnSynchronizationFinished()
         {
-            CrossSimpleLogger.Current.Debug(string.Format(Resources.Strings.MethodEntered, nameof(SyncMgr_OnSynchronizationFinished)));
+            CrossSimpleLogger.Current.Debug(string.Format(ContactsPhone.Resources.Strings.MethodEntered, nameof(SyncMgr_OnSynchronizationFinished)));
 
             try
             {
@@ -139,37 +138,37 @@ namespace ContactsPhone
                     ViewModel.Busy = false;
                 });
 
-                CrossSimpleLogger.Current.Debug(string.Format(Resources.Strings.MethodFinished, nameof(SyncMgr_OnSynchronizationFinished)));
+                CrossSimpleLogger.Current.Debug(string.Format(ContactsPhone.Resources.Strings.MethodFinished, nameof(SyncMgr_OnSynchronizationFinished)));
             }
             catch (Exception ex)
             {
-                CrossSimpleLogger.Current.Error(string.Format(Resources.Strings.MethodException, nameof(SyncMgr_OnSynchronizationFinished)), ex);
+                CrossSimpleLogger.Current.Error(string.Format(ContactsPhone.Resources.Strings.MethodException, nameof(SyncMgr_OnSynchronizationFinished)), ex);
             }
         }
 
         private void SyncMgr_OnProgress(double i, double total)
         {
-            CrossSimpleLogger.Current.Debug(string.Format(Resources.Strings.MethodEntered, nameof(SyncMgr_OnProgress)));
+            CrossSimpleLogger.Current.Debug(string.Format(ContactsPhone.Resources.Strings.MethodEntered, nameof(SyncMgr_OnProgress)));
 
             try
             {
                 Device.BeginInvokeOnMainThread(() =>
                 {
                     ViewModel.Progress = i / total;
-                    ViewModel.ProgressText = string.Format(Resources.Strings.ProcessingContact, i, total);
+                    ViewModel.ProgressText = string.Format(ContactsPhone.Resources.Strings.ProcessingContact, i, total);
                 });
 
-                CrossSimpleLogger.Current.Debug(string.Format(Resources.Strings.MethodFinished, nameof(SyncMgr_OnProgress)));
+                CrossSimpleLogger.Current.Debug(string.Format(ContactsPhone.Resources.Strings.MethodFinished, nameof(SyncMgr_OnProgress)));
             }
             catch (Exception ex)
             {
-                CrossSimpleLogger.Current.Error(string.Format(Resources.Strings.MethodException, nameof(SyncMgr_OnProgress)), ex);
+                CrossSimpleLogger.Current.Error(string.Format(ContactsPhone.Resources.Strings.MethodException, nameof(SyncMgr_OnProgress)), ex);
             }
         }
 
         private void SyncMgr_OnAlertRequested(string title, string message, string buttonLabel)
         {
-            CrossSimpleLogger.Current.Debug(string.Format(Resources.Strings.MethodEntered, nameof(SyncMgr_OnAlertRequested)));
+            CrossSimpleLogger.Current.Debug(string.Format(ContactsPhone.Resources.Strings.MethodEntered, nameof(SyncMgr_OnAlertRequested)));
 
             try
             {
@@ -177,43 +176,43 @@ namespace ContactsPhone
                     DisplayAlert(title, message, buttonLabel);
                 });
 
-                CrossSimpleLogger.Current.Debug(string.Format(Resources.Strings.MethodFinished, nameof(SyncMgr_OnAlertRequested)));
+                CrossSimpleLogger.Current.Debug(string.Format(ContactsPhone.Resources.Strings.MethodFinished, nameof(SyncMgr_OnAlertRequested)));
             }
             catch (Exception ex)
             {
-                CrossSimpleLogger.Current.Error(string.Format(Resources.Strings.MethodException, nameof(SyncMgr_OnAlertRequested)), ex);
+                CrossSimpleLogger.Current.Error(string.Format(ContactsPhone.Resources.Strings.MethodException, nameof(SyncMgr_OnAlertRequested)), ex);
             }
         }
 
         private void SelectAll_Clicked(object sender, EventArgs ea)
         {
-            CrossSimpleLogger.Current.Debug(string.Format(Resources.Strings.MethodEntered, nameof(SelectAll_Clicked)));
+            CrossSimpleLogger.Current.Debug(string.Format(ContactsPhone.Resources.Strings.MethodEntered, nameof(SelectAll_Clicked)));
 
             try
             {
                 ViewModel.SelectAll();
 
-                CrossSimpleLogger.Current.Debug(string.Format(Resources.Strings.MethodFinished, nameof(SelectAll_Clicked)));
+                CrossSimpleLogger.Current.Debug(string.Format(ContactsPhone.Resources.Strings.MethodFinished, nameof(SelectAll_Clicked)));
             }
             catch (Exception ex)
             {
-                CrossSimpleLogger.Current.Error(string.Format(Resources.Strings.MethodException, nameof(SelectAll_Clicked)), ex);
+                CrossSimpleLogger.Current.Error(string.Format(ContactsPhone.Resources.Strings.MethodException, nameof(SelectAll_Clicked)), ex);
             }
         }
 
         private void DeselectAll_Clicked(object sender, EventArgs ea)
         {
-            CrossSimpleLogger.Current.Debug(string.Format(Resources.Strings.MethodEntered, nameof(DeselectAll_Clicked)));
+            CrossSimpleLogger.Current.Debug(string.Format(ContactsPhone.Resources.Strings.MethodEntered, nameof(DeselectAll_Clicked)));
 
             try
             {
                 ViewModel.DeselectAll();
 
-                CrossSimpleLogger.Current.Debug(string.Format(Resources.Strings.MethodFinished, nameof(DeselectAll_Clicked)));
+                CrossSimpleLogger.Current.Debug(string.Format(ContactsPhone.Resources.Strings.MethodFinished, nameof(DeselectAll_Clicked)));
             }
             catch (Exception ex)
             {
-                CrossSimpleLogger.Current.Error(string.Format(Resources.Strings.MethodException, nameof(DeselectAll_Clicked)), ex);
+                CrossSimpleLogger.Current.Error(string.Format(ContactsPhone.Resources.Strings.MethodException, nameof(DeselectAll_Clicked)), ex);
             }
         }
     }

@@ -31,7 +31,7 @@ namespace ContactsPhone
         /// </summary>
         protected override void OnAppearing()
         {
-            CrossSimpleLogger.Current.Debug(string.Format(Resources.Strings.MethodEntered, "LoginPage.OnAppearing"));
+            CrossSimpleLogger.Current.Debug(string.Format(ContactsPhone.Resources.Strings.MethodEntered, "LoginPage.OnAppearing"));
 
             try
             {
@@ -64,11 +64,11 @@ namespace ContactsPhone
                     DoLogin(ViewModel.ApiServerUrl, ViewModel.Username, ViewModel.Password);
                 }
 
-                CrossSimpleLogger.Current.Debug(string.Format(Resources.Strings.MethodFinished, "LoginPage.OnAppearing"));
+                CrossSimpleLogger.Current.Debug(string.Format(ContactsPhone.Resources.Strings.MethodFinished, "LoginPage.OnAppearing"));
             }
             catch (Exception ex)
             {
-                CrossSimpleLogger.Current.Error(string.Format(Resources.Strings.MethodException, "LoginPage.OnAppearing"), ex);
+                CrossSimpleLogger.Current.Error(string.Format(ContactsPhone.Resources.Strings.MethodException, "LoginPage.OnAppearing"), ex);
             }
         }
 
@@ -81,7 +81,7 @@ namespace ContactsPhone
         /// <param name="password"></param>
         private async void DoLogin(string apiServerUrl, string username, string password)
         {
-            CrossSimpleLogger.Current.Debug(string.Format(Resources.Strings.MethodEntered, nameof(DoLogin)));
+            CrossSimpleLogger.Current.Debug(string.Format(ContactsPhone.Resources.Strings.MethodEntered, nameof(DoLogin)));
 
             try
             {
@@ -154,11 +154,11 @@ namespace ContactsPhone
                     OnLoggedIn?.Invoke();
                 }
 
-                CrossSimpleLogger.Current.Debug(string.Format(Resources.Strings.MethodFinished, nameof(DoLogin)));
+                CrossSimpleLogger.Current.Debug(string.Format(ContactsPhone.Resources.Strings.MethodFinished, nameof(DoLogin)));
             }
             catch (Exception ex)
             {
-                CrossSimpleLogger.Current.Error(string.Format(Resources.Strings.MethodException, nameof(DoLogin)), ex);
+                CrossSimpleLogger.Current.Error(string.Format(ContactsPhone.Resources.Strings.MethodException, nameof(DoLogin)), ex);
             }
         }
 
@@ -167,7 +167,7 @@ namespace ContactsPhone
         /// </summary>
         private void LoginBtnClicked(object sender, EventArgs ea)
         {
-            CrossSimpleLogger.Current.Debug(string.Format(Resources.Strings.MethodEntered, nameof(LoginBtnClicked)));
+            CrossSimpleLogger.Current.Debug(string.Format(ContactsPhone.Resources.Strings.MethodEntered, nameof(LoginBtnClicked)));
 
             try
             {
@@ -177,14 +177,14 @@ namespace ContactsPhone
                 }
                 else
                 {
-                    ViewModel.ErrorMessage = Resources.Strings.MissingUsernameOrPassword;
+                    ViewModel.ErrorMessage = ContactsPhone.Resources.Strings.MissingUsernameOrPassword;
                 }
 
-                CrossSimpleLogger.Current.Debug(string.Format(Resources.Strings.MethodFinished, nameof(LoginBtnClicked)));
+                CrossSimpleLogger.Current.Debug(string.Format(ContactsPhone.Resources.Strings.MethodFinished, nameof(LoginBtnClicked)));
             }
             catch (Exception ex)
             {
-                CrossSimpleLogger.Current.Error(string.Format(Resources.Strings.MethodException, nameof(LoginBtnClicked)), ex);
+                CrossSimpleLogger.Current.Error(string.Format(ContactsPhone.Resources.Strings.MethodException, nameof(LoginBtnClicked)), ex);
             }
         }
     }

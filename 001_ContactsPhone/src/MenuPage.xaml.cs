@@ -19,7 +19,7 @@ namespace ContactsPhone
 
         public MenuPage()
         {
-            CrossSimpleLogger.Current.Debug(string.Format(Resources.Strings.MethodEntered, nameof(MenuPage)));
+            CrossSimpleLogger.Current.Debug(string.Format(ContactsPhone.Resources.Strings.MethodEntered, nameof(MenuPage)));
 
             InitializeComponent();
 
@@ -31,7 +31,7 @@ namespace ContactsPhone
         /// </summary>
         private void btnLogin_Clicked(object sender, EventArgs ea)
         {
-            CrossSimpleLogger.Current.Debug(string.Format(Resources.Strings.MethodEntered, nameof(MenuPage) + ".btnLogin_Clicked"));
+            CrossSimpleLogger.Current.Debug(string.Format(ContactsPhone.Resources.Strings.MethodEntered, nameof(MenuPage) + ".btnLogin_Clicked"));
 
             MenuItemSelected?.Invoke("login");
         }
@@ -41,7 +41,7 @@ namespace ContactsPhone
         /// </summary>
         private void btnLogoff_Clicked(object sender, EventArgs ea)
         {
-            CrossSimpleLogger.Current.Debug(string.Format(Resources.Strings.MethodEntered, nameof(MenuPage) + ".btnLogoff_Clicked"));
+            CrossSimpleLogger.Current.Debug(string.Format(ContactsPhone.Resources.Strings.MethodEntered, nameof(MenuPage) + ".btnLogoff_Clicked"));
 
             MenuItemSelected?.Invoke("logoff");
         }
@@ -51,7 +51,7 @@ namespace ContactsPhone
         /// </summary>
         private void btnSchedule_Clicked(object sender, EventArgs ea)
         {
-            CrossSimpleLogger.Current.Debug(string.Format(Resources.Strings.MethodEntered, nameof(MenuPage) + ".bntSchedule_Clicked"));
+            CrossSimpleLogger.Current.Debug(string.Format(ContactsPhone.Resources.Strings.MethodEntered, nameof(MenuPage) + ".bntSchedule_Clicked"));
 
             MenuItemSelected?.Invoke("calendar");
         }
@@ -61,7 +61,7 @@ namespace ContactsPhone
         /// </summary>
         private void btnContacts_Clicked(object sender, EventArgs ea)
         {
-            CrossSimpleLogger.Current.Debug(string.Format(Resources.Strings.MethodEntered, nameof(MenuPage) + ".btnContacts_Clicked"));
+            CrossSimpleLogger.Current.Debug(string.Format(ContactsPhone.Resources.Strings.MethodEntered, nameof(MenuPage) + ".btnContacts_Clicked"));
 
             MenuItemSelected?.Invoke("contacts");
         }
@@ -71,7 +71,7 @@ namespace ContactsPhone
         /// </summary>
         private void btnSettings_Clicked(object sender, EventArgs ea)
         {
-            CrossSimpleLogger.Current.Debug(string.Format(Resources.Strings.MethodEntered, nameof(MenuPage) + ".btnSettings_Clicked"));
+            CrossSimpleLogger.Current.Debug(string.Format(ContactsPhone.Resources.Strings.MethodEntered, nameof(MenuPage) + ".btnSettings_Clicked"));
 
             MenuItemSelected?.Invoke("settings");
         }
@@ -81,7 +81,7 @@ namespace ContactsPhone
         /// </summary>
         public void RefreshView()
         {
-            CrossSimpleLogger.Current.Debug(string.Format(Resources.Strings.MethodEntered, nameof(MenuPage) + ".RefreshView"));
+            CrossSimpleLogger.Current.Debug(string.Format(ContactsPhone.Resources.Strings.MethodEntered, nameof(MenuPage) + ".RefreshView"));
 
             ViewModel.IsLoggedIn = (ApiConnector.Instance.LoggedinUserId > 0);
         }

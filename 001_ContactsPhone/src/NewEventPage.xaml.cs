@@ -14,11 +14,6 @@ using System.Diagnostics;
 
 namespace ContactsPhone
 {
-    /// <summary>
-    /// Raised with the event object just saved, after the local save and any generated repeat
-    /// copies, and before the page is popped.
-    /// </summary>
-    public delegate void EventModified(CalendarEvent newEvent);
 
     public partial class NewEventPage : ContentPage
     {

@@ -1,5 +1,6 @@
 using ContactsPhone;
 using ContactsPhone.Resources;
+using ContactsPhone.Classes;
 using Plugin.SimpleLogger;
 using System;
 using Xamarin.Forms;
@@ -100,8 +101,8 @@ namespace ContactsPhone
                     Connector.ApiConnector.Instance.Logoff();
                     // Stored email and password are blanked rather than removed, so the settings
                     // rows still exist with empty values.
-                    App.GeneralDatabase.SaveSettings(new DAL.Tables.Settings() { LocalId = (int)Constants.Setting.Email, Value = "" });
-                    App.GeneralDatabase.SaveSettings(new DAL.Tables.Settings() { LocalId = (int)Constants.Setting.Password, Value = "" });
+                    App.GeneralDatabase.SaveSettings(new DAL.Tables.Settings() { LocalId = Constants.SETTINGS_USERNAME_ID, Value = "" });
+                    App.GeneralDatabase.SaveSettings(new DAL.Tables.Settings() { LocalId = Constants.SETTINGS_PASSWORD_ID, Value = "" });
                     // Refresh after the credentials are cleared so the menu reflects the
                     // logged-off state.
                     menuPage.RefreshView();

@@ -12,7 +12,6 @@ using ContactsPhone.Resources;
 using Xamarin.Essentials;
 using ContactsPhone.Connector;
 using Plugin.SimpleLogger;
-using ContactsPhone.Helpers;
 
 namespace ContactsPhone
 {

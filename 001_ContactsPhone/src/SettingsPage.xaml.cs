@@ -9,8 +9,7 @@ using ContactsPhone.DAL.Tables;
 using ContactsPhone.Resources;
 using Plugin.Connectivity;
 using ContactsPhone.Connector;
-using ContactsPhone.Helpers;
-using ContactsPhone.Resources.Languages;
+using ContactsPhone.Classes;
 
 namespace ContactsPhone
 {
@@ -27,7 +26,7 @@ namespace ContactsPhone
 
             //Contacts database
             bool contactDb = true;
-            Settings setting = App.GeneralDatabase.GetSetting((long)Constants.Setting.DownloadContactDatabase);
+            Settings setting = App.GeneralDatabase.GetSetting(Constants.SETTINGS_REMEMBERLOGIN_ID);
             if (setting != null)
             {
                 // Convert.ToBoolean accepts only "True"/"False" in any case; other stored text

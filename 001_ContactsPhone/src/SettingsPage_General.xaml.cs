@@ -7,7 +7,6 @@ using Plugin.SimpleLogger;
 
 using ContactsPhone.Classes;
 using ContactsPhone.DAL.Tables;
-using ContactsPhone.Interfaces;
 using ContactsPhone.ViewModel;
 using ContactsPhone.Resources;
 

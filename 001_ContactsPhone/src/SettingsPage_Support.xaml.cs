@@ -83,7 +83,7 @@ namespace ContactsPhone
         // prepare database files
         private string PrepareDatabaseZipFile()
         {
-            CrossSimpleLogger.Current.Debug(String.Format(Resources.Strings.MethodEntered, "PrepareDatabaseZipFile"));
+            CrossSimpleLogger.Current.Debug(String.Format(ContactsPhone.Resources.Strings.MethodEntered, "PrepareDatabaseZipFile"));
 
             try
             {
@@ -104,12 +104,12 @@ namespace ContactsPhone
 
                 fileSystem.ZipFiles(fileNames, zipFileName);
 
-                CrossSimpleLogger.Current.Debug(String.Format(Resources.Strings.MethodFinished, "PrepareDatabaseZipFile"));
+                CrossSimpleLogger.Current.Debug(String.Format(ContactsPhone.Resources.Strings.MethodFinished, "PrepareDatabaseZipFile"));
                 return zipFileName;
             }
             catch (Exception ex)
             {
-                CrossSimpleLogger.Current.Error(String.Format(Resources.Strings.MethodException, "PrepareDatabaseZipFile"), ex);
+                CrossSimpleLogger.Current.Error(String.Format(ContactsPhone.Resources.Strings.MethodException, "PrepareDatabaseZipFile"), ex);
                 // Empty string signals failure to callers, which then fall back to sending raw
                 // database files.
                 return "";
@@ -119,7 +119,7 @@ namespace ContactsPhone
         // database files to server
         void OnDatabaseToServerClicked(object sender, EventArgs ea)
         {
-            CrossSimpleLogger.Current.Debug(String.Format(Resources.Strings.MethodEntered, "OnDatabaseToServerClicked"));
+            CrossSimpleLogger.Current.Debug(String.Format(ContactsPhone.Resources.Strings.MethodEntered, "OnDatabaseToServerClicked"));
 
             try
             {
@@ -128,7 +128,7 @@ namespace ContactsPhone
                 if (zip != "")
                 {
                     ApiConnector.Instance.SubmitLogFile(zip);
-                    DisplayAlert(Resources.Strings.Success, Resources.Strings.DatabaseHasBeenSubmittedToServer, Resources.Strings.OK);
+                    DisplayAlert(ContactsPhone.Resources.Strings.Success, ContactsPhone.Resources.Strings.DatabaseHasBeenSubmittedToServer, ContactsPhone.Resources.Strings.OK);
                 }
                 else
                 {
@@ -137,22 +137,22 @@ namespace ContactsPhone
                     ApiConnector.Instance.SubmitLogFile(CrmGeneralDatabase.GetFullDatabaseFileName());
                     ApiConnector.Instance.SubmitLogFile(CrmContactsDatabase.GetFullDatabaseFileName());
 
-                    DisplayAlert(Resources.Strings.Success, Resources.Strings.DatabaseHasBeenSubmittedToServer, Resources.Strings.OK);
+                    DisplayAlert(ContactsPhone.Resources.Strings.Success, ContactsPhone.Resources.Strings.DatabaseHasBeenSubmittedToServer, ContactsPhone.Resources.Strings.OK);
                 }
 
-                CrossSimpleLogger.Current.Debug(String.Format(Resources.Strings.MethodFinished, "OnDatabaseToServerClicked"));
+                CrossSimpleLogger.Current.Debug(String.Format(ContactsPhone.Resources.Strings.MethodFinished, "OnDatabaseToServerClicked"));
             }
             catch (Exception ex)
             {
-                CrossSimpleLogger.Current.Error(String.Format(Resources.Strings.MethodException, "OnDatabaseToServerClicked"), ex);
-                DisplayAlert(Resources.Strings.Error, String.Format(Resources.Strings.ErrorSubmittingLogs, ex.Message), Resources.Strings.OK);
+                CrossSimpleLogger.Current.Error(String.Format(ContactsPhone.Resources.Strings.MethodException, "OnDatabaseToServerClicked"), ex);
+                DisplayAlert(ContactsPhone.Resources.Strings.Error, String.Format(ContactsPhone.Resources.Strings.ErrorSubmittingLogs, ex.Message), ContactsPhone.Resources.Strings.OK);
             }            
         }
 
         // database files to support
         void OnDatabaseToSupportClicked(object sender, EventArgs ea)
         {
-            CrossSimpleLogger.Current.Debug(String.Format(Resources.Strings.MethodEntered, "OnDatabaseToSupportClicked"));
+            CrossSimpleLogger.Current.Debug(String.Format(ContactsPhone.Resources.Strings.MethodEntered, "OnDatabaseToSupportClicked"));
 
             try
             {
@@ -187,24 +187,24 @@ namespace ContactsPhone
                         builder.WithAttachment(zip, mimeType);
                         emailMessenger.SendEmail(builder.Build());
                     }
-                    CrossSimpleLogger.Current.Debug(String.Format(Resources.Strings.MethodFinished, "OnDatabaseToSupportClicked"));
+                    CrossSimpleLogger.Current.Debug(String.Format(ContactsPhone.Resources.Strings.MethodFinished, "OnDatabaseToSupportClicked"));
                 }
                 else
                 {
-                    DisplayAlert(Resources.Strings.Warning, Resources.Strings.CannotSendEmail, Resources.Strings.OK);
+                    DisplayAlert(ContactsPhone.Resources.Strings.Warning, ContactsPhone.Resources.Strings.CannotSendEmail, ContactsPhone.Resources.Strings.OK);
                 }
             }
             catch (Exception ex)
             {
-                CrossSimpleLogger.Current.Error(String.Format(Resources.Strings.MethodException, "OnDatabaseToSupportClicked"), ex);
-                DisplayAlert(Resources.Strings.Error, String.Format(Resources.Strings.ErrorSendingLogs, ex.Message), Resources.Strings.OK);
+                CrossSimpleLogger.Current.Error(String.Format(ContactsPhone.Resources.Strings.MethodException, "OnDatabaseToSupportClicked"), ex);
+                DisplayAlert(ContactsPhone.Resources.Strings.Error, String.Format(ContactsPhone.Resources.Strings.ErrorSendingLogs, ex.Message), ContactsPhone.Resources.Strings.OK);
             }            
         }
 
         // prepare log files
         private string PrepareLogsZipFile()
         {
-            CrossSimpleLogger.Current.Debug(String.Format(Resources.Strings.MethodEntered, "PrepareLogsZipFile"));
+            CrossSimpleLogger.Current.Debug(String.Format(ContactsPhone.Resources.Strings.MethodEntered, "PrepareLogsZipFile"));
             string syncLogText = "";
             string errorLogText = "";
 
@@ -257,7 +257,7 @@ namespace ContactsPhone
                     fileSystem.DeleteFile(syncLogFile);
                 }
 
-                CrossSimpleLogger.Current.Debug(String.Format(Resources.Strings.MethodFinished, "PrepareLogsZipFile"));
+                CrossSimpleLogger.Current.Debug(String.Format(ContactsPhone.Resources.Strings.MethodFinished, "PrepareLogsZipFile"));
                 return zip;
             }
             catch (Exception ex)
@@ -274,10 +274,10 @@ namespace ContactsPhone
                 }
                 catch (Exception ex2)
                 {
-                    CrossSimpleLogger.Current.Error(String.Format(Resources.Strings.MethodException, "PrepareLogsZipFile.CatchBlock"), ex2);
+                    CrossSimpleLogger.Current.Error(String.Format(ContactsPhone.Resources.Strings.MethodException, "PrepareLogsZipFile.CatchBlock"), ex2);
                 }
 
-                CrossSimpleLogger.Current.Error(String.Format(Resources.Strings.MethodException, "PrepareLogsZipFile"), ex);
+                CrossSimpleLogger.Current.Error(String.Format(ContactsPhone.Resources.Strings.MethodException, "PrepareLogsZipFile"), ex);
                 // Reached only when even the plain-text fallback could not be written.
                 return "";
             }           
@@ -285,7 +285,7 @@ namespace ContactsPhone
 
         void OnSubmitLogToServerClicked(object sender, EventArgs ea)
         {
-            CrossSimpleLogger.Current.Debug(String.Format(Resources.Strings.MethodEntered, "OnSubmitLogToServer"));
+            CrossSimpleLogger.Current.Debug(String.Format(ContactsPhone.Resources.Strings.MethodEntered, "OnSubmitLogToServer"));
 
             try
             {
@@ -296,21 +296,21 @@ namespace ContactsPhone
                 if (zip != "")
                 {
                     ApiConnector.Instance.SubmitLogFile(zip);
-                    DisplayAlert(Resources.Strings.Success, Resources.Strings.LogsHaveBeenSubmittedToServer, Resources.Strings.OK);
+                    DisplayAlert(ContactsPhone.Resources.Strings.Success, ContactsPhone.Resources.Strings.LogsHaveBeenSubmittedToServer, ContactsPhone.Resources.Strings.OK);
                 }
 
-                CrossSimpleLogger.Current.Debug(String.Format(Resources.Strings.MethodFinished, "OnSubmitLogToServer"));
+                CrossSimpleLogger.Current.Debug(String.Format(ContactsPhone.Resources.Strings.MethodFinished, "OnSubmitLogToServer"));
             }
             catch (Exception ex)
             {
-                DisplayAlert(Resources.Strings.Error, String.Format(Resources.Strings.ErrorSubmittingLogs, ex.Message), Resources.Strings.OK);
-                CrossSimpleLogger.Current.Error(String.Format(Resources.Strings.MethodException, "OnSubmitLogToServer"), ex);
+                DisplayAlert(ContactsPhone.Resources.Strings.Error, String.Format(ContactsPhone.Resources.Strings.ErrorSubmittingLogs, ex.Message), ContactsPhone.Resources.Strings.OK);
+                CrossSimpleLogger.Current.Error(String.Format(ContactsPhone.Resources.Strings.MethodException, "OnSubmitLogToServer"), ex);
             }
         }
 
         void OnMailLogToSupportClicked(object sender, EventArgs ea)
         {
-            CrossSimpleLogger.Current.Debug(String.Format(Resources.Strings.MethodEntered, "OnMailLogToSupportClicked"));
+            CrossSimpleLogger.Current.Debug(String.Format(ContactsPhone.Resources.Strings.MethodEntered, "OnMailLogToSupportClicked"));
 
             try
             {
@@ -346,16 +346,16 @@ namespace ContactsPhone
                     }
                     else
                     {
-                        DisplayAlert(Resources.Strings.Warning, Resources.Strings.CannotSendEmail, Resources.Strings.OK);
+                        DisplayAlert(ContactsPhone.Resources.Strings.Warning, ContactsPhone.Resources.Strings.CannotSendEmail, ContactsPhone.Resources.Strings.OK);
                     }
                 }
 
-                CrossSimpleLogger.Current.Debug(String.Format(Resources.Strings.MethodFinished, "OnMailLogToSupportClicked"));
+                CrossSimpleLogger.Current.Debug(String.Format(ContactsPhone.Resources.Strings.MethodFinished, "OnMailLogToSupportClicked"));
             }
             catch (Exception ex)
             {
-                DisplayAlert(Resources.Strings.Error, String.Format(Resources.Strings.ErrorSendingLogs, ex.Message), Resources.Strings.OK);
-                CrossSimpleLogger.Current.Error(String.Format(Resources.Strings.MethodException, "OnMailLogToSupportClicked"), ex);
+                DisplayAlert(ContactsPhone.Resources.Strings.Error, String.Format(ContactsPhone.Resources.Strings.ErrorSendingLogs, ex.Message), ContactsPhone.Resources.Strings.OK);
+                CrossSimpleLogger.Current.Error(String.Format(ContactsPhone.Resources.Strings.MethodException, "OnMailLogToSupportClicked"), ex);
             }
         }
 
@@ -444,7 +444,7 @@ namespace ContactsPhone
                     {
                         if (ticket == null)
                         {
-                            await DisplayAlert(Resources.Strings.Error, Resources.Strings.FailedToDownloadUpgradeInfo, Resources.Strings.OK);
+                            await DisplayAlert(ContactsPhone.Resources.Strings.Error, ContactsPhone.Resources.Strings.FailedToDownloadUpgradeInfo, ContactsPhone.Resources.Strings.OK);
                             return;
                         }
 
@@ -471,14 +471,14 @@ namespace ContactsPhone
 
                         if (sameVersion)
                         {
-                            if (await DisplayAlert(Resources.Strings.Info, Resources.Strings.YouAreOnSameVersion, Resources.Strings.Yes, Resources.Strings.No))
+                            if (await DisplayAlert(ContactsPhone.Resources.Strings.Info, ContactsPhone.Resources.Strings.YouAreOnSameVersion, ContactsPhone.Resources.Strings.Yes, ContactsPhone.Resources.Strings.No))
                             {
                                 doDownload = true;
                             }
                         }
                         else
                         {
-                            if (await DisplayAlert(Resources.Strings.Info, Resources.Strings.NewVersionAvailable, Resources.Strings.Yes, Resources.Strings.No))
+                            if (await DisplayAlert(ContactsPhone.Resources.Strings.Info, ContactsPhone.Resources.Strings.NewVersionAvailable, ContactsPhone.Resources.Strings.Yes, ContactsPhone.Resources.Strings.No))
                             {
                                 doDownload = true;
                             }
@@ -503,7 +503,7 @@ namespace ContactsPhone
                         // edits.
                         if (dirtyContacts.Count > 0 || dirtyEvents.Count > 0)
                         {
-                            await DisplayAlert(Resources.Strings.Warning, Resources.Strings.SyncDataFirstBeforeUpgrade, Resources.Strings.OK);
+                            await DisplayAlert(ContactsPhone.Resources.Strings.Warning, ContactsPhone.Resources.Strings.SyncDataFirstBeforeUpgrade, ContactsPhone.Resources.Strings.OK);
                         }
                         else
                         {
@@ -528,21 +528,21 @@ namespace ContactsPhone
                                 App.GeneralDatabase.LastContactSyncDate = null;
 
                                 // display upgrade hint
-                                await DisplayAlert(Resources.Strings.Info, Resources.Strings.UpgradeHint, Resources.Strings.OK);
+                                await DisplayAlert(ContactsPhone.Resources.Strings.Info, ContactsPhone.Resources.Strings.UpgradeHint, ContactsPhone.Resources.Strings.OK);
 
                                 // open upgrade
                                 Device.OpenUri(new Uri(upgradeUrl));
                             }
                             else
                             {
-                                await DisplayAlert(Resources.Strings.Error, Resources.Strings.DropDatabaseFailed, Resources.Strings.OK);
+                                await DisplayAlert(ContactsPhone.Resources.Strings.Error, ContactsPhone.Resources.Strings.DropDatabaseFailed, ContactsPhone.Resources.Strings.OK);
                             }
                         }
                     }
                     catch (Exception ex)
                     {
                         CrossSimpleLogger.Current.Error("ApplicationUpgrade", ex);
-                        await DisplayAlert(Resources.Strings.Error, Resources.Strings.UnknownErrorOnUpgrade, Resources.Strings.OK);
+                        await DisplayAlert(ContactsPhone.Resources.Strings.Error, ContactsPhone.Resources.Strings.UnknownErrorOnUpgrade, ContactsPhone.Resources.Strings.OK);
                     }
                     finally
                     {

@@ -6,6 +6,7 @@ using ContactsPhone.DTO;
 using Plugin.Connectivity;
 using Plugin.JmContacts.DTOs;
 using Plugin.SimpleLogger;
+using CalendarEvent = ContactsPhone.DAL.Tables.CalendarEvent;
 
 namespace ContactsPhone.Connector
 {
