@@ -1,9 +1,7 @@
 // Replacement for Syncfusion's SfAutoComplete and licensing (no registry here serves them): an
-// auto-complete entry with the members the pages set and read; its suggestions are the source
-// items that start with the typed text. RegisterLicense validates nothing: no key is made valid.
-using System;
+// auto-complete entry with the members the pages set and read. RegisterLicense validates nothing:
+// no key is made valid.
 using System.Collections;
-using System.Linq;
 using Xamarin.Forms;
 
 namespace Syncfusion.Licensing
@@ -11,8 +9,6 @@ namespace Syncfusion.Licensing
     public static class SyncfusionLicenseProvider
     {
         /// <summary>Registration is accepted as called; no key is ever treated as valid.</summary>
-        public static bool IsLicensed => false;
-
         public static void RegisterLicense(string licenseKey)
         {
         }
@@ -31,10 +27,5 @@ namespace Syncfusion.SfAutoComplete.XForms
         public double TextSize { get; set; }
         public double DropDownTextSize { get; set; }
         public double DropDownItemHeight { get; set; }
-
-        /// <summary>What the drop-down offers for the current text.</summary>
-        public string[] Suggestions =>
-            (AutoCompleteSource?.Cast<object>() ?? Enumerable.Empty<object>()).Select(item => item?.ToString())
-                .Where(item => !string.IsNullOrEmpty(Text) && item != null && item.StartsWith(Text, StringComparison.OrdinalIgnoreCase)).ToArray();
     }
 }

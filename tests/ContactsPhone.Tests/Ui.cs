@@ -1,0 +1,45 @@
+using System;
+using System.Linq;
+using System.Net;
+using System.Net.Sockets;
+using System.Threading;
+using Xamarin.Forms;
+
+namespace ContactsPhone.Tests
+{
+    /// <summary>What a user does on a page: find a control by its text or name, type, click, wait.</summary>
+    static class Ui
+    {
+        public static T Named<T>(this Element page, string name) where T : Element => page.FindByName<T>(name);
+
+        public static System.Collections.Generic.IEnumerable<Element> All(this Element root) =>
+            new[] { root }.Concat(((IElementController)root).LogicalChildren.SelectMany(All));
+
+        public static Button Button(this Element root, string text) =>
+            root.All().OfType<Button>().First(b => b.Text == text);
+
+        public static void Click(this Element root, string buttonText) => root.Button(buttonText).SendClicked();
+
+        public static void Type(this Element page, string entryName, string text) => page.Named<InputView>(entryName).Text = text;
+
+        public static void WaitUntil(Func<bool> condition, int seconds = 15)
+        {
+            var until = DateTime.Now.AddSeconds(seconds);
+            while (!condition())
+            {
+                if (DateTime.Now > until)
+                    throw new TimeoutException("Condition not reached in time.");
+                Thread.Sleep(50);
+            }
+        }
+
+        public static int FreePort()
+        {
+            var listener = new TcpListener(IPAddress.Loopback, 0);
+            listener.Start();
+            var port = ((IPEndPoint)listener.LocalEndpoint).Port;
+            listener.Stop();
+            return port;
+        }
+    }
+}
