@@ -49,15 +49,12 @@ namespace CrmServer
         readonly string uploadFolder;
         readonly Dictionary<string, SeedUser> tickets = new Dictionary<string, SeedUser>();
         readonly Dictionary<object, DateTime> modified = new Dictionary<object, DateTime>();
-        readonly DateTime started = DateTime.UtcNow;
         long lastId = 100000;
-        DateTime databaseDate;
 
         Server(CrmData data, string uploadFolder)
         {
             this.data = data;
             this.uploadFolder = uploadFolder;
-            databaseDate = started;
         }
 
         public static (WebApplication App, Server Server) Build(int port, string seedFile, string uploadFolder)
@@ -75,7 +72,8 @@ namespace CrmServer
         /// <summary>The data it serves now, changes included.</summary>
         public CrmData Data => data;
 
-        DateTime Modified(object item) => modified.TryGetValue(item, out var date) ? date : started;
+        /// <summary>Seed data counts as changed before any date a client holds.</summary>
+        DateTime Modified(object item) => modified.TryGetValue(item, out var date) ? date : DateTime.MinValue;
 
         void Touch(object item) => modified[item] = DateTime.UtcNow;
 
@@ -153,8 +151,7 @@ namespace CrmServer
                         reply = Reply(SetContactFull(JsonConvert.DeserializeObject<PersonWithPhonesAddressesServer>(text)));
                         break;
                     case "GetContactsDatabaseDate":
-                        databaseDate = DateTime.UtcNow;
-                        reply = Reply(new DatabaseDateResponse { DatabaseDate = Iso(databaseDate) });
+                        reply = Reply(new DatabaseDateResponse { DatabaseDate = Iso(DateTime.UtcNow) });
                         break;
                     case "GetCalendarEvents":
                         reply = Reply(CalendarEvents(Query("userId"), Query("contactId"), Query("organizationId"), Query("searchTerms"), Query("start"), Query("end")));
