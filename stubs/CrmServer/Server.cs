@@ -75,7 +75,8 @@ namespace CrmServer
         /// <summary>Seed data counts as changed before any date a client holds.</summary>
         DateTime Modified(object item) => modified.TryGetValue(item, out var date) ? date : DateTime.MinValue;
 
-        void Touch(object item) => modified[item] = DateTime.UtcNow;
+        /// <summary>Marks an item of Data as changed now, for the "changed since" calls.</summary>
+        public void Touch(object item) => modified[item] = DateTime.UtcNow;
 
         static string Reply(object payload, bool success = true, int resultCode = 200, string msg = "") =>
             JsonConvert.SerializeObject(new JsonResponse { success = success, resultCode = resultCode, msg = msg, data = payload });

@@ -206,6 +206,7 @@ namespace ContactsPhone.Connector
                                 App.ContactsDatabase.SaveAccountFull(new AccountFull()
                                 {
                                     Name = serverOrganization.Name,
+                                    ServerId = serverOrganization.Id,
                                     IsActive = 1
                                 });
                             }
