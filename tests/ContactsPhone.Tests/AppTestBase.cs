@@ -24,6 +24,8 @@ namespace ContactsPhone.Tests
             }
             foreach (var name in new[] { "generalDatabase", "contactsDatabase" })
                 typeof(App).GetField(name, BindingFlags.NonPublic | BindingFlags.Static).SetValue(null, null);
+            typeof(Classes.GpsLocator).GetField("lastPostionUtc", BindingFlags.NonPublic | BindingFlags.Static).SetValue(null, System.DateTime.MinValue);
+            System.Environment.SetEnvironmentVariable("DEVICE_LOCATION", null);
             HeadlessForms.Alerts.Clear();
             HeadlessForms.AnswerAlert = alert => alert.SetResult(false);
         }

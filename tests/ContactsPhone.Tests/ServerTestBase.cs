@@ -36,6 +36,23 @@ namespace ContactsPhone.Tests
             return app;
         }
 
+        /// <summary>Logs in and lays down the server's contacts database, as the first download does.</summary>
+        protected RootPage LogInWithContactsDatabase()
+        {
+            var root = (RootPage)LogIn().MainPage;
+            Ui.WaitUntil(() => App.GeneralDatabase.GetUsers().Count == 3 && App.GeneralDatabase.GetCodelistByName("State").Count == 3);
+            ApiConnector.Instance.DownloadContactsDatabase(DAL.CrmContactsDatabase.GetFullDatabaseFileName()).Wait();
+            _ = App.ContactsDatabase;
+            return root;
+        }
+
+        /// <summary>Opens a page from the menu and returns the page shown.</summary>
+        protected static Xamarin.Forms.Page Open(RootPage root, string menuItem)
+        {
+            root.Master.Click(menuItem);
+            return HeadlessForms.VisiblePage;
+        }
+
         public override void Dispose()
         {
             web.StopAsync().Wait();
