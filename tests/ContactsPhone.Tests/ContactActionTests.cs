@@ -28,13 +28,8 @@ namespace ContactsPhone.Tests
         MenuItem Action(string title, string action)
         {
             var item = ((ContactsViewModel)page.BindingContext).ContactsList.SelectMany(g => g).Single(c => c.Title == title);
-            var cell = (Cell)page.All().OfType<ListView>().Single().ItemTemplate.CreateContent();
-            cell.Parent = page;
-            cell.BindingContext = item;
-            return cell.ContextActions.SingleOrDefault(m => m.Text == action);
+            return page.RowAction(item, action);
         }
-
-        static void Activate(MenuItem item) => ((IMenuItemController)item).Activate();
 
         string[] Outbox() => Directory.Exists(Path.Combine(DataFolder, "outbox"))
             ? Directory.GetFiles(Path.Combine(DataFolder, "outbox")).OrderBy(f => f).Select(File.ReadAllText).ToArray() : new string[0];
@@ -43,16 +38,16 @@ namespace ContactsPhone.Tests
         public void CallTextAndEmail_RecordedOnTheDevice_PopupForSeveralNumbers()
         {
             Search("bob");
-            Activate(Action("Jones, Bob", "Call"));
-            Activate(Action("Jones, Bob", "Text"));
-            Activate(Action("Jones, Bob", "Email"));
+            Ui.Activate(Action("Jones, Bob", "Call"));
+            Ui.Activate(Action("Jones, Bob", "Text"));
+            Ui.Activate(Action("Jones, Bob", "Email"));
             Ui.WaitUntil(() => Outbox().Length == 3);
             Assert.StartsWith("To: 5550201", Outbox()[0]);
             Assert.StartsWith("To: 5550201", Outbox()[1]);
             Assert.StartsWith("To: bob.jones@example.com", Outbox()[2]);
 
             Search("ann");
-            Activate(Action("Smith, Ann", "Call"));
+            Ui.Activate(Action("Smith, Ann", "Call"));
             var popup = Assert.IsType<SelectOptionPopup>(HeadlessForms.VisiblePage);
             var row = ((ViewCell)popup.All().OfType<ListView>().Single().ItemTemplate.CreateContent()).View;
             row.BindingContext = ((SelectOptionPopupViewModel)popup.BindingContext).Options[1];
@@ -71,7 +66,7 @@ namespace ContactsPhone.Tests
             Assert.Null(Action("Smithers, Cid", "Call"));
             Assert.Null(Action("Smithers, Cid", "Email"));
 
-            Activate(Action("Smithers, Cid", "Detail"));
+            Ui.Activate(Action("Smithers, Cid", "Detail"));
 
             var editor = Assert.IsType<ContactEditorPage_Basics>(HeadlessForms.VisiblePage);
             Assert.Equal("Cid", editor.Named<Entry>("txtFirstName").Text);
@@ -88,9 +83,9 @@ namespace ContactsPhone.Tests
 
             Search("ann");
             var annId = db.GetContactFull2(1000).LocalId;
-            Activate(Action("Smith, Ann", "Remove"));
+            Ui.Activate(Action("Smith, Ann", "Remove"));
             Search("lou");
-            Activate(Action("Local, Lou", "Remove"));
+            Ui.Activate(Action("Local, Lou", "Remove"));
 
             Ui.WaitUntil(() => db.GetContactFull(local.LocalId) == null);
             Assert.Empty(db.GetContactFullPhonesByParent(local.LocalId, false));

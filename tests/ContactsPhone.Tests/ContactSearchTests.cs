@@ -21,7 +21,7 @@ namespace ContactsPhone.Tests
 
         string[] Found() => Model.ContactsList?.SelectMany(g => g.Select(c => g.Key + ":" + c.Title)).ToArray() ?? new string[0];
 
-        static void Activate(Page page, string toolbarItem) => ((IMenuItemController)page.ToolbarItems.Single(t => t.Text == toolbarItem)).Activate();
+
 
         [Fact]
         public void SimpleSearch_FindsByFirstOrLastName_GroupedByLetter_OneLetterRefused()
@@ -42,7 +42,7 @@ namespace ContactsPhone.Tests
         [Fact]
         public void AdvancedSearch_EachFilterAloneAndTogether_NothingFilledRefused()
         {
-            Activate(page, "Advanced search");
+            page.Activate("Advanced search");
             var form = (Element)page.Named<Entry>("txtFirstname").Parent;
             void Select(string picker, string item) { var p = page.Named<Picker>(picker); p.SelectedIndex = p.Items.IndexOf(item); }
             string[] Search(Action fill)
@@ -69,13 +69,13 @@ namespace ContactsPhone.Tests
         [Fact]
         public void NearMe_ContactsWithinThreshold_NearestFirst_NoPositionReported()
         {
-            Activate(page, "Near me");
+            page.Activate("Near me");
             Ui.WaitUntil(() => !Model.NearmeSearchRunning);
             Assert.Equal(Resources.Strings.FailedToGetPosition, Model.InfoText);
 
             typeof(GpsLocator).GetField("lastPostionUtc", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Static).SetValue(null, DateTime.MinValue);
             Environment.SetEnvironmentVariable("DEVICE_LOCATION", "39.779,-89.651");
-            Activate(page, "Near me");
+            page.Activate("Near me");
             Ui.WaitUntil(() => Model.ContactsList != null);
 
             Assert.Equal(new[] { "S:Smithers, Cid", "S:Smith, Ann" }, Found());

@@ -22,6 +22,19 @@ namespace ContactsPhone.Tests
 
         public static void Type(this Element page, string entryName, string text) => page.Named<InputView>(entryName).Text = text;
 
+        /// <summary>The context action that a long press on the list's row for item offers, or null.</summary>
+        public static MenuItem RowAction(this Page page, object item, string action)
+        {
+            var cell = (Cell)page.All().OfType<ListView>().Single().ItemTemplate.CreateContent();
+            cell.Parent = page;
+            cell.BindingContext = item;
+            return cell.ContextActions.SingleOrDefault(m => m.Text == action);
+        }
+
+        public static void Activate(this MenuItem item) => ((IMenuItemController)item).Activate();
+
+        public static void Activate(this Page page, string toolbarItem) => page.ToolbarItems.Single(t => t.Text == toolbarItem).Activate();
+
         public static void WaitUntil(Func<bool> condition, int seconds = 15)
         {
             var until = DateTime.Now.AddSeconds(seconds);

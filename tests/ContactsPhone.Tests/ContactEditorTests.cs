@@ -1,0 +1,100 @@
+using System.Linq;
+using ContactsPhone.Controls;
+using ContactsPhone.DAL.Tables;
+using ContactsPhone.ViewModel;
+using Xamarin.Forms;
+using Xamarin.Forms.Headless;
+using Xunit;
+
+namespace ContactsPhone.Tests
+{
+    public class ContactEditorTests : ServerTestBase
+    {
+        readonly ContactsPage contacts;
+
+        public ContactEditorTests()
+        {
+            contacts = (ContactsPage)Open(LogInWithContactsDatabase(), "Contacts");
+            App.GeneralDatabase.SaveSettings(new Settings { LocalId = 7, Value = "False" });
+        }
+
+        static void Select(Picker picker, string item) => picker.SelectedIndex = picker.Items.IndexOf(item);
+
+        [Fact]
+        public void NewContact_RefusedWhileInvalid_SavedDirtyWithItsRows_ShownInTheList()
+        {
+            contacts.Type("txtPhrase", "evans");
+            contacts.Click("Search");
+            contacts.Activate("Add");
+            var editor = (ContactEditorPage)((NavigationPage)contacts.Parent).CurrentPage;
+            var basics = (ContactEditorPage_Basics)HeadlessForms.VisiblePage;
+            var model = (ContactEditorViewModel)basics.BindingContext;
+
+            editor.Activate("Save");
+            Assert.Same(editor, ((NavigationPage)contacts.Parent).CurrentPage);
+            Assert.Equal(("error.png", "error.png", "error.png"), (model.OwnersValidatorImage, model.RegionsValidatorImage, model.ReferralsValidatorImage));
+            Assert.Empty(App.ContactsDatabase.GetContactsContaining("evans"));
+
+            basics.Type("txtSalutation", "Dr");
+            basics.Type("txtFirstName", "Eve");
+            basics.Type("txtLastName", "Evans");
+            basics.Type("txtEmail", "eve@example.com");
+            basics.Named<Syncfusion.SfAutoComplete.XForms.SfAutoComplete>("pckAccounts").Text = "Acme";
+            var phones = basics.Named<StackLayout>("pnlPhones");
+            phones.All().OfType<Entry>().First().Text = "555-0404";
+            Select(phones.All().OfType<Picker>().First(), "Cell");
+            var address = basics.Named<StackLayout>("pnlAddresses");
+            address.All().OfType<Entry>().First().Text = "5 Pine St";
+            address.All().OfType<Entry>().Single(e => e.ClassId == "city").Text = "Dayton";
+            Select(address.All().OfType<Picker>().Single(p => p.ClassId == "type"), "Billing");
+            Select(address.All().OfType<Picker>().Single(p => p.ClassId == "state"), "OH");
+            basics.Click("Modify");
+            var owners = (SelectMultipleBasePage<OwnerUser>)HeadlessForms.VisiblePage;
+            owners.WrappedItems.Single(w => w.Item.Title == "bob").IsSelected = true;
+            owners.Click("Confirm");
+            model.Regions.Single(r => r.TermName == "South").IsSelected = true;
+            model.Referrals.Single(r => r.TermName == "Web").IsSelected = true;
+
+            editor.Activate("Save");
+
+            Assert.Same(contacts, HeadlessForms.VisiblePage);
+            Assert.Equal(new[] { "Evans, Eve" }, ((ContactsViewModel)contacts.BindingContext).ContactsList.SelectMany(g => g).Select(c => c.Title));
+            var db = App.ContactsDatabase;
+            var eve = db.GetContactsContaining("evans").Single();
+            Assert.Equal(("Dr", "eve@example.com", "2", 1, (long?)null), (eve.Salutation, eve.Email, eve.OwnersIds, eve.IsDirty, eve.ServerId));
+            Assert.Equal("Acme", db.GetAccountFull(eve.AccountLocalId.Value).Name);
+            Assert.Equal(new[] { ("555-0404", "Cell", 1) }, db.GetContactFullPhonesByParent(eve.LocalId).Select(p => (p.PhoneNumber, p.PhoneType, p.IsDirty)));
+            Assert.Equal(new[] { ("5 Pine St", "Dayton", "OH", "Billing") }, db.GetContactFullAddressesByParent(eve.LocalId).Select(a => (a.Street, a.City, a.State, a.AddressType)));
+            Assert.Equal(new[] { "South", "Web" }, db.GetContactFullSearchTermsByParent(eve.LocalId).Select(t => t.TermName).OrderBy(t => t));
+        }
+
+        [Fact]
+        public void EditContact_SaveRemovesAPhone_CancelLeavesTheDatabase()
+        {
+            contacts.Type("txtPhrase", "ann");
+            contacts.Click("Search");
+            var db = App.ContactsDatabase;
+            var ann = db.GetContactFull2(1000);
+            var row = ((ContactsViewModel)contacts.BindingContext).ContactsList.SelectMany(g => g).Single();
+
+            contacts.RowAction(row, "Detail").Activate();
+            var basics = (ContactEditorPage_Basics)HeadlessForms.VisiblePage;
+            basics.Type("txtFirstName", "Annie");
+            ((Page)basics.Parent).Activate("Cancel");
+            Assert.Same(contacts, HeadlessForms.VisiblePage);
+            Assert.Equal(("Ann", 0), (db.GetContactFull(ann.LocalId).FirstName, db.GetContactFull(ann.LocalId).IsDirty));
+
+            contacts.RowAction(row, "Detail").Activate();
+            basics = (ContactEditorPage_Basics)HeadlessForms.VisiblePage;
+            basics.Type("txtFirstName", "Annie");
+            basics.Named<StackLayout>("pnlPhones").All().OfType<Entry>().Single(e => e.Text == "555-0102").Text = "";
+            Select(basics.Named<StackLayout>("pnlPhones").All().OfType<Picker>().ElementAt(1), Resources.Strings.SelectPhoneType);
+            ((Page)basics.Parent).Activate("Save");
+
+            Assert.Same(contacts, HeadlessForms.VisiblePage);
+            Assert.Equal(("Annie", 1), (db.GetContactFull(ann.LocalId).FirstName, db.GetContactFull(ann.LocalId).IsDirty));
+            Assert.Equal(new[] { ("555-0101", 1), ("555-0102", 0) }, db.GetContactFullPhonesByParent(ann.LocalId, false).Select(p => (p.PhoneNumber, p.IsActive)));
+            Assert.Equal(new[] { "Smith, Annie" }, ((ContactsViewModel)contacts.BindingContext).ContactsList.SelectMany(g => g).Select(c => c.Title));
+        }
+    }
+}
