@@ -89,7 +89,7 @@ namespace ContactsPhone
                                     displayMessage += " - " + response.msg;
                                 }
 
-                                ViewModel.ScheduledErrorMessage = displayMessage;
+                                ViewModel.HistoryErrorMessage = displayMessage;
                             }
                         });
                 }
@@ -99,7 +99,7 @@ namespace ContactsPhone
                     // inside the continuation.
                     CrossSimpleLogger.Current.Error(string.Format("Failed to load history events for contact {0}", theContact.LocalId), ex);
 
-                    ViewModel.ScheduledErrorMessage = Strings.FailedToLoadHistoryEvents;
+                    ViewModel.HistoryErrorMessage = Strings.FailedToLoadHistoryEvents;
                 }
             }
         }

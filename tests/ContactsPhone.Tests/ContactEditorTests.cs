@@ -98,3 +98,34 @@ namespace ContactsPhone.Tests
         }
     }
 }
+
+namespace ContactsPhone.Tests
+{
+    public class ContactEditorTabsTests : ServerTestBase
+    {
+        [Fact]
+        public void ScheduleAndHistoryTabs_ListServerAndLocalEvents_AddOpensANewEventForTheContact()
+        {
+            var contacts = (ContactsPage)Open(LogInWithContactsDatabase(), "Contacts");
+            App.GeneralDatabase.SaveSettings(new Settings { LocalId = 7, Value = "False" });
+            App.GeneralDatabase.SaveCalendarEvent(new CalendarEvent { OwnerId = 1000, IsOwnerIdServerId = 1, IsSchedule = true, IsActive = 1, MediumName = "Email", StartDate = new System.DateTime(2026, 12, 22, 8, 0, 0), UserId = 1 });
+            App.GeneralDatabase.SaveCalendarEvent(new CalendarEvent { OwnerId = 1000, IsOwnerIdServerId = 1, IsSchedule = false, IsActive = 1, MediumName = "Call", StartDate = new System.DateTime(2026, 12, 2, 8, 0, 0), UserId = 1, Remarks = "Local call" });
+            contacts.Type("txtPhrase", "ann");
+            contacts.Click("Search");
+            contacts.RowAction(((ContactsViewModel)contacts.BindingContext).ContactsList.SelectMany(g => g).Single(), "Detail").Activate();
+            var editor = (ContactEditorPage)((NavigationPage)contacts.Parent).CurrentPage;
+            var model = (ContactEditorViewModel)editor.BindingContext;
+
+            Ui.WaitUntil(() => model.ScheduledEvents != null && model.HistoryEvents != null);
+            Assert.Equal(new[] { ("2026/12/22 08:00", "email.png"), ("2026/12/15 10:00", "call.png") }, model.ScheduledEvents.Select(e => (e.ScheduleDateTime, e.MediumImage)));
+            Assert.Equal(new[] { "Introduced the new range", "Local call" }, model.HistoryEvents.Select(e => e.Note ?? e.CachedEvent.Remarks).OrderBy(n => n));
+
+            editor.CurrentPage = editor.Named<ContactEditorPage_Schedule>("pageSchedule");
+            editor.CurrentPage.Click("Add event");
+
+            var newEvent = Assert.IsType<NewEventPage>(HeadlessForms.VisiblePage);
+            Assert.Equal("Ann Smith", newEvent.Named<Entry>("txtContact").Text);
+            Assert.True(newEvent.Named<Switch>("chkSchedule").IsToggled);
+        }
+    }
+}
