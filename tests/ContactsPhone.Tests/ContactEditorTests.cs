@@ -1,4 +1,5 @@
 using System.Linq;
+using ContactsPhone.Classes;
 using ContactsPhone.Controls;
 using ContactsPhone.DAL.Tables;
 using ContactsPhone.ViewModel;
@@ -75,16 +76,16 @@ namespace ContactsPhone.Tests
             contacts.Click("Search");
             var db = App.ContactsDatabase;
             var ann = db.GetContactFull2(1000);
-            var row = ((ContactsViewModel)contacts.BindingContext).ContactsList.SelectMany(g => g).Single();
+            ContactListItem Row() => ((ContactsViewModel)contacts.BindingContext).ContactsList.SelectMany(g => g).Single();
 
-            contacts.RowAction(row, "Detail").Activate();
+            contacts.RowAction(Row(), "Detail").Activate();
             var basics = (ContactEditorPage_Basics)HeadlessForms.VisiblePage;
             basics.Type("txtFirstName", "Annie");
             ((Page)basics.Parent).Activate("Cancel");
             Assert.Same(contacts, HeadlessForms.VisiblePage);
             Assert.Equal(("Ann", 0), (db.GetContactFull(ann.LocalId).FirstName, db.GetContactFull(ann.LocalId).IsDirty));
 
-            contacts.RowAction(row, "Detail").Activate();
+            contacts.RowAction(Row(), "Detail").Activate();
             basics = (ContactEditorPage_Basics)HeadlessForms.VisiblePage;
             basics.Type("txtFirstName", "Annie");
             basics.Named<StackLayout>("pnlPhones").All().OfType<Entry>().Single(e => e.Text == "555-0102").Text = "";

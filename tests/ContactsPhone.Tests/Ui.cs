@@ -25,7 +25,9 @@ namespace ContactsPhone.Tests
         /// <summary>The context action that a long press on the list's row for item offers, or null.</summary>
         public static MenuItem RowAction(this Page page, object item, string action)
         {
-            var cell = (Cell)page.All().OfType<ListView>().Single().ItemTemplate.CreateContent();
+            var rows = new Func<ListView, System.Collections.Generic.IEnumerable<object>>(list =>
+                list.IsGroupingEnabled ? list.ItemsSource.Cast<System.Collections.IEnumerable>().SelectMany(g => g.Cast<object>()) : list.ItemsSource.Cast<object>());
+            var cell = (Cell)page.All().OfType<ListView>().Single(l => l.ItemsSource != null && rows(l).Contains(item)).ItemTemplate.CreateContent();
             cell.Parent = page;
             cell.BindingContext = item;
             return cell.ContextActions.SingleOrDefault(m => m.Text == action);
