@@ -68,7 +68,7 @@ namespace ContactsPhone.Tests
         [Fact]
         public void EventsSetAndReadBack()
         {
-            var schedule = new ScheduledEvent { OwnerId = 1001, UserId = 1, IsActive = true, MediumId = 2, MediumName = "Email", TypeId = 1, TypeName = "Once", ScheduleDateTimeIso = "2026-12-20T09:00:00" };
+            var schedule = new ScheduledEvent { OwnerId = 1001, UserId = 1, IsActive = true, MediumId = 2, MediumName = "Email", TypeId = 1, TypeName = "One Time", ScheduleDateTimeIso = "2026-12-20T09:00:00" };
             Assert.True(api.SetCalendarEvent(schedule, false).Result.success);
             var history = new HistoryEvent { OwnerId = 1001, UserId = 1, IsActive = true, TypeId = 1, TypeName = "Call", ContactDateTimeIso = "2026-12-10T11:00:00", Note = "Called" };
             Assert.True(api.SetCalendarEvent(history, false).Result.success);

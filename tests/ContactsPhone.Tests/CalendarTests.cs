@@ -26,9 +26,9 @@ namespace ContactsPhone.Tests
             App.GeneralDatabase.SaveSettings(new Settings { LocalId = 7, Value = "False" });
             Server.Data.Schedules.Clear();
             Server.Data.Histories.Clear();
-            Server.Data.Schedules.Add(new ContactCommunicationSchedule { Id = 900, OwnerId = 1001, UserId = 1, User = "anna", IsActive = true, MediumId = 1, MediumName = "Call", TypeId = 1, TypeName = "Once", ScheduleDateTimeIso = Iso(month.AddDays(9).AddHours(10)), Remarks = "Pricing" });
-            Server.Data.Schedules.Add(new ContactCommunicationSchedule { Id = 901, OwnerId = 1000, UserId = 2, User = "bob", IsActive = true, MediumId = 3, MediumName = "Meeting", TypeId = 1, TypeName = "Once", ScheduleDateTimeIso = Iso(month.AddDays(19).AddHours(9)) });
-            Server.Data.Schedules.Add(new ContactCommunicationSchedule { Id = 902, OwnerId = 1002, UserId = 1, User = "anna", IsActive = true, MediumId = 2, MediumName = "Email", TypeId = 1, TypeName = "Once", ScheduleDateTimeIso = Iso(month.AddMonths(1).AddDays(4).AddHours(9)) });
+            Server.Data.Schedules.Add(new ContactCommunicationSchedule { Id = 900, OwnerId = 1001, UserId = 1, User = "anna", IsActive = true, MediumId = 1, MediumName = "Call", TypeId = 1, TypeName = "One Time", ScheduleDateTimeIso = Iso(month.AddDays(9).AddHours(10)), Remarks = "Pricing" });
+            Server.Data.Schedules.Add(new ContactCommunicationSchedule { Id = 901, OwnerId = 1000, UserId = 2, User = "bob", IsActive = true, MediumId = 3, MediumName = "Meeting", TypeId = 1, TypeName = "One Time", ScheduleDateTimeIso = Iso(month.AddDays(19).AddHours(9)) });
+            Server.Data.Schedules.Add(new ContactCommunicationSchedule { Id = 902, OwnerId = 1002, UserId = 1, User = "anna", IsActive = true, MediumId = 2, MediumName = "Email", TypeId = 1, TypeName = "One Time", ScheduleDateTimeIso = Iso(month.AddMonths(1).AddDays(4).AddHours(9)) });
             Server.Data.Histories.Add(new ContactCommunicationHistory { Id = 950, OwnerId = 1001, UserId = 1, User = "anna", IsActive = true, TypeId = 1, TypeName = "Call", ContactDateTimeIso = Iso(month.AddDays(2).AddHours(15)), Note = "Intro" });
             App.GeneralDatabase.SaveCalendarEvent(new CalendarEvent { OwnerId = 1000, IsOwnerIdServerId = 1, IsSchedule = true, IsActive = 1, MediumId = 2, MediumName = "Email", Title = "Ann Smith", StartDate = month.AddDays(9).AddHours(14), UserId = 1 });
             page = (CalendarPage)Open(root, "Calendar");
@@ -125,7 +125,7 @@ namespace ContactsPhone.Tests
             page.RowAction(local, "Create history").Activate();
             Ui.WaitUntil(() => HeadlessForms.Alerts.Any(a => a.Message == Resources.Strings.CantCreateHistoryEvent));
             page.RowAction(local, "Delete").Activate();
-            Ui.WaitUntil(() => !model.IsBusy);
+            Ui.WaitUntil(() => !model.IsBusy && model.DayEventsList.Count == 1);
             page.RowAction(model.DayEventsList.Single(e => e.EventObject.ServerId == 900), "Delete").Activate();
             Ui.WaitUntil(() => !model.IsBusy);
 

@@ -1,0 +1,101 @@
+using System;
+using System.Linq;
+using ContactsPhone.DAL.Tables;
+using ContactsPhone.DTO;
+using ContactsPhone.ViewModel;
+using Xamarin.Forms;
+using Xamarin.Forms.Headless;
+using Xunit;
+using CalendarEvent = ContactsPhone.DAL.Tables.CalendarEvent;
+
+namespace ContactsPhone.Tests
+{
+    public class NewEventTests : ServerTestBase
+    {
+        readonly CalendarPage calendar;
+        readonly DateTime day = new DateTime(DateTime.Today.Year, DateTime.Today.Month, 15);
+
+        public NewEventTests()
+        {
+            var root = LogInWithContactsDatabase();
+            App.GeneralDatabase.SaveSettings(new Settings { LocalId = 7, Value = "False" });
+            calendar = (CalendarPage)Open(root, "Calendar");
+            Ui.WaitUntil(() => !((CalendarViewModel)calendar.BindingContext).IsBusy);
+        }
+
+        NewEventPage OpenNew()
+        {
+            calendar.Activate("Add");
+            return (NewEventPage)HeadlessForms.VisiblePage;
+        }
+
+        static void Select(Picker picker, string item) => picker.SelectedIndex = picker.Items.IndexOf(item);
+
+        static void PickContact(NewEventPage page, string lastName)
+        {
+            page.Type("txtContact", lastName);
+            var list = page.All().OfType<ListView>().Single();
+            list.SelectedItem = list.ItemsSource.Cast<ContactAccountSelection>().First();
+        }
+
+        [Fact]
+        public void ScheduledEvent_EachFieldRequired_SavedWithRecurrence_EditToOneTimeRemovesChildren()
+        {
+            var page = OpenNew();
+            void SaveRefused()
+            {
+                page.Activate("Save");
+                Assert.Same(page, HeadlessForms.VisiblePage);
+                Assert.Empty(App.GeneralDatabase.GetCalendarEvents());
+            }
+            SaveRefused();
+            PickContact(page, "Smith");
+            Assert.Equal("Smith, Ann", page.Named<Entry>("txtContact").Text);
+            SaveRefused();
+            Select(page.Named<Picker>("pckCommunicationType"), "Call");
+            SaveRefused();
+            Select(page.Named<Picker>("pckScheduleType"), "Weekly");
+            page.Named<DatePicker>("dtpEventDate").Date = day;
+            page.Named<TimePicker>("dtpEventTime").Time = new TimeSpan(10, 0, 0);
+            page.Type("txtRemarks", "Weekly call");
+            page.Activate("Save");
+
+            Assert.Same(calendar, HeadlessForms.VisiblePage);
+            var events = App.GeneralDatabase.GetCalendarEvents();
+            var parent = events.Single(e => e.ParentId == null || e.ParentId == 0);
+            Assert.Equal((1000L, 1, 1L, true, 1L, (long?)3, "Weekly call", day.AddHours(10)),
+                (parent.OwnerId, parent.IsOwnerIdServerId, parent.UserId, parent.IsSchedule, parent.MediumId, parent.ScheduleReoccurrenceTypeId, parent.Remarks, parent.StartDate));
+            Assert.Equal(Enumerable.Range(1, 52).Select(w => day.AddHours(10).AddDays(7 * w)), events.Where(e => e.ParentId == parent.LocalId).Select(e => e.StartDate));
+
+            var model = (CalendarViewModel)calendar.BindingContext;
+            Ui.WaitUntil(() => !model.IsBusy);
+            var label = calendar.Named<Grid>("theGrid").Children.OfType<Label>().First(l => l.Text == "15" && l.GestureRecognizers.Count > 0);
+            ((TapGestureRecognizer)label.GestureRecognizers[0]).SendTapped(label);
+            calendar.RowAction(model.DayEventsList.Single(e => e.EventObject.LocalId == parent.LocalId), "Edit").Activate();
+            var edit = (NewEventPage)HeadlessForms.VisiblePage;
+            Select(edit.Named<Picker>("pckScheduleType"), "One Time");
+            edit.Activate("Save");
+
+            var saved = App.GeneralDatabase.GetCalendarEvents().Single();
+            Assert.Equal((parent.LocalId, (long?)1, "Weekly call"), (saved.LocalId, saved.ScheduleReoccurrenceTypeId, saved.Remarks));
+        }
+
+        [Fact]
+        public void HistoryEvent_AssignedToOneOfTheContactsScheduledEvents()
+        {
+            Server.Data.Schedules.Add(new ContactCommunicationSchedule { Id = 960, OwnerId = 1001, UserId = 1, User = "anna", IsActive = true, MediumId = 1, MediumName = "Call", TypeId = 1, TypeName = "One Time", ScheduleDateTimeIso = DateTime.Today.AddDays(-1).ToString("yyyy-MM-ddT09:00:00"), OwnerName = "Bob Jones" });
+            var page = OpenNew();
+            page.Named<Switch>("chkHistory").IsToggled = true;
+            Assert.False(page.Named<Switch>("chkSchedule").IsToggled);
+            Select(page.Named<Picker>("pckCommunicationType"), "Call");
+            PickContact(page, "Jones");
+            var scheduled = page.Named<Picker>("pckScheduledEventId");
+            Ui.WaitUntil(() => scheduled.Items.Count == 2);
+            scheduled.SelectedIndex = 1;
+            page.Activate("Save");
+
+            var history = App.GeneralDatabase.GetCalendarEvents().Single();
+            Assert.Equal((false, 1001L, (long?)960, (long?)0), (history.IsSchedule, history.OwnerId, history.ScheduledEventId, history.ScheduleReoccurrenceTypeId));
+        }
+    }
+}
