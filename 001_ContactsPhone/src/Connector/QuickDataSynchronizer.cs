@@ -445,11 +445,13 @@ namespace ContactsPhone.Connector
                             fullContact.Phones, null);
                     if (result != null && result.success)
                     {
+                        // The server's copy carries the new ids of the person, its phones and its addresses.
+                        fullContact.Person = result.data.Person;
+                        fullContact.Phones = result.data.Phones;
+                        fullContact.Addresses = result.data.Addresses;
                         App.ContactsDatabase.BeginTransaction();
                         try
                         {
-                            // The local rows are built from the DTOs that were sent, not from the
-                            // server response.
                             var contactFull = ContactFull.LoadFromDTO(fullContact.Person);
                             contactFull.NativeDeviceId = contact.RawContactId;
                             App.ContactsDatabase.SaveContactFull(contactFull);
