@@ -1,5 +1,6 @@
 // Stand-in for the phone's per-app storage: the app's data folder is $CONTACTSPHONE_DATA, else the
-// user's local application data folder under ContactsPhone. Used by the device stand-ins here.
+// user's local application data folder under ContactsPhone (the app's services and the device
+// stand-ins keep their files there).
 using System;
 using System.IO;
 
@@ -19,7 +20,5 @@ namespace Xamarin.Essentials
                 return folder;
             }
         }
-
-        public static string CacheDirectory => Directory.CreateDirectory(Path.Combine(AppDataDirectory, "cache")).FullName;
     }
 }

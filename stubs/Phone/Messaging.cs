@@ -72,7 +72,7 @@ namespace Plugin.Messaging
         public bool CanSendEmailAttachments => true;
 
         /// <summary>The device's outbox: one file per call, SMS or mail.</summary>
-        public static string OutboxFolder => Directory.CreateDirectory(Path.Combine(Xamarin.Essentials.FileSystem.AppDataDirectory, "outbox")).FullName;
+        static string OutboxFolder => Directory.CreateDirectory(Path.Combine(Xamarin.Essentials.FileSystem.AppDataDirectory, "outbox")).FullName;
 
         public void MakePhoneCall(string number, string name = null) => Record("call", $"To: {number}\nName: {name}\n");
 

@@ -27,6 +27,7 @@ namespace ContactsPhone.Tests
             typeof(Classes.GpsLocator).GetField("lastPostionUtc", BindingFlags.NonPublic | BindingFlags.Static).SetValue(null, System.DateTime.MinValue);
             System.Environment.SetEnvironmentVariable("DEVICE_LOCATION", null);
             HeadlessForms.Alerts.Clear();
+            HeadlessForms.OpenedUris.Clear();
             HeadlessForms.AnswerAlert = alert => alert.SetResult(false);
         }
 
