@@ -19,8 +19,6 @@ namespace ContactsPhone.Tests
             App.GeneralDatabase.SaveSettings(new Settings { LocalId = 7, Value = "False" });
         }
 
-        static void Select(Picker picker, string item) => picker.SelectedIndex = picker.Items.IndexOf(item);
-
         [Fact]
         public void NewContact_RefusedWhileInvalid_SavedDirtyWithItsRows_ShownInTheList()
         {
@@ -43,12 +41,12 @@ namespace ContactsPhone.Tests
             basics.Named<Syncfusion.SfAutoComplete.XForms.SfAutoComplete>("pckAccounts").Text = "Acme";
             var phones = basics.Named<StackLayout>("pnlPhones");
             phones.All().OfType<Entry>().First().Text = "555-0404";
-            Select(phones.All().OfType<Picker>().First(), "Cell");
+            phones.All().OfType<Picker>().First().Choose("Cell");
             var address = basics.Named<StackLayout>("pnlAddresses");
             address.All().OfType<Entry>().First().Text = "5 Pine St";
             address.All().OfType<Entry>().Single(e => e.ClassId == "city").Text = "Dayton";
-            Select(address.All().OfType<Picker>().Single(p => p.ClassId == "type"), "Billing");
-            Select(address.All().OfType<Picker>().Single(p => p.ClassId == "state"), "OH");
+            address.All().OfType<Picker>().Single(p => p.ClassId == "type").Choose("Billing");
+            address.All().OfType<Picker>().Single(p => p.ClassId == "state").Choose("OH");
             basics.Click("Modify");
             var owners = (SelectMultipleBasePage<OwnerUser>)HeadlessForms.VisiblePage;
             owners.WrappedItems.Single(w => w.Item.Title == "bob").IsSelected = true;
@@ -89,7 +87,7 @@ namespace ContactsPhone.Tests
             basics = (ContactEditorPage_Basics)HeadlessForms.VisiblePage;
             basics.Type("txtFirstName", "Annie");
             basics.Named<StackLayout>("pnlPhones").All().OfType<Entry>().Single(e => e.Text == "555-0102").Text = "";
-            Select(basics.Named<StackLayout>("pnlPhones").All().OfType<Picker>().ElementAt(1), Resources.Strings.SelectPhoneType);
+            basics.Named<StackLayout>("pnlPhones").All().OfType<Picker>().ElementAt(1).Choose(Resources.Strings.SelectPhoneType);
             ((Page)basics.Parent).Activate("Save");
 
             Assert.Same(contacts, HeadlessForms.VisiblePage);

@@ -44,7 +44,7 @@ namespace ContactsPhone.Tests
         {
             page.Activate("Advanced search");
             var form = (Element)page.Named<Entry>("txtFirstname").Parent;
-            void Select(string picker, string item) { var p = page.Named<Picker>(picker); p.SelectedIndex = p.Items.IndexOf(item); }
+            void Select(string picker, string item) => page.Named<Picker>(picker).Choose(item);
             string[] Search(Action fill)
             {
                 form.Click("Clear");

@@ -29,8 +29,6 @@ namespace ContactsPhone.Tests
             return (NewEventPage)HeadlessForms.VisiblePage;
         }
 
-        static void Select(Picker picker, string item) => picker.SelectedIndex = picker.Items.IndexOf(item);
-
         static void PickContact(NewEventPage page, string lastName)
         {
             page.Type("txtContact", lastName);
@@ -52,9 +50,9 @@ namespace ContactsPhone.Tests
             PickContact(page, "Smith");
             Assert.Equal("Smith, Ann", page.Named<Entry>("txtContact").Text);
             SaveRefused();
-            Select(page.Named<Picker>("pckCommunicationType"), "Call");
+            page.Named<Picker>("pckCommunicationType").Choose("Call");
             SaveRefused();
-            Select(page.Named<Picker>("pckScheduleType"), "Weekly");
+            page.Named<Picker>("pckScheduleType").Choose("Weekly");
             page.Named<DatePicker>("dtpEventDate").Date = day;
             page.Named<TimePicker>("dtpEventTime").Time = new TimeSpan(10, 0, 0);
             page.Type("txtRemarks", "Weekly call");
@@ -73,7 +71,7 @@ namespace ContactsPhone.Tests
             ((TapGestureRecognizer)label.GestureRecognizers[0]).SendTapped(label);
             calendar.RowAction(model.DayEventsList.Single(e => e.EventObject.LocalId == parent.LocalId), "Edit").Activate();
             var edit = (NewEventPage)HeadlessForms.VisiblePage;
-            Select(edit.Named<Picker>("pckScheduleType"), "One Time");
+            edit.Named<Picker>("pckScheduleType").Choose("One Time");
             edit.Activate("Save");
 
             var saved = App.GeneralDatabase.GetCalendarEvents().Single();
@@ -87,7 +85,7 @@ namespace ContactsPhone.Tests
             var page = OpenNew();
             page.Named<Switch>("chkHistory").IsToggled = true;
             Assert.False(page.Named<Switch>("chkSchedule").IsToggled);
-            Select(page.Named<Picker>("pckCommunicationType"), "Call");
+            page.Named<Picker>("pckCommunicationType").Choose("Call");
             PickContact(page, "Jones");
             var scheduled = page.Named<Picker>("pckScheduledEventId");
             Ui.WaitUntil(() => scheduled.Items.Count == 2);

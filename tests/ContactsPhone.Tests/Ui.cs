@@ -20,6 +20,8 @@ namespace ContactsPhone.Tests
 
         public static void Click(this Element root, string buttonText) => root.Button(buttonText).SendClicked();
 
+        public static void Choose(this Picker picker, string item) => picker.SelectedIndex = picker.Items.IndexOf(item);
+
         public static void Type(this Element page, string entryName, string text) => page.Named<InputView>(entryName).Text = text;
 
         /// <summary>The context action that a long press on the list's row for item offers, or null.</summary>
