@@ -31,6 +31,9 @@ namespace ContactsPhone.Tests
             HeadlessForms.AnswerAlert = alert => alert.SetResult(false);
         }
 
+        /// <summary>The stored value of a settings slot.</summary>
+        protected static string Setting(long slot) => App.GeneralDatabase.GetSetting(slot)?.Value;
+
         /// <summary>Starts the app the way the phone host does.</summary>
         protected App StartApp()
         {

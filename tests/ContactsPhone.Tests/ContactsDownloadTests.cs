@@ -12,10 +12,7 @@ namespace ContactsPhone.Tests
         void PullDownContacts(RootPage root)
         {
             HeadlessForms.Alerts.Clear();
-            root.Master.Click("Settings");
-            var settings = (SettingsPage)((NavigationPage)root.Detail).CurrentPage;
-            settings.CurrentPage = settings.Named<SettingsPage_Sync>("pageSync");
-            settings.CurrentPage.Click("Pull Down Contacts");
+            OpenSettingsTab<SettingsPage_Sync>(root, "pageSync").Click("Pull Down Contacts");
             Ui.WaitUntil(() => HeadlessForms.Alerts.Any(a => a.Message == Resources.Strings.AccountsAndContactsUpdated));
         }
 

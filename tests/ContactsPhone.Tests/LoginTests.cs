@@ -10,8 +10,6 @@ namespace ContactsPhone.Tests
 {
     public class LoginTests : ServerTestBase
     {
-        static string Setting(long slot) => App.GeneralDatabase.GetSetting(slot)?.Value;
-
         [Fact]
         public void LogIn_StoresSettings_ShowsMenu_DownloadsCodelistsAndUsers_OffersDownload()
         {

@@ -53,6 +53,15 @@ namespace ContactsPhone.Tests
             return HeadlessForms.VisiblePage;
         }
 
+        /// <summary>Opens Settings from the menu and turns to the named tab, as a user taps it.</summary>
+        protected static T OpenSettingsTab<T>(RootPage root, string tabName) where T : Xamarin.Forms.Page
+        {
+            root.Master.Click("Settings");
+            var settings = (SettingsPage)((Xamarin.Forms.NavigationPage)root.Detail).CurrentPage;
+            settings.CurrentPage = settings.Named<T>(tabName);
+            return (T)settings.CurrentPage;
+        }
+
         public override void Dispose()
         {
             web.StopAsync().Wait();

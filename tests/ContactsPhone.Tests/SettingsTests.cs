@@ -23,18 +23,10 @@ namespace ContactsPhone.Tests
             root = (RootPage)LogIn().MainPage;
         }
 
-        SettingsPage OpenSettings()
-        {
-            root.Master.Click("Settings");
-            return (SettingsPage)((NavigationPage)root.Detail).CurrentPage;
-        }
-
-        static string Setting(long slot) => App.GeneralDatabase.GetSetting(slot)?.Value;
-
         [Fact]
         public void General_ShowsTheStoredSettings_SaveStoresThemInTheirSlots()
         {
-            var general = OpenSettings().Named<SettingsPage_General>("pageGeneral");
+            var general = OpenSettingsTab<SettingsPage_General>(root, "pageGeneral");
             Assert.Same(general, HeadlessForms.VisiblePage);
             var url = general.All().OfType<Entry>().Single(e => e.Placeholder == "Application URL");
             Assert.Equal((Url, true, true, 15.0, 12.0), (url.Text, general.Named<Switch>("swRememberMe").IsToggled, general.Named<Switch>("swSyncAutomatically").IsToggled,
@@ -51,17 +43,12 @@ namespace ContactsPhone.Tests
 
             Assert.Equal(("http://127.0.0.1:1", "False", "False", "False", "40", "24", Url + "/maintenance.xml"),
                 (Setting(1), Setting(4), Setting(6), Setting(7), Setting(9), Setting(10), Setting(12)));
-            general = OpenSettings().Named<SettingsPage_General>("pageGeneral");
+            general = OpenSettingsTab<SettingsPage_General>(root, "pageGeneral");
             Assert.Equal(("http://127.0.0.1:1", false, false, 40.0), (general.All().OfType<Entry>().Single(e => e.Placeholder == "Application URL").Text,
                 general.Named<Switch>("swCheckConnection").IsToggled, general.Named<Switch>("swSyncAutomatically").IsToggled, general.Named<Slider>("sldNearContactThreshold").Value));
         }
 
-        SettingsPage_Support OpenSupport()
-        {
-            var settings = OpenSettings();
-            settings.CurrentPage = settings.Named<SettingsPage_Support>("pageSupport");
-            return (SettingsPage_Support)settings.CurrentPage;
-        }
+        SettingsPage_Support OpenSupport() => OpenSettingsTab<SettingsPage_Support>(root, "pageSupport");
 
         [Fact]
         public void Support_VersionAndLogLevel()

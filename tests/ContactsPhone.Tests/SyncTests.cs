@@ -14,13 +14,7 @@ namespace ContactsPhone.Tests
 {
     public class SyncTests : ServerTestBase
     {
-        static SettingsPage_Sync OpenSyncTab(RootPage root)
-        {
-            root.Master.Click("Settings");
-            var settings = (SettingsPage)((NavigationPage)root.Detail).CurrentPage;
-            settings.CurrentPage = settings.Named<SettingsPage_Sync>("pageSync");
-            return (SettingsPage_Sync)settings.CurrentPage;
-        }
+        static SettingsPage_Sync OpenSyncTab(RootPage root) => OpenSettingsTab<SettingsPage_Sync>(root, "pageSync");
 
         [Fact]
         public void PushUnsavedWork_ContactsFirstWithTheirIds_ThenEvents_LogsEachStep()
