@@ -30,6 +30,9 @@ namespace Xamarin.Forms.Headless
         /// <summary>Called for every page that appears and every alert, for printing.</summary>
         public static Action<string> Log = text => { };
 
+        /// <summary>Held while main-thread work runs; hold it to read the UI between two such runs.</summary>
+        public static readonly object MainThread = new object();
+
         public static List<AlertArguments> Alerts { get; } = new List<AlertArguments>();
         public static List<Uri> OpenedUris { get; } = new List<Uri>();
 
@@ -181,8 +184,13 @@ namespace Xamarin.Forms.Headless
             public OSAppTheme RequestedTheme => OSAppTheme.Light;
             public string RuntimePlatform => Device.Android;
 
-            /// <summary>There is no UI thread here: the action runs at once on the calling thread.</summary>
-            public void BeginInvokeOnMainThread(Action action) => action();
+            /// <summary>There is no UI thread here: the action runs at once on the calling thread, but
+            /// holding MainThread, so main-thread work never overlaps, as on a device.</summary>
+            public void BeginInvokeOnMainThread(Action action)
+            {
+                lock (MainThread)
+                    action();
+            }
 
             public Ticker CreateTicker() => new HeadlessTicker();
 

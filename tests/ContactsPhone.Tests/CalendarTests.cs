@@ -44,6 +44,13 @@ namespace ContactsPhone.Tests
             ((TapGestureRecognizer)label.GestureRecognizers[0]).SendTapped(label);
         }
 
+        /// <summary>Returns from a pushed page; the calendar reloads its month.</summary>
+        void Back()
+        {
+            ((NavigationPage)page.Parent).PopAsync().Wait();
+            Ui.WaitUntil(() => !model.IsBusy);
+        }
+
         MenuItem EventAction(int index, string action) => page.RowAction(model.DayEventsList[index], action);
 
         [Fact]
@@ -99,7 +106,7 @@ namespace ContactsPhone.Tests
         {
             page.Activate("Add");
             Assert.IsType<NewEventPage>(HeadlessForms.VisiblePage);
-            ((NavigationPage)page.Parent).PopAsync().Wait();
+            Back();
 
             TapDay(10);
             var server = model.DayEventsList.FindIndex(e => e.EventObject.ServerId == 900);
@@ -113,12 +120,12 @@ namespace ContactsPhone.Tests
             EventAction(server, "Create history").Activate();
             var history = Assert.IsType<NewEventPage>(HeadlessForms.VisiblePage);
             Assert.True(history.Named<Switch>("chkHistory").IsToggled);
-            ((NavigationPage)page.Parent).PopAsync().Wait();
+            Back();
 
             EventAction(server, "Edit").Activate();
             var edit = Assert.IsType<NewEventPage>(HeadlessForms.VisiblePage);
             Assert.Equal("Pricing", edit.Named<Editor>("txtRemarks").Text);
-            ((NavigationPage)page.Parent).PopAsync().Wait();
+            Back();
 
             TapDay(10);
             var local = model.DayEventsList.Single(e => e.EventObject.ServerId == null);

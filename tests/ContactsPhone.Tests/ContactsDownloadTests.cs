@@ -83,7 +83,8 @@ namespace ContactsPhone.Tests
 
             Connector.SlowDataSynchronizer.Instance.CheckContactAutoSync();
 
-            Ui.WaitUntil(() => LocalContacts().Contains("Dee Dawson"));
+            Ui.WaitUntil(() => HeadlessForms.Alerts.Any(a => a.Message == Resources.Strings.AccountsAndContactsUpdated));
+            Assert.Contains("Dee Dawson", LocalContacts());
             Assert.True(App.GeneralDatabase.LastContactSyncDate > DateTime.Now.AddHours(-1));
         }
     }

@@ -42,12 +42,18 @@ namespace ContactsPhone.Tests
         public static void WaitUntil(Func<bool> condition, int seconds = 15)
         {
             var until = DateTime.Now.AddSeconds(seconds);
-            while (!condition())
+            while (!OnMainThread(condition))
             {
                 if (DateTime.Now > until)
                     throw new TimeoutException("Condition not reached in time.");
                 Thread.Sleep(50);
             }
+        }
+
+        static bool OnMainThread(Func<bool> condition)
+        {
+            lock (Xamarin.Forms.Headless.HeadlessForms.MainThread)
+                return condition();
         }
 
         public static int FreePort()
