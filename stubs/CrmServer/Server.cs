@@ -149,7 +149,8 @@ namespace CrmServer
                         reply = Reply(data.Contacts.Where(c => Modified(c) >= contactsSince));
                         break;
                     case "SetContactFull":
-                        reply = Reply(SetContactFull(JsonConvert.DeserializeObject<PersonWithPhonesAddressesServer>(text)));
+                        var posted = JsonConvert.DeserializeObject<PersonWithPhonesAddressesServer>(text);
+                        reply = posted.Person.Id == null || ContactOf(posted.Person.Id.Value) != null ? Reply(SetContactFull(posted)) : UnknownContact(posted.Person.Id.ToString());
                         break;
                     case "GetContactsDatabaseDate":
                         reply = Reply(new DatabaseDateResponse { DatabaseDate = Iso(DateTime.UtcNow) });
@@ -164,10 +165,10 @@ namespace CrmServer
                         reply = Reply(SetHistory(JsonConvert.DeserializeObject<HistoryEvent>(text)));
                         break;
                     case "GetContactCommSchedule":
-                        reply = Reply(Schedules(Query("contactid"), Query("userid"), Query("eventdate"), Query("mediumid")));
+                        reply = !Known(Query("contactid")) ? UnknownContact(Query("contactid")) : Reply(Schedules(Query("contactid"), Query("userid"), Query("eventdate"), Query("mediumid")));
                         break;
                     case "GetContactCommHistory":
-                        reply = Reply(data.Histories.Where(h => h.OwnerId.ToString() == Query("contactid")));
+                        reply = !Known(Query("contactid")) ? UnknownContact(Query("contactid")) : Reply(data.Histories.Where(h => h.OwnerId.ToString() == Query("contactid")));
                         break;
                     case "GetContactsInCalendar":
                         reply = Reply(ContactsInCalendar());
@@ -304,6 +305,11 @@ namespace CrmServer
         }
 
         PersonWithPhonesAddressesMobile ContactOf(long ownerId) => data.Contacts.FirstOrDefault(c => c.Person.Id == ownerId);
+
+        bool Known(string contactId) => long.TryParse(contactId, out var id) && ContactOf(id) != null;
+
+        /// <summary>A contact id the server does not hold is refused, as the CRM refuses it.</summary>
+        static string UnknownContact(string contactId) => Reply(null, false, 404, $"Unknown contact {contactId}.");
 
         List<ContactsPhone.DTO.CalendarEvent> CalendarEvents(string userId, string contactId, string accountId, string regions, string start, string end)
         {

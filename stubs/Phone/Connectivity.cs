@@ -1,5 +1,6 @@
 // Replacement for Plugin.Connectivity (no registry here serves it): IsConnected and
-// ConnectivityChanged from this machine's network state.
+// ConnectivityChanged from this machine's network state; DEVICE_NETWORK=off stands for a phone
+// without network (airplane mode).
 using System;
 using System.Linq;
 using System.Net.NetworkInformation;
@@ -25,8 +26,8 @@ namespace Plugin.Connectivity
     {
         event EventHandler<ConnectivityChangedEventArgs> connectivityChanged;
 
-        /// <summary>True while any network interface other than loopback is up.</summary>
-        public bool IsConnected =>
+        /// <summary>True while any network interface other than loopback is up, unless DEVICE_NETWORK is off.</summary>
+        public bool IsConnected => Environment.GetEnvironmentVariable("DEVICE_NETWORK") != "off" &&
             NetworkInterface.GetAllNetworkInterfaces().Any(nic => nic.OperationalStatus == OperationalStatus.Up && nic.NetworkInterfaceType != NetworkInterfaceType.Loopback);
 
         public event EventHandler<ConnectivityChangedEventArgs> ConnectivityChanged

@@ -26,6 +26,7 @@ namespace ContactsPhone.Tests
                 typeof(App).GetField(name, BindingFlags.NonPublic | BindingFlags.Static).SetValue(null, null);
             typeof(Classes.GpsLocator).GetField("lastPostionUtc", BindingFlags.NonPublic | BindingFlags.Static).SetValue(null, System.DateTime.MinValue);
             System.Environment.SetEnvironmentVariable("DEVICE_LOCATION", null);
+            System.Environment.SetEnvironmentVariable("DEVICE_NETWORK", null);
             HeadlessForms.Alerts.Clear();
             HeadlessForms.OpenedUris.Clear();
             HeadlessForms.AnswerAlert = alert => alert.SetResult(false);

@@ -89,5 +89,20 @@ namespace ContactsPhone.Tests
             Assert.Null(ApiConnector.Instance.GetCodelists().Result);
             Assert.Contains(HeadlessForms.Alerts, a => a.Message == Resources.Strings.LoginExpired);
         }
+
+        [Fact]
+        public void ApiErrors_ReachTheUserAsAlerts()
+        {
+            bool Shown(string message) => HeadlessForms.Alerts.Any(a => a.Message == message);
+            LogIn("carl", "carl-pass");
+            Ui.WaitUntil(() => Shown(string.Format(Resources.Strings.InsufficientPermissionsFor, "GetUsers")));
+
+            Assert.False(ApiConnector.Instance.GetScheduledEvents(4242).Result.success);
+            Ui.WaitUntil(() => Shown(Resources.Strings.GenericApiServerError));
+
+            System.Environment.SetEnvironmentVariable("DEVICE_NETWORK", "off");
+            Assert.Null(ApiConnector.Instance.GetCodelists().Result);
+            Ui.WaitUntil(() => Shown(Resources.Strings.InetConnectionIsNotAvailable));
+        }
     }
 }

@@ -58,6 +58,33 @@ namespace ContactsPhone.Tests
         }
 
         [Fact]
+        public void PushUnsavedWork_NoNetworkOnlyLogs_RefusedContactStaysDirty_EventOfUnsyncedContactSkipped()
+        {
+            var root = LogInWithContactsDatabase();
+            App.GeneralDatabase.SaveSettings(new Settings { LocalId = 7, Value = "False" });
+            var db = App.ContactsDatabase;
+            var ann = db.GetContactFull2(1000);
+            ann.IsDirty = 1;
+            db.SaveContactFull(ann);
+            Server.Data.Contacts.RemoveAll(c => c.Person.Id == 1000);
+            App.GeneralDatabase.SaveCalendarEvent(new CalendarEvent { OwnerId = 999, IsOwnerIdServerId = 0, IsSchedule = true, MediumId = 1, MediumName = "Call", StartDate = DateTime.Today.AddHours(9), UserId = 1 });
+            App.GeneralDatabase.DeleteSyncLogs();
+            string[] Logged() => App.GeneralDatabase.GetSyncLogs().Select(l => l.Message).ToArray();
+            var sync = OpenSyncTab(root);
+
+            Environment.SetEnvironmentVariable("DEVICE_NETWORK", "off");
+            sync.Click("Push Unsaved Work");
+            Assert.Equal(new[] { Resources.Strings.SyncTriggerdButNoConnection }, Logged());
+
+            Environment.SetEnvironmentVariable("DEVICE_NETWORK", null);
+            sync.Click("Push Unsaved Work");
+            Ui.WaitUntil(() => Logged().Contains(Resources.Strings.EventCantBeSyncedBecauseContactNotSynced));
+            Assert.Contains(string.Format(Resources.Strings.ContactNotSynced, ann.LocalId, "Unknown contact 1000."), Logged());
+            Assert.Equal(1, db.GetContactFull(ann.LocalId).IsDirty);
+            Assert.Single(App.GeneralDatabase.GetCalendarEvents());
+        }
+
+        [Fact]
         public void DeviceContactsUpload_RefusedWithoutDatabaseOrSelection_UploadsTheSelected()
         {
             var root = (RootPage)LogIn().MainPage;
