@@ -150,7 +150,7 @@ namespace CrmServer
                         break;
                     case "SetContactFull":
                         var posted = JsonConvert.DeserializeObject<PersonWithPhonesAddressesServer>(text);
-                        reply = posted.Person.Id == null || ContactOf(posted.Person.Id.Value) != null ? Reply(SetContactFull(posted)) : UnknownContact(posted.Person.Id.ToString());
+                        reply = posted.Person.Id == null || Known(posted.Person.Id.ToString()) ? Reply(SetContactFull(posted)) : UnknownContact(posted.Person.Id.ToString());
                         break;
                     case "GetContactsDatabaseDate":
                         reply = Reply(new DatabaseDateResponse { DatabaseDate = Iso(DateTime.UtcNow) });
