@@ -471,14 +471,14 @@ namespace ContactsPhone
 
                         if (sameVersion)
                         {
-                            if (await DisplayAlert(ContactsPhone.Resources.Strings.Info, ContactsPhone.Resources.Strings.YouAreOnSameVersion, ContactsPhone.Resources.Strings.Yes, ContactsPhone.Resources.Strings.No))
+                            if (await DisplayAlert(ContactsPhone.Resources.Strings.Info, String.Format(ContactsPhone.Resources.Strings.YouAreOnSameVersion, myPureVersionInfo), ContactsPhone.Resources.Strings.Yes, ContactsPhone.Resources.Strings.No))
                             {
                                 doDownload = true;
                             }
                         }
                         else
                         {
-                            if (await DisplayAlert(ContactsPhone.Resources.Strings.Info, ContactsPhone.Resources.Strings.NewVersionAvailable, ContactsPhone.Resources.Strings.Yes, ContactsPhone.Resources.Strings.No))
+                            if (await DisplayAlert(ContactsPhone.Resources.Strings.Info, String.Format(ContactsPhone.Resources.Strings.NewVersionAvailable, upgradeUrl), ContactsPhone.Resources.Strings.Yes, ContactsPhone.Resources.Strings.No))
                             {
                                 doDownload = true;
                             }

@@ -57,6 +57,9 @@ namespace ContactsPhone.Tests
         public void MonthGrid_MonthChange_DayList_AndModes()
         {
             Assert.Equal(new[] { 10 }, DaysWithDots());
+            var labels = page.Named<Grid>("theGrid").Children.OfType<Label>().ToList();
+            var tenth = labels.First(l => l.Text == "10" && l.GestureRecognizers.Count > 0);
+            Assert.Equal(month.AddDays(9).DayOfWeek.ToString().Substring(0, 2), labels.Single(l => Grid.GetRow(l) == 0 && Grid.GetColumn(l) == Grid.GetColumn(tenth)).Text);
 
             TapDay(10);
             Assert.True(model.EventsVisible);

@@ -105,7 +105,7 @@ namespace ContactsPhone.Tests
 
             support.Click("Check for updates");
             Ui.WaitUntil(() => Shown(Resources.Strings.SyncDataFirstBeforeUpgrade));
-            Assert.True(Shown(Resources.Strings.YouAreOnSameVersion));
+            Assert.True(Shown(string.Format(Resources.Strings.YouAreOnSameVersion, Server.Data.Maintenance.LatestVersionAndroid)));
             Assert.True(App.ContactsDatabaseReady);
 
             App.GeneralDatabase.DeleteCalendarEvent(pending.LocalId);
@@ -113,7 +113,7 @@ namespace ContactsPhone.Tests
             support.Click("Check for updates");
             Ui.WaitUntil(() => HeadlessForms.OpenedUris.Any());
 
-            Assert.True(Shown(Resources.Strings.NewVersionAvailable));
+            Assert.True(Shown(string.Format(Resources.Strings.NewVersionAvailable, "http://127.0.0.1/download/contactsphone.apk")));
             Assert.Equal("http://127.0.0.1/download/contactsphone.apk", HeadlessForms.OpenedUris.Last().ToString());
             Assert.False(App.ContactsDatabaseReady);
             Assert.False(File.Exists(Path.Combine(DataFolder, "CRM_Contacts.db3")));
