@@ -165,7 +165,7 @@ namespace CrmServer
                         reply = Reply(SetHistory(JsonConvert.DeserializeObject<HistoryEvent>(text)));
                         break;
                     case "GetContactCommSchedule":
-                        reply = !Known(Query("contactid")) ? UnknownContact(Query("contactid")) : Reply(Schedules(Query("contactid"), Query("userid"), Query("eventdate"), Query("mediumid")));
+                        reply = !Known(Query("contactid")) ? UnknownContact(Query("contactid")) : Reply(Schedules(Query("contactid"), Query("userid"), Query("mediumid")));
                         break;
                     case "GetContactCommHistory":
                         reply = !Known(Query("contactid")) ? UnknownContact(Query("contactid")) : Reply(data.Histories.Where(h => h.OwnerId.ToString() == Query("contactid")));
@@ -236,6 +236,9 @@ namespace CrmServer
                 stored.Addresses.Add(address);
             }
             var terms = data.Codelists.Where(c => c.Identifier == "SearchTerms").SelectMany(c => c.Content).ToList();
+            // A posted term list is the contact's whole list: a term left out was removed.
+            if (posted.SearchTerms?.Terms != null)
+                stored.SearchTerms.Clear();
             foreach (var term in posted.SearchTerms?.Terms ?? new List<PersonSearchTermServer>())
             {
                 var item = terms.FirstOrDefault(t => t.Id == term.Id.ToString());
@@ -306,6 +309,8 @@ namespace CrmServer
 
         PersonWithPhonesAddressesMobile ContactOf(long ownerId) => data.Contacts.FirstOrDefault(c => c.Person.Id == ownerId);
 
+        string Title(long owner) => ContactOf(owner) is PersonWithPhonesAddressesMobile c ? c.Person.FirstName + " " + c.Person.LastName : "";
+
         bool Known(string contactId) => long.TryParse(contactId, out var id) && ContactOf(id) != null;
 
         /// <summary>A contact id the server does not hold is refused, as the CRM refuses it.</summary>
@@ -325,12 +330,11 @@ namespace CrmServer
                     && (string.IsNullOrEmpty(accountId) || accountId == "0" || contact?.Person.AccountId?.ToString() == accountId)
                     && (regionIds.Count == 0 || contact != null && contact.SearchTerms.Any(t => t.IsActive && regionIds.Contains(t.Id ?? 0)));
             }
-            string Title(long owner) => ContactOf(owner) is PersonWithPhonesAddressesMobile c ? c.Person.FirstName + " " + c.Person.LastName : "";
-            var events = data.Schedules.Where(s => s.IsActive && Matches(s.OwnerId, s.UserId, ParseIso(s.ScheduleDateTimeIso))).Select(s => new ContactsPhone.DTO.CalendarEvent
+            var events = data.Schedules.Where(s => s.IsActive).SelectMany(s => Occurrences(s, to).Select(date => (s, date))).Where(o => Matches(o.s.OwnerId, o.s.UserId, o.date)).Select(o => new ContactsPhone.DTO.CalendarEvent
             {
-                schedule_id = s.Id, medium_id = s.MediumId, communication_medium = s.MediumName, contact_id = s.OwnerId, title = Title(s.OwnerId),
-                schedule_reoccurrence = s.TypeName, schedule_reoccurrence_id = s.TypeId, start = s.ScheduleDateTimeIso, end = s.ScheduleDateTimeIso,
-                remarks = s.Remarks, communicator_id = s.UserId, communicator_name = s.User, event_type = "schedule", record_type = "schedule"
+                schedule_id = o.s.Id, medium_id = o.s.MediumId, communication_medium = o.s.MediumName, contact_id = o.s.OwnerId, title = Title(o.s.OwnerId),
+                schedule_reoccurrence = o.s.TypeName, schedule_reoccurrence_id = o.s.TypeId, start = Iso(o.date), end = Iso(o.date),
+                remarks = o.s.Remarks, communicator_id = o.s.UserId, communicator_name = o.s.User, event_type = "schedule", record_type = "schedule"
             });
             var history = data.Histories.Where(h => h.IsActive && Matches(h.OwnerId, h.UserId, ParseIso(h.ContactDateTimeIso))).Select(h => new ContactsPhone.DTO.CalendarEvent
             {
@@ -338,6 +342,26 @@ namespace CrmServer
                 start = h.ContactDateTimeIso, end = h.ContactDateTimeIso, remarks = h.Note, communicator_id = h.UserId, communicator_name = h.User, event_type = "history", record_type = "history"
             });
             return events.Concat(history).ToList();
+        }
+
+        /// <summary>The n-th date of each recurrence, stepped as the app's own copies of a schedule are.</summary>
+        static readonly Dictionary<string, Func<DateTime, int, DateTime>> Recurrences = new Dictionary<string, Func<DateTime, int, DateTime>>
+        {
+            ["daily"] = (first, n) => first.AddDays(n),
+            ["weekly"] = (first, n) => first.AddDays(7 * n),
+            ["monthly"] = (first, n) => first.AddMonths(n),
+            ["quarterly"] = (first, n) => first.AddMonths(3 * n),
+            ["every 6 months"] = (first, n) => first.AddMonths(6 * n),
+            ["yearly"] = (first, n) => first.AddYears(n),
+        };
+
+        /// <summary>A schedule's dates before end: its first date, and for a repeating one each later one.</summary>
+        static IEnumerable<DateTime> Occurrences(ContactCommunicationSchedule schedule, DateTime end)
+        {
+            var first = ParseIso(schedule.ScheduleDateTimeIso);
+            if (!Recurrences.TryGetValue((schedule.TypeName ?? "").ToLower(), out var step))
+                return new[] { first };
+            return Enumerable.Range(0, int.MaxValue).Select(n => step(first, n)).TakeWhile(date => date < end);
         }
 
         long SetSchedule(ScheduledEvent posted)
@@ -355,7 +379,7 @@ namespace CrmServer
             stored.User = data.Users.FirstOrDefault(u => u.Id == posted.UserId)?.UserName;
             stored.Remarks = posted.Remarks;
             stored.OwnerId = posted.OwnerId;
-            stored.OwnerName = posted.OwnerName;
+            stored.OwnerName = Title(posted.OwnerId);
             stored.IsActive = posted.IsActive;
             stored.MediumId = posted.MediumId;
             stored.MediumName = posted.MediumName;
@@ -383,10 +407,11 @@ namespace CrmServer
             return stored.Id.Value;
         }
 
-        IEnumerable<ContactCommunicationSchedule> Schedules(string contactId, string userId, string eventDate, string mediumId) =>
+        /// <summary>The contact's active schedules for the user and medium, whatever their date, so that a
+        /// history can be linked to an upcoming one.</summary>
+        IEnumerable<ContactCommunicationSchedule> Schedules(string contactId, string userId, string mediumId) =>
             data.Schedules.Where(s => s.IsActive && s.OwnerId.ToString() == contactId
                 && (string.IsNullOrEmpty(userId) || userId == "0" || s.UserId.ToString() == userId)
-                && (string.IsNullOrEmpty(eventDate) || ParseIso(s.ScheduleDateTimeIso) <= ParseIso(eventDate))
                 && (string.IsNullOrEmpty(mediumId) || s.MediumId.ToString() == mediumId));
 
         IEnumerable<CalendarContact> ContactsInCalendar()

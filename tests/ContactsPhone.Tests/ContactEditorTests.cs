@@ -11,11 +11,13 @@ namespace ContactsPhone.Tests
 {
     public class ContactEditorTests : ServerTestBase
     {
+        readonly RootPage root;
         readonly ContactsPage contacts;
 
         public ContactEditorTests()
         {
-            contacts = (ContactsPage)Open(LogInWithContactsDatabase(), "Contacts");
+            root = LogInWithContactsDatabase();
+            contacts = (ContactsPage)Open(root, "Contacts");
             App.GeneralDatabase.SaveSettings(new Settings { LocalId = 7, Value = "False" });
         }
 
@@ -68,7 +70,7 @@ namespace ContactsPhone.Tests
         }
 
         [Fact]
-        public void EditContact_SaveRemovesAPhone_CancelLeavesTheDatabase()
+        public void EditContact_SaveChangesAPhoneAndARegion_CancelLeavesTheDatabase()
         {
             contacts.Type("txtPhrase", "ann");
             contacts.Click("Search");
@@ -88,12 +90,22 @@ namespace ContactsPhone.Tests
             basics.Type("txtFirstName", "Annie");
             basics.Named<StackLayout>("pnlPhones").All().OfType<Entry>().Single(e => e.Text == "555-0102").Text = "";
             basics.Named<StackLayout>("pnlPhones").All().OfType<Picker>().ElementAt(1).Choose(Resources.Strings.SelectPhoneType);
+            var regions = ((ContactEditorViewModel)basics.BindingContext).Regions;
+            regions.Single(r => r.TermName == "North").IsSelected = false;
+            regions.Single(r => r.TermName == "South").IsSelected = true;
             ((Page)basics.Parent).Activate("Save");
 
             Assert.Same(contacts, HeadlessForms.VisiblePage);
             Assert.Equal(("Annie", 1), (db.GetContactFull(ann.LocalId).FirstName, db.GetContactFull(ann.LocalId).IsDirty));
             Assert.Equal(new[] { ("555-0101", 1), ("555-0102", 0) }, db.GetContactFullPhonesByParent(ann.LocalId, false).Select(p => (p.PhoneNumber, p.IsActive)));
             Assert.Equal(new[] { "Smith, Annie" }, ((ContactsViewModel)contacts.BindingContext).ContactsList.SelectMany(g => g).Select(c => c.Title));
+
+            var sync = OpenSettingsTab<SettingsPage_Sync>(root, "pageSync");
+            sync.Click("Push Unsaved Work");
+            Ui.WaitUntil(() => db.GetContactFull(ann.LocalId)?.IsDirty == 0);
+            sync.Click("Pull Down Contacts");
+            Ui.WaitUntil(() => HeadlessForms.Alerts.Any(a => a.Message == Resources.Strings.AccountsAndContactsUpdated));
+            Assert.Equal(new[] { "South", "Web" }, db.GetContactFullSearchTermsByParent(db.GetContactFull2(1000).LocalId).Select(t => t.TermName).OrderBy(t => t));
         }
     }
 }
