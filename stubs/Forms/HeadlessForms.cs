@@ -1,7 +1,9 @@
 // Stand-in for the Xamarin.Forms platform (a renderer is not rebuilt here): Device.PlatformServices
 // with RuntimePlatform "Android", Device.Info and the system resources; the page lifecycle (a page
 // that becomes current is platform-enabled and gets Appearing, the page it replaces Disappearing);
-// alerts and action sheets answered by AnswerAlert/AnswerActionSheet and recorded; OpenUri recorded.
+// a navigation page's pop that ends, as a renderer's does, after the handler that asked for it has
+// returned; alerts and action sheets answered by AnswerAlert/AnswerActionSheet and recorded; OpenUri
+// recorded.
 using System;
 using System.Collections.Generic;
 using System.IO;
@@ -32,6 +34,8 @@ namespace Xamarin.Forms.Headless
 
         /// <summary>Held while main-thread work runs; hold it to read the UI between two such runs.</summary>
         public static readonly object MainThread = new object();
+
+        static readonly List<Task> posted = new List<Task>();
 
         public static List<AlertArguments> Alerts { get; } = new List<AlertArguments>();
         public static List<Uri> OpenedUris { get; } = new List<Uri>();
@@ -66,6 +70,55 @@ namespace Xamarin.Forms.Headless
             app.ModalPopped += (s, e) => { Disappear(e.Modal); Appear(TopBelow(null)); };
             app.SendStart();
             Appear(app.MainPage);
+        }
+
+        /// <summary>Runs a user's input (a tap, a click, the back key) as main-thread work, then waits for
+        /// the main-thread work it left to run after it, such as the end of a navigation page's pop.</summary>
+        public static void Input(Action input)
+        {
+            OnMainThread(input);
+            while (true)
+            {
+                Task[] after;
+                lock (posted)
+                {
+                    after = posted.ToArray();
+                    posted.Clear();
+                }
+                if (after.Length == 0)
+                    return;
+                Task.WaitAll(after);
+            }
+        }
+
+        /// <summary>Runs action holding MainThread, where an await resumes as main-thread work too.</summary>
+        static void OnMainThread(Action action)
+        {
+            var context = SynchronizationContext.Current;
+            SynchronizationContext.SetSynchronizationContext(MainThreadContext.Instance);
+            try
+            {
+                lock (MainThread)
+                    action();
+            }
+            finally
+            {
+                SynchronizationContext.SetSynchronizationContext(context);
+            }
+        }
+
+        /// <summary>Runs action as main-thread work once the main-thread work running now has finished.</summary>
+        static void Post(Action action)
+        {
+            lock (posted)
+                posted.Add(Task.Run(() => OnMainThread(action)));
+        }
+
+        class MainThreadContext : SynchronizationContext
+        {
+            public static readonly MainThreadContext Instance = new MainThreadContext();
+
+            public override void Post(SendOrPostCallback callback, object state) => HeadlessForms.Post(() => callback(state));
         }
 
         /// <summary>The page the user sees now: the top modal page, else MainPage down through its current pages.</summary>
@@ -149,8 +202,17 @@ namespace Xamarin.Forms.Headless
                 Attach(masterDetail.Detail);
             }
             else if (page is NavigationPage navigation)
+            {
+                // As a renderer's animation does, the pop ends after the handler that asked for it.
+                ((INavigationPageController)navigation).PopRequested += (s, e) =>
+                {
+                    var ended = new TaskCompletionSource<bool>();
+                    e.Task = ended.Task;
+                    Post(() => ended.SetResult(true));
+                };
                 foreach (var child in navigation.Navigation.NavigationStack)
                     Attach(child);
+            }
             else if (page is MultiPage<Page> multiPage)
                 foreach (var child in multiPage.Children)
                     Attach(child);

@@ -47,7 +47,7 @@ namespace ContactsPhone.Tests
         /// <summary>Returns from a pushed page; the calendar reloads its month.</summary>
         void Back()
         {
-            ((NavigationPage)page.Parent).PopAsync().Wait();
+            ((NavigationPage)page.Parent).Back();
             Ui.WaitUntil(() => !model.IsBusy);
         }
 

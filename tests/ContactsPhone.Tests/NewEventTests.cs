@@ -29,6 +29,12 @@ namespace ContactsPhone.Tests
             return (NewEventPage)HeadlessForms.VisiblePage;
         }
 
+        void TapDay(int day)
+        {
+            var label = calendar.Named<Grid>("theGrid").Children.OfType<Label>().First(l => l.Text == day.ToString() && l.GestureRecognizers.Count > 0);
+            ((TapGestureRecognizer)label.GestureRecognizers[0]).SendTapped(label);
+        }
+
         static void PickContact(NewEventPage page, string lastName)
         {
             page.Type("txtContact", lastName);
@@ -67,8 +73,7 @@ namespace ContactsPhone.Tests
 
             var model = (CalendarViewModel)calendar.BindingContext;
             Ui.WaitUntil(() => !model.IsBusy);
-            var label = calendar.Named<Grid>("theGrid").Children.OfType<Label>().First(l => l.Text == "15" && l.GestureRecognizers.Count > 0);
-            ((TapGestureRecognizer)label.GestureRecognizers[0]).SendTapped(label);
+            TapDay(15);
             calendar.RowAction(model.DayEventsList.Single(e => e.EventObject.LocalId == parent.LocalId), "Edit").Activate();
             var edit = (NewEventPage)HeadlessForms.VisiblePage;
             edit.Named<Picker>("pckScheduleType").Choose("One Time");
@@ -94,6 +99,42 @@ namespace ContactsPhone.Tests
 
             var history = App.GeneralDatabase.GetCalendarEvents().Single();
             Assert.Equal((false, 1001L, (long?)960, (long?)0), (history.IsSchedule, history.OwnerId, history.ScheduledEventId, history.ScheduleReoccurrenceTypeId));
+        }
+
+        [Fact]
+        public void SyncedRepeatingSchedule_ShownOnEachDate_HistoryFromItsEditPageLinksToIt()
+        {
+            Server.Data.Schedules.Clear();
+            App.GeneralDatabase.SaveSettings(new Settings { LocalId = 7, Value = "True" });
+            var start = DateTime.Today.AddDays(2).AddHours(9);
+            var page = OpenNew();
+            PickContact(page, "Jones");
+            page.Named<Picker>("pckCommunicationType").Choose("Call");
+            page.Named<Picker>("pckScheduleType").Choose("Weekly");
+            page.Named<DatePicker>("dtpEventDate").Date = start.Date;
+            page.Named<TimePicker>("dtpEventTime").Time = start.TimeOfDay;
+            page.Activate("Save");
+            Ui.WaitUntil(() => App.GeneralDatabase.GetCalendarEvents().Count == 0);
+            var id = Server.Data.Schedules.Single().Id;
+
+            var model = (CalendarViewModel)calendar.BindingContext;
+            if (start.Month != DateTime.Today.Month)
+                calendar.All().OfType<ImageButton>().Single(b => b.Source.ToString().Contains("right")).SendClicked();
+            var weekly = Enumerable.Range(0, 5).Select(w => start.AddDays(7 * w)).Where(d => d.Month == start.Month).Select(d => d.Day).ToArray();
+            Ui.WaitUntil(() => !model.IsBusy && model.DayPointers.Where(p => p.Value.DotImageVisible).Select(p => p.Key).OrderBy(d => d).SequenceEqual(weekly));
+
+            TapDay(start.Day);
+            calendar.RowAction(model.DayEventsList.Single(), "Edit").Activate();
+            var edit = (NewEventPage)HeadlessForms.VisiblePage;
+            edit.Click("Create history event");
+            var history = Assert.IsType<NewEventPage>(HeadlessForms.VisiblePage);
+            Assert.NotSame(edit, history);
+            var scheduled = history.Named<Picker>("pckScheduledEventId");
+            Ui.WaitUntil(() => scheduled.SelectedIndex > 0);
+            Assert.Equal($"{start:yyyy/MM/dd} (Weekly) - Call Bob Jones; ID[{id}]", scheduled.Items[scheduled.SelectedIndex]);
+            history.Activate("Save");
+            Ui.WaitUntil(() => App.GeneralDatabase.GetCalendarEvents().Count == 0);
+            Assert.Contains(Server.Data.Histories, h => h.OwnerId == 1001 && h.ScheduleEventId == id);
         }
     }
 }

@@ -123,7 +123,7 @@ namespace ContactsPhone.Tests
             Assert.Equal(new[] { ("555-0707", onServer.Phones.Single().Id) }, db.GetContactFullPhonesByParent(local.LocalId).Select(p => (p.PhoneNumber, p.ServerId)));
             Assert.Equal(new[] { ("Toledo", "OH") }, db.GetContactFullAddressesByParent(local.LocalId).Select(a => (a.City, a.State)));
 
-            ((NavigationPage)picker.Parent).PopAsync().Wait();
+            ((NavigationPage)picker.Parent).Back();
             sync.Click("Select and Push Up Contacts");
             var again = (DeviceContactsPickerViewModel)HeadlessForms.VisiblePage.BindingContext;
             Ui.WaitUntil(() => again.DeviceContacts?.Count == 2);

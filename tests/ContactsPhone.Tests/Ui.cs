@@ -4,6 +4,7 @@ using System.Net;
 using System.Net.Sockets;
 using System.Threading;
 using Xamarin.Forms;
+using Xamarin.Forms.Headless;
 
 namespace ContactsPhone.Tests
 {
@@ -18,7 +19,7 @@ namespace ContactsPhone.Tests
         public static Button Button(this Element root, string text) =>
             root.All().OfType<Button>().First(b => b.Text == text);
 
-        public static void Click(this Element root, string buttonText) => root.Button(buttonText).SendClicked();
+        public static void Click(this Element root, string buttonText) => HeadlessForms.Input(root.Button(buttonText).SendClicked);
 
         public static void Choose(this Picker picker, string item) => picker.SelectedIndex = picker.Items.IndexOf(item);
 
@@ -35,7 +36,7 @@ namespace ContactsPhone.Tests
             return cell.ContextActions.SingleOrDefault(m => m.Text == action);
         }
 
-        public static void Activate(this MenuItem item) => ((IMenuItemController)item).Activate();
+        public static void Activate(this MenuItem item) => HeadlessForms.Input(((IMenuItemController)item).Activate);
 
         public static void Activate(this Page page, string toolbarItem) => page.ToolbarItems.Single(t => t.Text == toolbarItem).Activate();
 
@@ -50,9 +51,12 @@ namespace ContactsPhone.Tests
             }
         }
 
+        /// <summary>The back key: the navigation page returns from its top page.</summary>
+        public static void Back(this NavigationPage navigation) => HeadlessForms.Input(() => navigation.PopAsync());
+
         static bool OnMainThread(Func<bool> condition)
         {
-            lock (Xamarin.Forms.Headless.HeadlessForms.MainThread)
+            lock (HeadlessForms.MainThread)
                 return condition();
         }
 
