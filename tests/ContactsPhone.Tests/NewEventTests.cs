@@ -52,12 +52,16 @@ namespace ContactsPhone.Tests
                 Assert.Same(page, HeadlessForms.VisiblePage);
                 Assert.Empty(App.GeneralDatabase.GetCalendarEvents());
             }
+            string[] Shown() => new[] { "pckUser", "pckCommunicationType", "dtpEventDate", "pckScheduleType" }
+                .Select(field => ((FileImageSource)((Layout<View>)page.Named<View>(field).Parent).Children.OfType<Image>().Single().Source).File).ToArray();
             SaveRefused();
+            Assert.Equal(new[] { "success.png", "error.png", "success.png", "error.png" }, Shown());
             PickContact(page, "Smith");
             Assert.Equal("Smith, Ann", page.Named<Entry>("txtContact").Text);
             SaveRefused();
             page.Named<Picker>("pckCommunicationType").Choose("Call");
             SaveRefused();
+            Assert.Equal(new[] { "success.png", "success.png", "success.png", "error.png" }, Shown());
             page.Named<Picker>("pckScheduleType").Choose("Weekly");
             page.Named<DatePicker>("dtpEventDate").Date = day;
             page.Named<TimePicker>("dtpEventTime").Time = new TimeSpan(10, 0, 0);
