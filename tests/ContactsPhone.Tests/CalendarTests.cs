@@ -36,14 +36,6 @@ namespace ContactsPhone.Tests
             Ui.WaitUntil(() => !model.IsBusy);
         }
 
-        int[] DaysWithDots() => model.DayPointers.Where(p => p.Value.DotImageVisible).Select(p => p.Key).OrderBy(d => d).ToArray();
-
-        void TapDay(int day)
-        {
-            var label = page.Named<Grid>("theGrid").Children.OfType<Label>().First(l => l.Text == day.ToString() && l.GestureRecognizers.Count > 0);
-            ((TapGestureRecognizer)label.GestureRecognizers[0]).SendTapped(label);
-        }
-
         /// <summary>Returns from a pushed page; the calendar reloads its month.</summary>
         void Back()
         {
@@ -56,28 +48,28 @@ namespace ContactsPhone.Tests
         [Fact]
         public void MonthGrid_MonthChange_DayList_AndModes()
         {
-            Assert.Equal(new[] { 10 }, DaysWithDots());
+            Assert.Equal(new[] { 10 }, page.DaysWithDots());
             var labels = page.Named<Grid>("theGrid").Children.OfType<Label>().ToList();
             var tenth = labels.First(l => l.Text == "10" && l.GestureRecognizers.Count > 0);
             Assert.Equal(month.AddDays(9).DayOfWeek.ToString().Substring(0, 2), labels.Single(l => Grid.GetRow(l) == 0 && Grid.GetColumn(l) == Grid.GetColumn(tenth)).Text);
 
-            TapDay(10);
+            page.TapDay(10);
             Assert.True(model.EventsVisible);
             Assert.Equal(new[] { ("10:00", "Bob Jones - Pricing"), ("14:00", "Ann Smith") }, model.DayEventsList.Select(e => (e.EventTime, e.EventDescription)).OrderBy(e => e.Item1));
             page.Click("Month");
             Assert.False(model.EventsVisible);
 
             page.All().OfType<ImageButton>().Single(b => b.Source.ToString().Contains("history")).SendClicked();
-            Assert.Equal(new[] { 3 }, DaysWithDots());
+            Assert.Equal(new[] { 3 }, page.DaysWithDots());
             page.All().OfType<ImageButton>().Single(b => b.Source.ToString().Contains("schedule")).SendClicked();
 
             page.All().OfType<ImageButton>().Single(b => b.Source.ToString().Contains("right")).SendClicked();
             Ui.WaitUntil(() => !model.IsBusy);
             Assert.Equal(month.AddMonths(1).Month, model.CurrentMonth.Month);
-            Assert.Equal(new[] { 5 }, DaysWithDots());
+            Assert.Equal(new[] { 5 }, page.DaysWithDots());
             page.All().OfType<ImageButton>().Single(b => b.Source.ToString().Contains("left")).SendClicked();
             Ui.WaitUntil(() => !model.IsBusy);
-            Assert.Equal(new[] { 10 }, DaysWithDots());
+            Assert.Equal(new[] { 10 }, page.DaysWithDots());
         }
 
         [Fact]
@@ -89,14 +81,14 @@ namespace ContactsPhone.Tests
             users.SelectedIndex = users.Items.IndexOf("bob");
             page.Click("Apply");
             Ui.WaitUntil(() => !model.IsBusy);
-            Assert.Equal(new[] { 20 }, DaysWithDots());
+            Assert.Equal(new[] { 20 }, page.DaysWithDots());
 
             page.Activate("Search");
             page.Click("Clear");
             Assert.Equal("anna", users.Items[users.SelectedIndex]);
             page.Click("Apply");
             Ui.WaitUntil(() => !model.IsBusy);
-            Assert.Equal(new[] { 10 }, DaysWithDots());
+            Assert.Equal(new[] { 10 }, page.DaysWithDots());
 
             page.Activate("Search");
             users.SelectedIndex = users.Items.IndexOf("carl");
@@ -111,7 +103,7 @@ namespace ContactsPhone.Tests
             Assert.IsType<NewEventPage>(HeadlessForms.VisiblePage);
             Back();
 
-            TapDay(10);
+            page.TapDay(10);
             var server = model.DayEventsList.FindIndex(e => e.EventObject.ServerId == 900);
             EventAction(server, "Call").Activate();
             EventAction(server, "Text").Activate();
@@ -130,7 +122,7 @@ namespace ContactsPhone.Tests
             Assert.Equal("Pricing", edit.Named<Editor>("txtRemarks").Text);
             Back();
 
-            TapDay(10);
+            page.TapDay(10);
             var local = model.DayEventsList.Single(e => e.EventObject.ServerId == null);
             page.RowAction(local, "Create history").Activate();
             Ui.WaitUntil(() => HeadlessForms.Alerts.Any(a => a.Message == Resources.Strings.CantCreateHistoryEvent));
@@ -139,7 +131,7 @@ namespace ContactsPhone.Tests
             page.RowAction(model.DayEventsList.Single(e => e.EventObject.ServerId == 900), "Delete").Activate();
             Ui.WaitUntil(() => !model.IsBusy);
 
-            Assert.Empty(DaysWithDots());
+            Assert.Empty(page.DaysWithDots());
             var removal = App.GeneralDatabase.GetCalendarEvents().Where(e => e.MediumName != "Call" && e.MediumName != "Email" || e.ServerId == 900).Single();
             Assert.Equal(((long?)900, 0), (removal.ServerId, removal.IsActive));
         }

@@ -29,12 +29,6 @@ namespace ContactsPhone.Tests
             return (NewEventPage)HeadlessForms.VisiblePage;
         }
 
-        void TapDay(int day)
-        {
-            var label = calendar.Named<Grid>("theGrid").Children.OfType<Label>().First(l => l.Text == day.ToString() && l.GestureRecognizers.Count > 0);
-            ((TapGestureRecognizer)label.GestureRecognizers[0]).SendTapped(label);
-        }
-
         static void PickContact(NewEventPage page, string lastName)
         {
             page.Type("txtContact", lastName);
@@ -77,7 +71,7 @@ namespace ContactsPhone.Tests
 
             var model = (CalendarViewModel)calendar.BindingContext;
             Ui.WaitUntil(() => !model.IsBusy);
-            TapDay(15);
+            calendar.TapDay(15);
             calendar.RowAction(model.DayEventsList.Single(e => e.EventObject.LocalId == parent.LocalId), "Edit").Activate();
             var edit = (NewEventPage)HeadlessForms.VisiblePage;
             edit.Named<Picker>("pckScheduleType").Choose("One Time");
@@ -125,9 +119,9 @@ namespace ContactsPhone.Tests
             if (start.Month != DateTime.Today.Month)
                 calendar.All().OfType<ImageButton>().Single(b => b.Source.ToString().Contains("right")).SendClicked();
             var weekly = Enumerable.Range(0, 5).Select(w => start.AddDays(7 * w)).Where(d => d.Month == start.Month).Select(d => d.Day).ToArray();
-            Ui.WaitUntil(() => !model.IsBusy && model.DayPointers.Where(p => p.Value.DotImageVisible).Select(p => p.Key).OrderBy(d => d).SequenceEqual(weekly));
+            Ui.WaitUntil(() => !model.IsBusy && calendar.DaysWithDots().SequenceEqual(weekly));
 
-            TapDay(start.Day);
+            calendar.TapDay(start.Day);
             calendar.RowAction(model.DayEventsList.Single(), "Edit").Activate();
             var edit = (NewEventPage)HeadlessForms.VisiblePage;
             edit.Click("Create history event");

@@ -3,6 +3,7 @@ using System.Linq;
 using System.Net;
 using System.Net.Sockets;
 using System.Threading;
+using ContactsPhone.ViewModel;
 using Xamarin.Forms;
 using Xamarin.Forms.Headless;
 
@@ -35,6 +36,17 @@ namespace ContactsPhone.Tests
             cell.BindingContext = item;
             return cell.ContextActions.SingleOrDefault(m => m.Text == action);
         }
+
+        /// <summary>Taps a day of the calendar's month grid.</summary>
+        public static void TapDay(this CalendarPage calendar, int day)
+        {
+            var label = calendar.Named<Grid>("theGrid").Children.OfType<Label>().First(l => l.Text == day.ToString() && l.GestureRecognizers.Count > 0);
+            ((TapGestureRecognizer)label.GestureRecognizers[0]).SendTapped(label);
+        }
+
+        /// <summary>The days of the calendar's month grid that show an event dot.</summary>
+        public static int[] DaysWithDots(this CalendarPage calendar) =>
+            ((CalendarViewModel)calendar.BindingContext).DayPointers.Where(p => p.Value.DotImageVisible).Select(p => p.Key).OrderBy(d => d).ToArray();
 
         public static void Activate(this MenuItem item) => HeadlessForms.Input(((IMenuItemController)item).Activate);
 
