@@ -5,6 +5,9 @@ using System.Linq;
 using ContactsPhone.Connector;
 using ContactsPhone.DAL;
 using ContactsPhone.DTO;
+using Microsoft.AspNetCore.Builder;
+using Microsoft.AspNetCore.Hosting;
+using Microsoft.AspNetCore.Http;
 using Xunit;
 
 namespace ContactsPhone.Tests
@@ -66,6 +69,29 @@ namespace ContactsPhone.Tests
         }
 
         [Fact]
+        public void ServerFailures_LoginRefusedWithAnotherCode_DatabaseErrorStatusSavesNothing()
+        {
+            var port = Ui.FreePort();
+            var builder = WebApplication.CreateBuilder();
+            builder.WebHost.UseUrls($"http://127.0.0.1:{port}");
+            var failing = builder.Build();
+            failing.MapPost("/Mobile/EmptyKey/Login", async (HttpRequest request) => (await new StreamReader(request.Body).ReadToEndAsync()).Contains("down")
+                ? "{\"success\":false,\"resultCode\":500,\"msg\":\"Database offline\"}"
+                : "{\"success\":true,\"resultCode\":200,\"data\":{\"Ticket\":\"t1\",\"UserId\":1}}");
+            failing.MapGet("/Mobile/t1/GetContactsDatabase", () => Results.StatusCode(500));
+            failing.StartAsync().Wait();
+            api.SetApiServerHostname($"http://127.0.0.1:{port}");
+
+            Assert.Equal("Login failed: Database offline", api.Login("down", "x").Result);
+            Assert.Equal("", api.Login("anna", "x").Result);
+            var file = Path.Combine(DataFolder, "CRM_Contacts.db3");
+            File.WriteAllText(file, "kept");
+            Assert.False(api.DownloadContactsDatabase(file).Result);
+            Assert.Equal("kept", File.ReadAllText(file));
+            failing.StopAsync().Wait();
+        }
+
+        [Fact]
         public void EventsSetAndReadBack()
         {
             var schedule = new ScheduledEvent { OwnerId = 1001, UserId = 1, IsActive = true, MediumId = 2, MediumName = "Email", TypeId = 1, TypeName = "One Time", ScheduleDateTimeIso = "2026-12-20T09:00:00" };
@@ -83,13 +109,18 @@ namespace ContactsPhone.Tests
         [Fact]
         public void SubmitLogFile_KeepsTheUpload()
         {
+            var log = Path.Combine(DataFolder, "crm_mobile.log");
+            File.WriteAllText(log, "line 1");
             var file = Path.Combine(DataFolder, "Logs_1.zip");
-            File.WriteAllBytes(file, new byte[] { 1, 2, 3 });
+            new Classes.ZipManager().CreateZipFile(file, log);
 
             api.SubmitLogFile(file);
 
-            Ui.WaitUntil(() => File.Exists(Path.Combine(DataFolder, "uploads", "Logs_1.zip")));
-            Assert.Equal(new byte[] { 1, 2, 3 }, File.ReadAllBytes(Path.Combine(DataFolder, "uploads", "Logs_1.zip")));
+            var uploaded = Path.Combine(DataFolder, "uploads", "Logs_1.zip");
+            Ui.WaitUntil(() => File.Exists(uploaded));
+            Assert.Equal(File.ReadAllBytes(file), File.ReadAllBytes(uploaded));
+            using (var zip = new System.IO.Compression.ZipArchive(File.OpenRead(uploaded)))
+                Assert.Equal("line 1", new StreamReader(zip.Entries.Single().Open()).ReadToEnd());
         }
     }
 }

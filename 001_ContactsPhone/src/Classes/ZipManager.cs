@@ -9,8 +9,7 @@ namespace ContactsPhone.Classes
     public class ZipManager
     {
         /// <summary>
-        /// Only entry names are written: each entry is created empty, so no file contents end up in
-        /// the archive.
+        /// Each file is stored under its path as the entry name, with the file's contents.
         /// </summary>
         public void CreateZipFile(string targetPath, IEnumerable<string> files)
         {
@@ -23,7 +22,11 @@ namespace ContactsPhone.Classes
                 {
                     foreach (string file in files)
                     {
-                        _ = zipArchive.CreateEntry(file, CompressionLevel.Optimal);
+                        byte[] fileContents = DependencyService.Get<IFileSystem>().LoadFromFile(file);
+                        using (Stream entryStream = zipArchive.CreateEntry(file, CompressionLevel.Optimal).Open())
+                        {
+                            entryStream.Write(fileContents, 0, fileContents.Length);
+                        }
                     }
                 }
                 outputContents = memoryStream.ToArray();

@@ -243,13 +243,16 @@ namespace ContactsPhone.Connector
                     }
                     else
                     {
-                        // A failure with any code other than 401 leaves the old ticket in place
-                        // and still returns an empty string, so callers see it as success.
+                        accessToken = "";
                         if (jsonResp.resultCode == 401)
                         {
-                            accessToken = "";
                             return "Incorrect username or password.";
                         }
+                        // Any other failure is reported with the server's message.
+                        string message = string.Format("Login failed: {0}", jsonResp.msg);
+                        if (!silent) FireApiGenericError(message);
+                        Plugin.SimpleLogger.CrossSimpleLogger.Current.Warning(message);
+                        return message;
                     }
                 }
                 catch (Exception ex)
@@ -597,8 +600,8 @@ namespace ContactsPhone.Connector
                     // The 180-minute timeout allows for a large database on a slow link.
                     httpClient.Timeout = TimeSpan.FromMinutes(180);
                     HttpResponseMessage resp = await httpClient.GetAsync(url);
-                    // The body is saved whatever the HTTP status, so an error page would be
-                    // written to the database file.
+                    // An error status throws before anything is saved, so the catch reports false.
+                    resp.EnsureSuccessStatusCode();
                     byte[] respBytes = await resp.Content.ReadAsByteArrayAsync();
 
                     var fileSystem = Xamarin.Forms.DependencyService.Get<ContactsPhone.Abstractions.IFileSystem>();
