@@ -7,6 +7,7 @@ using Plugin.SimpleLogger;
 using System;
 using System.Collections.Generic;
 using System.Linq;
+using System.Threading.Tasks;
 using Xamarin.Forms;
 using Xamarin.Forms.Xaml;
 using CalendarEvent = ContactsPhone.DAL.Tables.CalendarEvent;
@@ -53,15 +54,14 @@ namespace ContactsPhone
                 {
                     // ServerId may be null or 0 for a contact not yet on the server;
                     // Convert.ToInt32 turns null into 0, so the request still goes out. The
-                    // continuation runs on whatever thread the task completes on, not necessarily
-                    // the UI thread.
-                    ApiConnector.Instance.GetHistoryEvents(Convert.ToInt32(theContact.ServerId)).ContinueWith(t =>
+                    // result is handled on the UI thread, as the removal and edit handlers are.
+                    ApiConnector.Instance.GetHistoryEvents(Convert.ToInt32(theContact.ServerId)).ContinueWith(t => Device.BeginInvokeOnMainThread(() =>
                         {
                             ViewModel.LoadingHistoryEvents = false;
 
-                            // t.Result rethrows a faulted task's exception inside the
-                            // continuation, where the surrounding catch cannot reach it.
-                            GetHistoryEventsResponse response = t.Result;
+                            // A faulted or cancelled request counts as no response, so the error
+                            // message is shown.
+                            GetHistoryEventsResponse response = t.Status == TaskStatus.RanToCompletion ? t.Result : null;
                             if (response != null && response.success)
                             {
                                 List<ContactCommunicationHistoryDisplay> finalResultList = new List<ContactCommunicationHistoryDisplay>();
@@ -91,7 +91,7 @@ namespace ContactsPhone
 
                                 ViewModel.HistoryErrorMessage = displayMessage;
                             }
-                        });
+                        }));
                 }
                 catch (System.Exception ex)
                 {

@@ -7,6 +7,7 @@ using Plugin.SimpleLogger;
 using System;
 using System.Collections.Generic;
 using System.Linq;
+using System.Threading.Tasks;
 using Xamarin.Forms;
 using Xamarin.Forms.Xaml;
 using CalendarEvent = ContactsPhone.DAL.Tables.CalendarEvent;
@@ -97,14 +98,14 @@ namespace ContactsPhone
                 try
                 {
                     // Convert.ToInt32 turns a null ServerId into 0, so the request is still sent.
-                    // The continuation may run off the UI thread.
-                    ApiConnector.Instance.GetScheduledEvents(Convert.ToInt32(theContact.ServerId)).ContinueWith(t =>
+                    // The result is handled on the UI thread, as edits and removals are.
+                    ApiConnector.Instance.GetScheduledEvents(Convert.ToInt32(theContact.ServerId)).ContinueWith(t => Device.BeginInvokeOnMainThread(() =>
                         {
                             ViewModel.LoadingScheduledEvents = false;
 
-                            // t.Result rethrows a faulted task's exception inside the
-                            // continuation, outside the reach of the catch below.
-                            GetScheduledEventsResponse response = t.Result;
+                            // A faulted or cancelled request counts as no response, so the error
+                            // message is shown.
+                            GetScheduledEventsResponse response = t.Status == TaskStatus.RanToCompletion ? t.Result : null;
                             if (response != null && response.success)
                             {
                                 List<ContactCommunicationScheduleDisplay> finalResultList = new List<ContactCommunicationScheduleDisplay>();
@@ -133,7 +134,7 @@ namespace ContactsPhone
 
                                 ViewModel.ScheduledErrorMessage = displayMessage;
                             }
-                        });
+                        }));
                 }
                 catch (System.Exception ex)
                 {

@@ -223,6 +223,8 @@ namespace ContactsPhone
             catch (Exception ex)
             {
                 CrossSimpleLogger.Current.Error(string.Format(Strings.MethodException, "mnuNearMeClicked"), ex);
+                // Cleared so the user can retry after the error.
+                ViewModel.NearmeSearchRunning = false;
                 await DisplayAlert(Strings.Error, Strings.ErrorSearchingNearMe, Strings.OK);
             }
         }
@@ -356,7 +358,7 @@ namespace ContactsPhone
                         App.ContactsDatabase.DeleteContactFull_Phones_ByParent(localid);
 
                         // Also remove events that was connected to this contact.
-                        var events = Enumerable.ToList(Enumerable.Where(App.GeneralDatabase.GetCalendarEvents(), x => x.LocalId == cf.LocalId));
+                        var events = Enumerable.ToList(Enumerable.Where(App.GeneralDatabase.GetCalendarEvents(), x => x.OwnerId == cf.LocalId && x.IsOwnerIdServerId == 0));
                         if (events.Count>0) { 
                             foreach (var ev in events)
                             {

@@ -6,6 +6,7 @@ using Xamarin.Forms;
 using Xamarin.Forms.Xaml;
 using System.Collections.Generic;
 using System.Linq;
+using System.Threading.Tasks;
 using Plugin.SimpleLogger;
 using Newtonsoft.Json;
 using Syncfusion.SfAutoComplete.XForms;
@@ -206,15 +207,15 @@ namespace ContactsPhone
 
                     // OwnerId holds either a local id or a server id, depending on
                     // IsOwnerIdServerId. A server id is turned into the local id before the
-                    // contact is loaded.
+                    // contact is loaded; a contact not stored locally leaves no contact selected.
                     if (evt.IsOwnerIdServerId == 1)
                     {
                         theOwnerServerId = evt.OwnerId;
-                        theOwnerId = App.ContactsDatabase.GetContactFull2(Convert.ToInt64(theOwnerServerId)).LocalId;
+                        theOwnerId = App.ContactsDatabase.GetContactFull2(Convert.ToInt64(theOwnerServerId))?.LocalId ?? 0;
                     }
                     ContactFull contact = App.ContactsDatabase.GetContactFull(theOwnerId);
                     string title = contact != null ? contact.Title : "";
-                    this.ViewModel.SelectedContact = new ContactAccountSelection() { LocalId = contact.LocalId, ServerId = contact.ServerId, Title = contact.Title };
+                    this.ViewModel.SelectedContact = contact != null ? new ContactAccountSelection() { LocalId = contact.LocalId, ServerId = contact.ServerId, Title = title } : null;
 
                     if (evt.IsSchedule)
                     {
@@ -271,8 +272,13 @@ namespace ContactsPhone
                 {
                     // Starts an async load of the schedules this event can link to. It pre-selects
                     // evt.ScheduledEventId when that id is positive. The picker is filled later on
-                    // the main thread.
-                    LoadScheduledEventsList(evt.OwnerId, evt.UserId, evt.StartDate, evt.MediumId, Convert.ToInt64(evt.ScheduledEventId));
+                    // the main thread. The server query takes the contact's server id, so an owner
+                    // known only locally is skipped.
+                    long? ownerServerId = evt.IsOwnerIdServerId == 1 ? evt.OwnerId : App.ContactsDatabase.GetContactFull(evt.OwnerId)?.ServerId;
+                    if (ownerServerId > 0)
+                    {
+                        LoadScheduledEventsList(ownerServerId.Value, evt.UserId, evt.StartDate, evt.MediumId, Convert.ToInt64(evt.ScheduledEventId));
+                    }
                 }
 
                 //Schedule frequency picker
@@ -408,10 +414,10 @@ namespace ContactsPhone
             try
             {
                 // The comparison is against lowercased codelist titles. Any other name, including
-                // the empty name history events carry, saves no copies, but ParentId is still set
-                // first.
+                // the empty name history events carry, saves no copies.
                 string reoccurrenceName = baseEvent.ScheduleReoccurrenceName.ToLower();
                 DateTime startDate = baseEvent.StartDate;
+                long? parentId = baseEvent.ParentId;
                 baseEvent.ParentId = baseEvent.LocalId;
 
                 if (reoccurrenceName == "daily")
@@ -473,6 +479,10 @@ namespace ContactsPhone
                     baseEvent.StartDate = startDate.AddYears(1);
                     App.GeneralDatabase.SaveCalendarEvent(baseEvent);
                 }
+                // The copies are saved from baseEvent, which is then the saved event again.
+                baseEvent.LocalId = Convert.ToInt64(baseEvent.ParentId);
+                baseEvent.ParentId = parentId;
+                baseEvent.StartDate = startDate;
                 CrossSimpleLogger.Current.Debug(String.Format(Strings.MethodFinished, "GenerateDummyCalendarEvents"));
             }
             catch (Exception ex)
@@ -671,10 +681,15 @@ namespace ContactsPhone
                 ViewModel.IsBusy = true;
 
                 // The continuation runs off the UI thread, so picker and dictionary updates are
-                // posted to the main thread.
+                // posted to the main thread. A failed, faulted or empty answer only ends the busy
+                // state.
                 ApiConnector.Instance.GetScheduledEvents(contactId, userId, eventDate, mediumId).ContinueWith(t =>
                 {
-                    if (t.Result != null)
+                    if (t.Status != TaskStatus.RanToCompletion || t.Result == null || !t.Result.success)
+                    {
+                        Device.BeginInvokeOnMainThread(() => ViewModel.IsBusy = false);
+                    }
+                    else
                     {
                         Device.BeginInvokeOnMainThread(() =>
                         {

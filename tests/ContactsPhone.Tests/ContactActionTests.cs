@@ -1,6 +1,7 @@
 using System.IO;
 using System.Linq;
 using ContactsPhone.DAL.Tables;
+using CalendarEvent = ContactsPhone.DAL.Tables.CalendarEvent;
 using ContactsPhone.ViewModel;
 using Xamarin.Forms;
 using Xamarin.Forms.Headless;
@@ -79,6 +80,10 @@ namespace ContactsPhone.Tests
             var local = new ContactFull { FirstName = "Lou", LastName = "Local", IsActive = 1, IsDirty = 1 };
             db.SaveContactFull(local);
             db.SaveContactFull_Phone(new ContactFull_Phone { ParentId = local.LocalId, PhoneNumber = "1", IsActive = 1 });
+            CalendarEvent bobs = null;
+            while (bobs == null || bobs.LocalId < local.LocalId)
+                App.GeneralDatabase.SaveCalendarEvent(bobs = new CalendarEvent { OwnerId = 1001, IsOwnerIdServerId = 1, Title = "Bob Jones", IsActive = 1 });
+            App.GeneralDatabase.SaveCalendarEvent(new CalendarEvent { OwnerId = local.LocalId, Title = "Lou Local", IsActive = 1 });
             HeadlessForms.AnswerAlert = alert => alert.SetResult(alert.Message == Resources.Strings.ConfirmContactRemoval);
 
             Search("ann");
@@ -89,6 +94,7 @@ namespace ContactsPhone.Tests
 
             Ui.WaitUntil(() => db.GetContactFull(local.LocalId) == null);
             Assert.Empty(db.GetContactFullPhonesByParent(local.LocalId, false));
+            Assert.Equal(Enumerable.Repeat("Bob Jones", (int)bobs.LocalId), App.GeneralDatabase.GetCalendarEvents().Select(e => e.Title));
             var ann = db.GetContactFull(annId);
             Assert.Equal((0, 1), (ann.IsActive, ann.IsDirty));
             Assert.All(db.GetContactFullPhonesByParent(ann.LocalId, false).Select(p => (p.IsActive, p.IsDirty)).Concat(db.GetContactFullAddressesByParent(ann.LocalId, false).Select(a => (a.IsActive, a.IsDirty))),

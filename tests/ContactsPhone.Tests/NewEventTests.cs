@@ -100,6 +100,39 @@ namespace ContactsPhone.Tests
         }
 
         [Fact]
+        public void Edit_OwnerByLocalIdListsItsSchedules_OwnerNotStoredLocallyLeavesTheContactEmpty()
+        {
+            Server.Data.Schedules.Add(new ContactCommunicationSchedule { Id = 960, OwnerId = 1001, UserId = 1, User = "anna", IsActive = true, MediumId = 1, MediumName = "Call", TypeId = 1, TypeName = "One Time", ScheduleDateTimeIso = day.AddHours(9).ToString("yyyy-MM-ddTHH:mm:ss"), OwnerName = "Bob Jones" });
+            Server.Data.Schedules.Add(new ContactCommunicationSchedule { Id = 970, OwnerId = 1009, UserId = 1, User = "anna", IsActive = true, MediumId = 2, MediumName = "Email", TypeId = 1, TypeName = "One Time", ScheduleDateTimeIso = day.AddHours(11).ToString("yyyy-MM-ddTHH:mm:ss"), Remarks = "Offer" });
+            var bob = App.ContactsDatabase.GetContactFull2(1001).LocalId;
+            App.GeneralDatabase.SaveCalendarEvent(new CalendarEvent { OwnerId = bob, IsOwnerIdServerId = 0, IsActive = 1, MediumId = 1, MediumName = "Call", Title = "Bob Jones", StartDate = day.AddHours(16), UserId = 1, ScheduledEventId = 960, ScheduleReoccurrenceName = "" });
+            var model = (CalendarViewModel)calendar.BindingContext;
+            foreach (var arrow in new[] { "right", "left" })
+            {
+                calendar.All().OfType<ImageButton>().Single(b => b.Source.ToString().Contains(arrow)).SendClicked();
+                Ui.WaitUntil(() => !model.IsBusy);
+            }
+            NewEventPage Edit(string mode, Func<CalendarEvent, bool> which)
+            {
+                calendar.All().OfType<ImageButton>().Single(b => b.Source.ToString().Contains(mode)).SendClicked();
+                calendar.TapDay(day.Day);
+                calendar.RowAction(model.DayEventsList.Single(e => which(e.EventObject)), "Edit").Activate();
+                return (NewEventPage)HeadlessForms.VisiblePage;
+            }
+
+            var history = Edit("history", e => e.OwnerId == bob);
+            var scheduled = history.Named<Picker>("pckScheduledEventId");
+            Ui.WaitUntil(() => scheduled.SelectedIndex == 1);
+            Assert.EndsWith("ID[960]", scheduled.Items[1]);
+            ((NavigationPage)calendar.Parent).Back();
+            Ui.WaitUntil(() => !model.IsBusy);
+
+            var unknown = Edit("schedule", e => e.ServerId == 970);
+            Assert.Equal(("", "Email", "Offer"), (unknown.Named<Entry>("txtContact").Text ?? "", unknown.Named<Picker>("pckCommunicationType").SelectedItem, unknown.Named<Editor>("txtRemarks").Text));
+            Ui.WaitUntil(() => !unknown.All().OfType<ActivityIndicator>().Single().IsRunning);
+        }
+
+        [Fact]
         public void SyncedRepeatingSchedule_ShownOnEachDate_HistoryFromItsEditPageLinksToIt()
         {
             Server.Data.Schedules.Clear();

@@ -192,20 +192,15 @@ namespace ContactsPhone.DAL
             
             lock (locker)
             {
-                // The lock is released between the existence check, this write and the rowid
-                // query, so the steps together are not atomic.
+                // The write and the rowid query share one lock, so no other insert on the shared
+                // connection can come between them.
                 database.Execute(cmd, fields.ToArray());
-            }
 
-            if (exists)
-            {
-                return obj.LocalId;
-            }
+                if (exists)
+                {
+                    return obj.LocalId;
+                }
 
-            lock (locker)
-            {
-                // last_insert_rowid is per connection; another insert made on the shared
-                // connection before this query would return the wrong id.
                 GenericObject go = database.Query<GenericObject>("SELECT last_insert_rowid() as LocalId").FirstOrDefault();
                 obj.LocalId = go.LocalId;
                 // Converting to int throws an overflow once ids exceed int.MaxValue, even though
