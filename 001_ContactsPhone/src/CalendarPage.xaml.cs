@@ -703,6 +703,9 @@ namespace ContactsPhone
                         }
                         else
                         {
+                            // Without a server answer the local events loaded above are still
+                            // drawn.
+                            ShowEventsInGrid();
                             viewModel.CalendarGridVisible = true;
                         }
                     });

@@ -45,7 +45,7 @@ namespace ContactsPhone
         }
 
         // One of the buttons with a phone number was clicked
-        void OnSelectedButtonClick(object sender, EventArgs ea)
+        async void OnSelectedButtonClick(object sender, EventArgs ea)
         {
             CrossSimpleLogger.Current.Debug(string.Format(Strings.MethodEntered, "OnSelectedButtonClick"));
             try
@@ -68,24 +68,23 @@ namespace ContactsPhone
                     // "01234567".
                     phoneNr = phoneNr.Replace(" ", "").Replace("-", "");
                     // The dialer or SMS app is opened only after the modal is popped, so this
-                    // popup is not left on top when the user returns.
-                    Navigation.PopModalAsync().ContinueWith(t =>
+                    // popup is not left on top when the user returns. The await resumes on the UI
+                    // thread, and a failure reaches the catch below.
+                    await Navigation.PopModalAsync();
+                    if (call)
                     {
-                        if (call)
-                        {
-                            // Automatic calendar event for direct calls, but not for sending SMS
-                            CalendarEvent.CreateAndSaveHistoryEvent("Call", contactId, Strings.AutomaticallyCreatedEvent, contactIdIsServerId, contactTitle);
+                        // Automatic calendar event for direct calls, but not for sending SMS
+                        CalendarEvent.CreateAndSaveHistoryEvent("Call", contactId, Strings.AutomaticallyCreatedEvent, contactIdIsServerId, contactTitle);
 
-                            var phoneDialer = CrossMessaging.Current.PhoneDialer;
-                            phoneDialer.MakePhoneCall(phoneNr, null);
-                        }
-                        else
-                        {
-                            var smsMessenger = CrossMessaging.Current.SmsMessenger;
-                            // The SMS is opened with an empty body; the user writes the text.
-                            smsMessenger.SendSms(phoneNr, "");
-                        }
-                    });
+                        var phoneDialer = CrossMessaging.Current.PhoneDialer;
+                        phoneDialer.MakePhoneCall(phoneNr, null);
+                    }
+                    else
+                    {
+                        var smsMessenger = CrossMessaging.Current.SmsMessenger;
+                        // The SMS is opened with an empty body; the user writes the text.
+                        smsMessenger.SendSms(phoneNr, "");
+                    }
                 }
 
 

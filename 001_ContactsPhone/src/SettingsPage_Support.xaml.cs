@@ -382,9 +382,10 @@ namespace ContactsPhone
                         getResult.ContinueWith((t) =>
                         {
                             // Checks the captured task rather than t; both are the same task here.
-                            // A faulted download reports null so the caller shows a single error
-                            // alert instead of an exception.
-                            if (getResult.Status == TaskStatus.Faulted)
+                            // A faulted or timed-out (cancelled) download reports null so the
+                            // caller shows a single error alert instead of an exception.
+                            httpClient.Dispose();
+                            if (getResult.Status != TaskStatus.RanToCompletion)
                             {
                                 callback?.Invoke (null);
                             }
@@ -484,7 +485,9 @@ namespace ContactsPhone
                             }
                         }
 
-                        if (!doDownload) return;
+                        // Without a download URL for this platform there is nothing to open, so nothing
+                        // is dropped.
+                        if (!doDownload || String.IsNullOrEmpty(upgradeUrl)) return;
 
                         // check for dirty content and refuse upgrade if user has outstanding unsynchronized work
                         var dirtyContacts = new List<ContactFull>();

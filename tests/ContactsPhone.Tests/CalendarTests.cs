@@ -70,6 +70,12 @@ namespace ContactsPhone.Tests
             page.All().OfType<ImageButton>().Single(b => b.Source.ToString().Contains("left")).SendClicked();
             Ui.WaitUntil(() => !model.IsBusy);
             Assert.Equal(new[] { 10 }, page.DaysWithDots());
+
+            App.GeneralDatabase.SaveCalendarEvent(new CalendarEvent { OwnerId = 1000, IsOwnerIdServerId = 1, IsSchedule = true, IsActive = 1, MediumId = 2, MediumName = "Email", Title = "Ann Smith", StartDate = month.AddMonths(1).AddDays(14).AddHours(9), UserId = 1 });
+            Environment.SetEnvironmentVariable("DEVICE_NETWORK", "off");
+            page.All().OfType<ImageButton>().Single(b => b.Source.ToString().Contains("right")).SendClicked();
+            Ui.WaitUntil(() => !model.IsBusy);
+            Assert.Equal(new[] { 15 }, page.DaysWithDots());
         }
 
         [Fact]

@@ -158,6 +158,10 @@ namespace ContactsPhone.Connector
         /// </summary>
         private async void DownloadModifiedContacts(DateTime lastUpdate)
         {
+            // Taken before anything is fetched, so server changes made while this sync runs are
+            // fetched by the next one.
+            DateTime syncStarted = DateTime.Now;
+            bool succeeded = true;
             try
             {
                 bool accountsOk = false;
@@ -282,8 +286,8 @@ namespace ContactsPhone.Connector
                                 upsertLocalContact.LocalId = curLocalContact.LocalId;
                             }
 
-                            // Child rows below are still processed for an inactive contact; they
-                            // only get removed if the server sends them as inactive or omits them.
+                            // Child rows below are kept only for an active contact; those of an
+                            // inactive one are removed and none are inserted.
                             if (upsertLocalContact.IsActive == 1)
                             {
                                 App.ContactsDatabase.SaveContactFull(upsertLocalContact);
@@ -315,7 +319,7 @@ namespace ContactsPhone.Connector
                                     // find the updated phone on server data
                                     var newServerPhone = dtoContactFull.Phones.Where(np => np.Id == curLocalPhone.ServerId).FirstOrDefault();
 
-                                    if (newServerPhone != null && newServerPhone.IsActive)
+                                    if (newServerPhone != null && newServerPhone.IsActive && upsertLocalContact.IsActive == 1)
                                     {
                                         ContactFull_Phone updateLocalPhone = ContactFull_Phone.LoadFromDTO(newServerPhone);
                                         updateLocalPhone.LocalId = curLocalPhone.LocalId;
@@ -341,7 +345,7 @@ namespace ContactsPhone.Connector
                                 if (curLocalPhones == null || !curLocalPhones.Where(olp => olp.ServerId == newServerPhone.Id).Any())
                                 {
                                     // does not exist and is still active, insert
-                                    if (newServerPhone.IsActive)
+                                    if (newServerPhone.IsActive && upsertLocalContact.IsActive == 1)
                                     {
                                         ContactFull_Phone insertLocalPhone = ContactFull_Phone.LoadFromDTO(newServerPhone);
                                         insertLocalPhone.ParentId = upsertLocalContact.LocalId;
@@ -365,7 +369,7 @@ namespace ContactsPhone.Connector
                                     // find the updated Address on server data
                                     var newServerAddress = dtoContactFull.Addresses.Where(na => na.Id == curLocalAddress.ServerId).FirstOrDefault();
 
-                                    if (newServerAddress != null && newServerAddress.IsActive)
+                                    if (newServerAddress != null && newServerAddress.IsActive && upsertLocalContact.IsActive == 1)
                                     {
                                         ContactFull_Address updateLocalAddress = ContactFull_Address.LoadFromDTO(newServerAddress);
                                         updateLocalAddress.LocalId = curLocalAddress.LocalId;
@@ -387,7 +391,7 @@ namespace ContactsPhone.Connector
                                 if (curLocalAddresses == null || !curLocalAddresses.Where(ola => ola.ServerId == newServerAddress.Id).Any())
                                 {
                                     // does not exist and is still active, insert
-                                    if (newServerAddress.IsActive)
+                                    if (newServerAddress.IsActive && upsertLocalContact.IsActive == 1)
                                     {
                                         ContactFull_Address insertLocalAddress = ContactFull_Address.LoadFromDTO(newServerAddress);
                                         insertLocalAddress.ParentId = upsertLocalContact.LocalId;
@@ -411,7 +415,7 @@ namespace ContactsPhone.Connector
                                     // find the updated SearchTerm on server data
                                     var newServerTerm = dtoContactFull.SearchTerms.Where(nst => nst.Id == curLocalSearchTerm.ServerId).FirstOrDefault();
 
-                                    if (newServerTerm != null && newServerTerm.IsActive)
+                                    if (newServerTerm != null && newServerTerm.IsActive && upsertLocalContact.IsActive == 1)
                                     {
                                         ContactFull_SearchTerm updateLocalSearchTerm = ContactFull_SearchTerm.LoadFromDTO(newServerTerm);
                                         updateLocalSearchTerm.ParentId = upsertLocalContact.LocalId;
@@ -433,7 +437,7 @@ namespace ContactsPhone.Connector
                                 if (curLocalSearchTerms == null || !curLocalSearchTerms.Where(olst => olst.ServerId == newServerTerm.Id).Any())
                                 {
                                     // does not exist and is still active, insert
-                                    if (newServerTerm.IsActive)
+                                    if (newServerTerm.IsActive && upsertLocalContact.IsActive == 1)
                                     {
                                         ContactFull_SearchTerm insertLocalSearchTerm = ContactFull_SearchTerm.LoadFromDTO(newServerTerm);
                                         insertLocalSearchTerm.ParentId = upsertLocalContact.LocalId;
@@ -480,9 +484,9 @@ namespace ContactsPhone.Connector
                 if (contactsOk && accountsOk)
                 {
                     alertMsg = Resources.Strings.AccountsAndContactsUpdated;
-                    // The next change sync starts from this moment, so a partial failure makes the
-                    // next run fetch the same changes again.
-                    App.GeneralDatabase.LastContactSyncDate = DateTime.Now;
+                    // The next change sync starts from when this one started, so a partial
+                    // failure makes the next run fetch the same changes again.
+                    App.GeneralDatabase.LastContactSyncDate = syncStarted;
                 }
                 else if (contactsOk)
                 {
@@ -496,20 +500,21 @@ namespace ContactsPhone.Connector
                 {
                     alertMsg = Resources.Strings.AccountsAndContactsFailed;
                 }
-                // The Success title is used for every outcome, including when both parts failed;
-                // the message tells them apart.
-                this.OnAlertRequested?.Invoke(Resources.Strings.Success, alertMsg, Resources.Strings.OK);
+                // The Success title is used when at least one part succeeded; the message tells
+                // the outcomes apart.
+                this.OnAlertRequested?.Invoke(contactsOk || accountsOk ? Resources.Strings.Success : Resources.Strings.Error, alertMsg, Resources.Strings.OK);
             }
             catch (Exception error)
             {
+                succeeded = false;
                 CrossSimpleLogger.Current.Error("Error occured while processing modified contacts.", error);
             }
             finally
             {
                 isBusy = false;
-                // Always reports true here, even when an exception was caught above; the only
-                // false comes from a failed full download.
-                OnSynchronizationFinished?.Invoke(true);
+                // Reports false when an exception was caught above, as a failed full download
+                // does.
+                OnSynchronizationFinished?.Invoke(succeeded);
             }
         }
 
@@ -544,9 +549,8 @@ namespace ContactsPhone.Connector
                         OnAlertRequested?.Invoke(Resources.Strings.Error,
                                                  Resources.Strings.FailedToGetDatabaseDate,
                                                  Resources.Strings.OK);
-                        // Sync finished is not raised on this path; only the alert and the IsBusy
-                        // flag show the sync ended.
                         isBusy = false;
+                        OnSynchronizationFinished?.Invoke(false);
                         return;
                     }
                     // ConvertIsoDateTimeToDateTime returns UTC time
@@ -564,7 +568,13 @@ namespace ContactsPhone.Connector
                 {
                     DownloadModifiedContacts(Convert.ToDateTime(lastContactSyncDate));
                 }
-            });
+            }).ContinueWith(t =>
+            {
+                // A failure inside the task ends the sync as failed.
+                CrossSimpleLogger.Current.Error(String.Format(LOGITEMPREFIX, "failed"), t.Exception);
+                isBusy = false;
+                OnSynchronizationFinished?.Invoke(false);
+            }, TaskContinuationOptions.OnlyOnFaulted);
         }
     }
 }

@@ -52,7 +52,7 @@ namespace ContactsPhone.Resources {
         }
         
         /// <summary>
-        ///   Looks up a localized string similar to Accounts and contacts have been synchronized, however {0} accounts could not be downloaded..
+        ///   Looks up a localized string similar to Accounts and contacts could not be downloaded..
         /// </summary>
         public static string AccountsAndContactsFailed {
             get {
@@ -241,7 +241,7 @@ namespace ContactsPhone.Resources {
         }
         
         /// <summary>
-        ///   Looks up a localized string similar to Started to sync contacts..
+        ///   Looks up a localized string similar to Finished syncing contacts.
         /// </summary>
         public static string ContactDbSyncFinished {
             get {
@@ -286,7 +286,7 @@ namespace ContactsPhone.Resources {
         }
         
         /// <summary>
-        ///   Looks up a localized string similar to Contacts and accounts have been synchronized, however {0} contacts could not be downloaded.
+        ///   Looks up a localized string similar to Accounts have been synchronized, however contacts could not be downloaded.
         /// </summary>
         public static string ContactsFailedAccountsUpdated {
             get {
@@ -304,7 +304,7 @@ namespace ContactsPhone.Resources {
         }
         
         /// <summary>
-        ///   Looks up a localized string similar to Contacts and accounts have been synchronized, however {0} contacts could not be downloaded.
+        ///   Looks up a localized string similar to Contacts have been synchronized, however accounts could not be downloaded.
         /// </summary>
         public static string ContactsUpdatedAccountsFailed {
             get {
