@@ -24,9 +24,8 @@ namespace ContactsPhone
             }
         }
         /// <summary>
-        /// Every read while the database exists adds another OnDatabaseDropped subscription, so the
-        /// static handler can be attached many times; it only nulls the field, so repeats are
-        /// harmless.
+        /// The static OnDatabaseDropped handler is removed before it is added, so it is attached
+        /// once however often the property is read.
         /// </summary>
         public static CrmContactsDatabase ContactsDatabase
         {
@@ -37,7 +36,10 @@ namespace ContactsPhone
                 if (contactsDatabase == null)
                     contactsDatabase = CrmContactsDatabase.TryCreate();
                 if (contactsDatabase != null)
+                {
+                    contactsDatabase.OnDatabaseDropped -= ContactsDatabase_OnDatabaseDropped;
                     contactsDatabase.OnDatabaseDropped += ContactsDatabase_OnDatabaseDropped;
+                }
                 return contactsDatabase;
             }
         }
@@ -85,8 +87,9 @@ namespace ContactsPhone
             ApiConnector.Instance.OnApiGenericError += Instance_OnApiGenericError;
             ApiConnector.Instance.OnConnectionNotAvailable += Instance_OnConnectionNotAvailable;
 
-            // This subscription has no matching removal, so each new App adds another sync
-            // trigger.
+            // The handler is static, so removing it first keeps one sync trigger however many
+            // times App is constructed.
+            CrossConnectivity.Current.ConnectivityChanged -= Current_ConnectivityChanged;
             CrossConnectivity.Current.ConnectivityChanged += Current_ConnectivityChanged;
         }
 
@@ -99,7 +102,7 @@ namespace ContactsPhone
             });
         }
 
-        private void Current_ConnectivityChanged(object sender, ConnectivityChangedEventArgs e)
+        private static void Current_ConnectivityChanged(object sender, ConnectivityChangedEventArgs e)
         {
             CrossSimpleLogger.Current.Debug("ConnectivityChanged to " + e.IsConnected.ToString());
             // Only regaining a connection starts a sync; losing one is just logged.

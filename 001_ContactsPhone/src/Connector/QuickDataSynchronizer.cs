@@ -75,7 +75,7 @@ namespace ContactsPhone.Connector
 
         private void FinishContactsSync(int totalSynced)
         {
-            LogSyncEvent(CALENDAR_EVENT, string.Format(Resources.Strings.ContactSyncFinished, totalSynced));
+            LogSyncEvent(CONTACT, string.Format(Resources.Strings.ContactSyncFinished, totalSynced));
             // Events created against a contact that had no server id yet are re-pointed now. This
             // must run before StartCalendarEventsSync, which drops every event still flagged
             // IsOwnerIdServerId == 0.
@@ -257,12 +257,13 @@ namespace ContactsPhone.Connector
                                 LogSyncEvent(CONTACT, string.Format(Resources.Strings.ContactSynced, cf.LocalId));
                                 totalContactsSynced++;
                             }
-                            catch
+                            catch (Exception ex)
                             {
                                 App.ContactsDatabase.RollbackTransaction();
-                                // The exception is rethrown inside the continuation, so the lines
-                                // that advance to the next contact are skipped for this branch.
-                                throw;
+                                // Logged as not synced; the chain still moves on to the next
+                                // contact below.
+                                CrossSimpleLogger.Current.Error(string.Format(Resources.Strings.MethodException, "SyncContact."), ex);
+                                LogSyncEvent(CONTACT, string.Format(Resources.Strings.ContactNotSynced, cf.LocalId, ex.Message));
                             }
                         }
                         else
@@ -408,9 +409,9 @@ namespace ContactsPhone.Connector
                 var totalSynced = 0;
                 foreach (var contact in contactsToUpload)
                 {
-                    // i and total are both ints, so this division is integer division. For
-                    // example, with total 4 it gives 0 for i = 1 to 3 and 1 for i = 4.
-                    OnSynchronizationProgress?.Invoke(i/total,
+                    // A percentage, as the contact download reports it: with total 4 it gives 25,
+                    // 50, 75 and 100.
+                    OnSynchronizationProgress?.Invoke(100 * i / total,
                         string.Format("Uploading contact {0} of {1}", i, total));
                     i++;
                     var fullContact = new PersonWithPhonesAddressesMobile();

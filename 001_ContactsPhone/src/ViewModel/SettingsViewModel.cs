@@ -83,7 +83,7 @@ namespace ContactsPhone.ViewModel
         public bool UIEnabled
         {
             get => uiEnabled;
-            set { uiEnabled = value; OnPropertyChanged("UIEnabled"); }
+            set { uiEnabled = value; OnPropertyChanged("UIEnabled"); OnPropertyChanged("CheckForUpdatesEnabled"); }
         }
 
         private bool checkConnection;
@@ -158,8 +158,8 @@ namespace ContactsPhone.ViewModel
         private bool checkForUpdatesEnabled = true;
 
         /// <summary>
-        /// Reads false whenever the UI is disabled, whatever was set here. UIEnabled does not raise
-        /// this notification, so the binding refreshes only when this setter runs.
+        /// Reads false whenever the UI is disabled, whatever was set here. UIEnabled raises this
+        /// notification too, so the binding follows both.
         /// </summary>
         public bool CheckForUpdatesEnabled
         { 
