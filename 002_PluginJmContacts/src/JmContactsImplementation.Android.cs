@@ -186,15 +186,15 @@ namespace Plugin.JmContacts
 		/// <summary>
 		/// Throws EContactsException when the raw contact or the group id does not exist.
 		/// </summary>
-		private async void CheckGroupAndContactIds (string rawContactId, string groupId)
+		private void CheckGroupAndContactIds (string rawContactId, string groupId)
 		{
 			// Metadata is skipped because only the existence of the contact matters here.
-			var exContact = await GetContacts (rawContactId, false);
+			var exContact = GetContacts (rawContactId, false).Result;
 			if (!exContact.Any ()) {
 				throw new EContactsException (string.Format ("Contact of '{0}' id does not exist.", rawContactId));
 			}
 
-			var existingGroups = await GetGroups ();
+			var existingGroups = GetGroups ().Result;
 			// Group ids are compared as exact strings.
 			if (!existingGroups.Where (grp => grp.GroupId == groupId).Any ()) {
 				throw new EContactsException (string.Format ("Group of '{0}' id does not exist.", groupId));
@@ -232,15 +232,19 @@ namespace Plugin.JmContacts
 			// including rows marked as deleted.
 			ICursor cursor2 = (ICursor)new CursorLoader (context, ContactsContract.RawContacts.ContentUri, null, null, null, null).LoadInBackground ();
 			dataDump += ProcessCursor ("RawContacts", cursor2);
+			cursor2.Close ();
 
 			cursor2 = (ICursor)new CursorLoader (context, ContactsContract.Contacts.ContentUri, null, null, null, null).LoadInBackground ();
 			dataDump += ProcessCursor ("Contacts", cursor2);
+			cursor2.Close ();
 
 			cursor2 = (ICursor)new CursorLoader (context, ContactsContract.Data.ContentUri, null, null, null, null).LoadInBackground ();
 			dataDump += ProcessCursor ("Data", cursor2);
+			cursor2.Close ();
 
 			cursor2 = (ICursor)new CursorLoader (context, ContactsContract.Groups.ContentUri, null, null, null, null).LoadInBackground ();
 			dataDump += ProcessCursor ("Groups", cursor2);
+			cursor2.Close ();
 
 			// Loading runs synchronously on the calling thread; the text is only wrapped in a
 			// completed task.
@@ -249,11 +253,11 @@ namespace Plugin.JmContacts
 
 		#region Contacts Methods
 
-		public async void UpdateContact (Plugin.JmContacts.DTOs.Contact contact)
+		public void UpdateContact (Plugin.JmContacts.DTOs.Contact contact)
 		{
 			// The stored contact is loaded with its metadata so the delete passes below can
 			// compare its data row ids against the submitted ones.
-			var exContacts = await GetContacts (contact.RawContactId); // preload
+			var exContacts = GetContacts (contact.RawContactId).Result; // preload
 			if (exContacts.Count == 0) {
 				throw new EContactsException (string.Format ("Contact of {0} id does not exist.", contact.RawContactId));
 			}
@@ -463,10 +467,10 @@ namespace Plugin.JmContacts
 			}
 		}
 
-		public async void DeleteContact (string contactId)
+		public void DeleteContact (string contactId)
 		{
 			// Metadata is not needed to check existence, so only the raw contact row is queried.
-			var exContacts = await GetContacts (contactId, false); // preload
+			var exContacts = GetContacts (contactId, false).Result; // preload
 			if (exContacts.Count == 0) {
 				throw new EContactsException (string.Format ("Contact of {0} id does not exist.", contactId));
 			}
@@ -642,8 +646,10 @@ namespace Plugin.JmContacts
 					);
 					cursor = (ICursor)loader.LoadInBackground ();
 					if (cursor.Count == 0) {
+						cursor.Close ();
 						continue;
 					}
+					cursor.Close ();
 				}
 				// The cursor columns follow the projection above: 0 is the id, 1 the account name
 				// and 2 the account type.
@@ -669,6 +675,7 @@ namespace Plugin.JmContacts
 						c.Prefix = cursor.GetString (2);
 						c.Suffix = cursor.GetString (3);
 					}
+					cursor.Close ();
 
 
 					// Get nicknames
@@ -685,6 +692,7 @@ namespace Plugin.JmContacts
 					if (cursor.MoveToNext ()) {
 						c.Nickname = cursor.GetString (0);
 					}
+					cursor.Close ();
 
 					// Get SIP
 					loader = new CursorLoader (
@@ -700,6 +708,7 @@ namespace Plugin.JmContacts
 					if (cursor.MoveToNext ()) {
 						c.SIP = cursor.GetString (0);
 					}
+					cursor.Close ();
 
 
 
@@ -718,6 +727,7 @@ namespace Plugin.JmContacts
 						c.Company = cursor.GetString (0);
 						c.Position = cursor.GetString (1);
 					}
+					cursor.Close ();
 
 					// Get phone numbers
 					loader = new CursorLoader (
@@ -736,6 +746,7 @@ namespace Plugin.JmContacts
 						// before it is mapped.
 						c.Phones.Add (new Plugin.JmContacts.DTOs.Phone (cursor.GetString (0), cursor.GetString (1), AndroidPhoneTypeToCommonPhoneType ((Android.Provider.PhoneDataKind)cursor.GetInt (2))));
 					}
+					cursor.Close ();
 
 					// Get websites
 					loader = new CursorLoader (
@@ -750,6 +761,7 @@ namespace Plugin.JmContacts
 					while (cursor.MoveToNext ()) {
 						c.Websites.Add (new Plugin.JmContacts.DTOs.Website (cursor.GetString (0), cursor.GetString (1)));
 					}
+					cursor.Close ();
 
 					// Get Emails
 					loader = new CursorLoader (
@@ -764,6 +776,7 @@ namespace Plugin.JmContacts
 					while (cursor.MoveToNext ()) {
 						c.Emails.Add (new Plugin.JmContacts.DTOs.Email (cursor.GetString (0), cursor.GetString (1), AndroidEmailTypeToCommonEmailType ((Android.Provider.EmailDataKind)cursor.GetInt (2))));
 					}
+					cursor.Close ();
 
 					// Get Addresses
 					loader = new CursorLoader (
@@ -780,9 +793,11 @@ namespace Plugin.JmContacts
 						// postcode, 4 country, 5 type.
 						c.Addresses.Add (new Plugin.JmContacts.DTOs.PostalAddress (cursor.GetString (0), cursor.GetString (1), cursor.GetString (2), cursor.GetString (3), cursor.GetString (4), AndroidAddresTypeToCommonAddressType ((Android.Provider.AddressDataKind)cursor.GetInt (5))));
 					}
+					cursor.Close ();
 				}
 				contacts.Add (c);
 			}
+			allRawContactsCursor.Close ();
 
 			// The lookup runs synchronously and the finished list is wrapped in a completed task.
 			return Task.FromResult (contacts);
@@ -792,8 +807,7 @@ namespace Plugin.JmContacts
 		#region Group methods
 		public void RemoveContactFromGroup (string rawContactId, string groupId)
 		{
-			// The checks run in an async void method and the call is not awaited, so the delete
-			// below is issued without waiting for them.
+			// The checks run before the delete below and throw to the caller.
 			CheckGroupAndContactIds (rawContactId, groupId); // may throw exception
 
 			Context context = Application.Context;
@@ -817,8 +831,7 @@ namespace Plugin.JmContacts
 
 		public void AddContactToGroup (string rawContactId, string groupId)
 		{
-			// The checks are not awaited, so the membership insert is issued without waiting for
-			// them.
+			// The checks run before the membership insert below and throw to the caller.
 			CheckGroupAndContactIds (rawContactId, groupId); // may throw exception
 
 			Context context = Application.Context;
@@ -882,13 +895,13 @@ namespace Plugin.JmContacts
 			}
 		}
 
-		public async void UpdateGroup (Plugin.JmContacts.DTOs.Group theGroup)
+		public void UpdateGroup (Plugin.JmContacts.DTOs.Group theGroup)
 		{
 			if (theGroup == null) {
 				throw new ArgumentNullException (nameof (theGroup));
 			}
 
-			var existingGroups = await GetGroups ();
+			var existingGroups = GetGroups ().Result;
 			if (existingGroups.Where ((exGroup) => {
 				return exGroup.GroupId == theGroup.GroupId;
 			}).Any () == false) {
@@ -965,6 +978,7 @@ namespace Plugin.JmContacts
 					groupsCursor.GetString (5)
 				));
 			}
+			groupsCursor.Close ();
 
 			return Task.FromResult (groups);
 		}

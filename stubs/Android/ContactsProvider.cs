@@ -32,6 +32,7 @@ namespace Android.Database
         int GetColumnIndex(string columnName);
         string GetString(int columnIndex);
         int GetInt(int columnIndex);
+        void Close();
     }
 
     class Cursor : ICursor
@@ -39,11 +40,13 @@ namespace Android.Database
         readonly string[] columns;
         readonly List<string[]> rows;
         int position = -1;
+        bool closed;
 
         public Cursor(string[] columns, List<string[]> rows) { this.columns = columns; this.rows = rows; }
         public int Count => rows.Count;
         public int ColumnCount => columns.Length;
-        public bool MoveToNext() => ++position < rows.Count;
+        public bool MoveToNext() => closed ? throw new InvalidOperationException("The cursor is closed.") : ++position < rows.Count;
+        public void Close() => closed = true;
         public string GetColumnName(int columnIndex) => columns[columnIndex];
         public int GetColumnIndex(string columnName) => Array.IndexOf(columns, columnName);
         public string GetString(int columnIndex) => rows[position][columnIndex];

@@ -68,6 +68,7 @@ namespace ContactsPhone.Tests
             ann.Addresses.Add(new PostalAddress(null, "2 Side St", "Ogdenville", "54321", "US", AddressType.Work));
 
             contacts.UpdateContact(ann);
+            Assert.Throws<EContactsException>(() => contacts.UpdateContact(new Contact("999", "me@example.com", "com.google")));
 
             var read = (await contacts.GetContacts(ann.RawContactId)).Single();
             Assert.Equal(("Anna", "Smith", "Globex", "Buyer"), (read.FirstName, read.Surname, read.Company, read.Position));
@@ -84,6 +85,7 @@ namespace ContactsPhone.Tests
             var bob = await InsertAndRead("Bob", "Jones");
 
             contacts.DeleteContact(ann.RawContactId);
+            Assert.Throws<EContactsException>(() => contacts.DeleteContact(ann.RawContactId));
 
             Assert.Equal(new[] { bob.RawContactId }, (await contacts.GetContacts()).Select(c => c.RawContactId));
             Assert.DoesNotContain("Ann", await contacts.Export());
@@ -101,6 +103,7 @@ namespace ContactsPhone.Tests
             Assert.Equal(("Work", "me@example.com", "com.google", false), (group.Title, group.AccountName, group.AccountType, group.IsFavoritesGroup));
             group.Title = "Customers";
             contacts.UpdateGroup(group);
+            Assert.Throws<EContactsException>(() => contacts.UpdateGroup(new Group("999", "me@example.com", false, false, "Other", "com.google")));
             Assert.Equal(new[] { "Customers", "Friends" }, (await contacts.GetGroups()).Select(g => g.Title));
 
             contacts.DeleteGroup(group.GroupId);
@@ -115,8 +118,11 @@ namespace ContactsPhone.Tests
             var group = (await contacts.CreateGroup("Work", "me@example.com", "com.google")).ToString();
 
             contacts.AddContactToGroup(ann.RawContactId, group);
+            Assert.Throws<EContactsException>(() => contacts.AddContactToGroup("999", group));
+            Assert.Throws<EContactsException>(() => contacts.AddContactToGroup(ann.RawContactId, "999"));
             Assert.Equal(new[] { "Ann" }, (await contacts.GetContacts(null, true, group)).Select(c => c.FirstName));
 
+            Assert.Throws<EContactsException>(() => contacts.RemoveContactFromGroup(ann.RawContactId, "999"));
             contacts.RemoveContactFromGroup(ann.RawContactId, group);
             Assert.Empty(await contacts.GetContacts(null, true, group));
         }
