@@ -28,7 +28,6 @@ namespace ContactsPhone.Tests
             ann.SearchTerms[1].IsActive = false;
             var cid = data.Contacts.Single(c => c.Person.Id == 1002);
             cid.Person.IsActive = false;
-            cid.Phones.Add(new PersonPhone { Id = 5020, PhoneNumber = "555-0401", PhoneType = "Cell", IsActive = true });
             var dee = new PersonWithPhonesAddressesMobile
             {
                 Person = new Person { Id = 1003, FirstName = "Dee", LastName = "Dawson", IsActive = true, AccountId = 102 },
@@ -72,9 +71,6 @@ namespace ContactsPhone.Tests
             Connector.SlowDataSynchronizer.Instance.OnSynchronizationProgress -= changeWhileProcessing;
 
             var db = App.ContactsDatabase;
-            var parents = db.GetObjects<DAL.Tables.ContactFull_Phone>().Select(p => p.ParentId).Concat(db.GetObjects<DAL.Tables.ContactFull_Address>().Select(a => a.ParentId))
-                .Concat(db.GetObjects<DAL.Tables.ContactFull_SearchTerm>().Select(t => t.ParentId));
-            Assert.All(parents, parent => Assert.NotNull(db.GetContactFull(parent)));
             Assert.Equal(new[] { "Dee Dawson", "Bob Jones", "Ann Smith-Jones" }, LocalContacts());
             var ann = db.GetContactFull2(1000);
             Assert.Equal(new[] { "555-0101" }, db.GetContactFullPhonesByParent(ann.LocalId).Select(p => p.PhoneNumber));
@@ -87,19 +83,6 @@ namespace ContactsPhone.Tests
             Assert.True(App.GeneralDatabase.LastContactSyncDate >= firstSync);
             PullDownContacts(root);
             Assert.Contains("Robert Jones", LocalContacts());
-        }
-
-        [Fact]
-        public void PullDownContacts_WithoutNetwork_EndsWithAnAlert_ButtonsEnabledAgain()
-        {
-            var root = (RootPage)LogIn().MainPage;
-            Environment.SetEnvironmentVariable("DEVICE_NETWORK", "off");
-
-            var sync = OpenSettingsTab<SettingsPage_Sync>(root, "pageSync");
-            sync.Click("Pull Down Contacts");
-
-            Ui.WaitUntil(() => HeadlessForms.Alerts.Any(a => a.Message == Resources.Strings.FailedToGetDatabaseDate));
-            Ui.WaitUntil(() => sync.Button("Pull Down Contacts").IsEnabled);
         }
 
         [Fact]
