@@ -59,21 +59,21 @@ namespace ContactsPhone.Tests
             page.Click("Month");
             Assert.False(model.EventsVisible);
 
-            page.All().OfType<ImageButton>().Single(b => b.Source.ToString().Contains("history")).SendClicked();
+            page.TapImage("history");
             Assert.Equal(new[] { 3 }, page.DaysWithDots());
-            page.All().OfType<ImageButton>().Single(b => b.Source.ToString().Contains("schedule")).SendClicked();
+            page.TapImage("schedule");
 
-            page.All().OfType<ImageButton>().Single(b => b.Source.ToString().Contains("right")).SendClicked();
+            page.TapImage("right");
             Ui.WaitUntil(() => !model.IsBusy);
             Assert.Equal(month.AddMonths(1).Month, model.CurrentMonth.Month);
             Assert.Equal(new[] { 5 }, page.DaysWithDots());
-            page.All().OfType<ImageButton>().Single(b => b.Source.ToString().Contains("left")).SendClicked();
+            page.TapImage("left");
             Ui.WaitUntil(() => !model.IsBusy);
             Assert.Equal(new[] { 10 }, page.DaysWithDots());
 
             App.GeneralDatabase.SaveCalendarEvent(new CalendarEvent { OwnerId = 1000, IsOwnerIdServerId = 1, IsSchedule = true, IsActive = 1, MediumId = 2, MediumName = "Email", Title = "Ann Smith", StartDate = month.AddMonths(1).AddDays(14).AddHours(9), UserId = 1 });
             Environment.SetEnvironmentVariable("DEVICE_NETWORK", "off");
-            page.All().OfType<ImageButton>().Single(b => b.Source.ToString().Contains("right")).SendClicked();
+            page.TapImage("right");
             Ui.WaitUntil(() => !model.IsBusy);
             Assert.Equal(new[] { 15 }, page.DaysWithDots());
         }

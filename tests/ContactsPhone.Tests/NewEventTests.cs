@@ -109,12 +109,12 @@ namespace ContactsPhone.Tests
             var model = (CalendarViewModel)calendar.BindingContext;
             foreach (var arrow in new[] { "right", "left" })
             {
-                calendar.All().OfType<ImageButton>().Single(b => b.Source.ToString().Contains(arrow)).SendClicked();
+                calendar.TapImage(arrow);
                 Ui.WaitUntil(() => !model.IsBusy);
             }
             NewEventPage Edit(string mode, Func<CalendarEvent, bool> which)
             {
-                calendar.All().OfType<ImageButton>().Single(b => b.Source.ToString().Contains(mode)).SendClicked();
+                calendar.TapImage(mode);
                 calendar.TapDay(day.Day);
                 calendar.RowAction(model.DayEventsList.Single(e => which(e.EventObject)), "Edit").Activate();
                 return (NewEventPage)HeadlessForms.VisiblePage;
@@ -150,7 +150,7 @@ namespace ContactsPhone.Tests
 
             var model = (CalendarViewModel)calendar.BindingContext;
             if (start.Month != DateTime.Today.Month)
-                calendar.All().OfType<ImageButton>().Single(b => b.Source.ToString().Contains("right")).SendClicked();
+                calendar.TapImage("right");
             var weekly = Enumerable.Range(0, 5).Select(w => start.AddDays(7 * w)).Where(d => d.Month == start.Month).Select(d => d.Day).ToArray();
             Ui.WaitUntil(() => !model.IsBusy && calendar.DaysWithDots().SequenceEqual(weekly));
 

@@ -44,6 +44,10 @@ namespace ContactsPhone.Tests
             ((TapGestureRecognizer)label.GestureRecognizers[0]).SendTapped(label);
         }
 
+        /// <summary>Taps the calendar's image button whose image name contains image (a month arrow or a mode).</summary>
+        public static void TapImage(this CalendarPage calendar, string image) =>
+            calendar.All().OfType<ImageButton>().Single(b => b.Source.ToString().Contains(image)).SendClicked();
+
         /// <summary>The days of the calendar's month grid that show an event dot.</summary>
         public static int[] DaysWithDots(this CalendarPage calendar) =>
             ((CalendarViewModel)calendar.BindingContext).DayPointers.Where(p => p.Value.DotImageVisible).Select(p => p.Key).OrderBy(d => d).ToArray();
