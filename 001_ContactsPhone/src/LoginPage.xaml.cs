@@ -37,10 +37,10 @@ namespace ContactsPhone
             {
                 //Get remember me
                 bool remember = true;
-                var setting1 = App.GeneralDatabase.GetSetting(4);
-                if (setting1 != null)
+                var setting = App.GeneralDatabase.GetSetting(Classes.Constants.SETTINGS_REMEMBERLOGIN_ID);
+                if (setting != null)
                 {
-                    remember = Convert.ToBoolean(setting1.Value);
+                    remember = Convert.ToBoolean(setting.Value);
                 }
                 ViewModel.RememberMe = remember;
 
@@ -106,25 +106,25 @@ namespace ContactsPhone
                     //Save settings
                     App.GeneralDatabase.SaveSettings(new Settings
                     {
-                        LocalId = 1
+                        LocalId = Classes.Constants.SETTINGS_URL_ID
                         , Value = txtUrl.Text
                     });
                     if (swRememberMe.IsToggled)
                     {
                         App.GeneralDatabase.SaveSettings(new Settings
                         {
-                            LocalId = 2
+                            LocalId = Classes.Constants.SETTINGS_USERNAME_ID
                             , Value = txtUsername.Text
                         });
                         App.GeneralDatabase.SaveSettings(new Settings
                         {
-                            LocalId = 3
+                            LocalId = Classes.Constants.SETTINGS_PASSWORD_ID
                             , Value = txtPassword.Text
                         });
                         //Save RememberMe
                         App.GeneralDatabase.SaveSettings(new Settings
                         {
-                            LocalId = 4
+                            LocalId = Classes.Constants.SETTINGS_REMEMBERLOGIN_ID
                             , Value = true.ToString()
                         });
                     }
@@ -132,18 +132,18 @@ namespace ContactsPhone
                     {
                         App.GeneralDatabase.SaveSettings(new Settings
                         {
-                            LocalId = 2
+                            LocalId = Classes.Constants.SETTINGS_USERNAME_ID
                             , Value = ""
                         });
                         App.GeneralDatabase.SaveSettings(new Settings
                         {
-                            LocalId = 3
+                            LocalId = Classes.Constants.SETTINGS_PASSWORD_ID
                             , Value = ""
                         });
                         //Save RememberMe
                         App.GeneralDatabase.SaveSettings(new Settings
                         {
-                            LocalId = 4
+                            LocalId = Classes.Constants.SETTINGS_REMEMBERLOGIN_ID
                             , Value = false.ToString()
                         });
                     }

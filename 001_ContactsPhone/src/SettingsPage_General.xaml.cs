@@ -54,39 +54,39 @@ namespace ContactsPhone
                 // Each setting is keyed by a fixed LocalId; the ids must match what the
                 // GeneralDatabase getters read, or saved values will not come back on the next
                 // load.
-                setting.LocalId = 1;
+                setting.LocalId = Classes.Constants.SETTINGS_URL_ID;
                 setting.Value = ViewModel.ApplicationUrl;
                 App.GeneralDatabase.SaveSettings(setting);
 
                 setting = new Settings();
-                setting.LocalId = 4;
+                setting.LocalId = Classes.Constants.SETTINGS_REMEMBERLOGIN_ID;
                 setting.Value = this.swRememberMe.IsToggled.ToString();
                 App.GeneralDatabase.SaveSettings(setting);
 
                 setting = new Settings();
-                setting.LocalId = 6;
+                setting.LocalId = Classes.Constants.SETTINGS_CHECK_CONNECTION_ID;
                 setting.Value = this.swCheckConnection.IsToggled.ToString();
                 App.GeneralDatabase.SaveSettings(setting);
 
                 setting = new Settings();
-                setting.LocalId = 7;
+                setting.LocalId = Classes.Constants.SETTINGS_AUTOSYNC_ID;
                 setting.Value = this.swSyncAutomatically.IsToggled.ToString();
                 App.GeneralDatabase.SaveSettings(setting);
 
                 setting = new Settings();
-                setting.LocalId = 9;
+                setting.LocalId = Classes.Constants.SETTINGS_NEARTHRESHOLD_ID;
                 // Slider values are doubles (1 to 100 here), formatted with "." as the decimal
                 // separator so the stored text does not depend on the device culture.
                 setting.Value = Classes.Utilities.DoubleToString(this.sldNearContactThreshold.Value, ".");
                 App.GeneralDatabase.SaveSettings(setting);
 
                 setting = new Settings();
-                setting.LocalId = 10;
+                setting.LocalId = Classes.Constants.SETTINGS_CONTACTSYNCINTERVAL;
                 setting.Value = Classes.Utilities.DoubleToString(this.sldContactSyncInterval.Value, ".");
                 App.GeneralDatabase.SaveSettings(setting);
 
                 setting = new Settings();
-                setting.LocalId = 12;
+                setting.LocalId = Classes.Constants.SETTINGS_MAINTENANCE_URL_ID;
                 setting.Value = ViewModel.MaintenanceUrl;
                 App.GeneralDatabase.SaveSettings(setting);
             }

@@ -73,7 +73,7 @@ namespace ContactsPhone
 
             // Setting slot 8 holds the logging level as the enum's integer value in text form;
             // SetLogLevelPicker reads it back through LoggingLevel.
-            var logLevelSettings = new Settings { LocalId = 8, Value = ((int)selectedLogLevel).ToString() };
+            var logLevelSettings = new Settings { LocalId = Classes.Constants.SETTINGS_LOGLEVEL_ID, Value = ((int)selectedLogLevel).ToString() };
 
             App.GeneralDatabase.SaveSettings(logLevelSettings);
             // Applied to the live logger as well so the new level takes effect without restarting.

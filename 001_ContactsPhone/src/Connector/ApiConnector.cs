@@ -217,7 +217,7 @@ namespace ContactsPhone.Connector
                 try
                 {
                     HttpClient httpClient = new HttpClient();
-                    httpClient.Timeout = TimeSpan.FromSeconds(30);
+                    httpClient.Timeout = TimeSpan.FromSeconds(Constants.LOGIN_TIMEOUT_SEC);
 
                     // Username and password go through JsonConvert.ToString so quotes and
                     // backslashes in them are escaped inside the hand-built JSON object.
@@ -267,7 +267,7 @@ namespace ContactsPhone.Connector
             return "";
         }
 
-        private async Task<string> GetActionResult(string actionUrl, string postData, byte[] postBytes, bool useHttpGet = false, int timeoutSec = 30)
+        private async Task<string> GetActionResult(string actionUrl, string postData, byte[] postBytes, bool useHttpGet = false, int timeoutSec = Constants.STANDARD_ACTION_TIMEOUT_SEC)
         {
             HttpClient httpClient = new HttpClient();
             httpClient.Timeout = TimeSpan.FromSeconds(timeoutSec);
@@ -321,12 +321,12 @@ namespace ContactsPhone.Connector
             return responseBody;
         }
 
-        private async Task<JsonResponse> EnsureActionResult(string url, string postData, Type responseType, int timeoutSec = 30, bool useHttpGet = false, bool silent = false, [CallerMemberName] string actionName = "")
+        private async Task<JsonResponse> EnsureActionResult(string url, string postData, Type responseType, int timeoutSec = Constants.STANDARD_ACTION_TIMEOUT_SEC, bool useHttpGet = false, bool silent = false, [CallerMemberName] string actionName = "")
         {
             return await this.EnsureActionResult(url, postData, null, responseType, timeoutSec, useHttpGet, silent, actionName);
         }
 
-        private async Task<JsonResponse> EnsureActionResult(string url, byte[] content, Type responseType, int timeoutSec = 30, bool useHttpGet = false, bool silent = false, [CallerMemberName] string actionName = "")
+        private async Task<JsonResponse> EnsureActionResult(string url, byte[] content, Type responseType, int timeoutSec = Constants.STANDARD_ACTION_TIMEOUT_SEC, bool useHttpGet = false, bool silent = false, [CallerMemberName] string actionName = "")
         {
             return await this.EnsureActionResult(url, "", content, responseType, timeoutSec, useHttpGet, silent, actionName);
         }
@@ -336,7 +336,7 @@ namespace ContactsPhone.Connector
         /// returns the parsed reply, including failed ones, so callers must check success
         /// themselves.
         /// </summary>
-        private async Task<JsonResponse> EnsureActionResult(string url, string postData, byte[] content, Type responseType, int timeoutSec = 30, bool useHttpGet = false, bool silent = false, [CallerMemberName] string actionName = "")
+        private async Task<JsonResponse> EnsureActionResult(string url, string postData, byte[] content, Type responseType, int timeoutSec = Constants.STANDARD_ACTION_TIMEOUT_SEC, bool useHttpGet = false, bool silent = false, [CallerMemberName] string actionName = "")
         {
             // The connectivity check applies only when the user setting asks for it.
             if (App.GeneralDatabase.GetCheckConnection() && !CrossConnectivity.Current.IsConnected)
@@ -411,7 +411,7 @@ namespace ContactsPhone.Connector
 
         public async Task<List<Codelist>> GetCodelists()
         {
-            GetCodelistsResponse jsonResp = await EnsureActionResult(URL_GETCODELISTS, "", typeof(GetCodelistsResponse), 30, true, false) as GetCodelistsResponse;
+            GetCodelistsResponse jsonResp = await EnsureActionResult(URL_GETCODELISTS, "", typeof(GetCodelistsResponse), Constants.STANDARD_ACTION_TIMEOUT_SEC, true, false) as GetCodelistsResponse;
             if (jsonResp != null)
                 return jsonResp.data;
             else
@@ -420,7 +420,7 @@ namespace ContactsPhone.Connector
 
         public async Task<List<User>> GetUsers()
         {
-            GetUsersResponse jsonResp = await EnsureActionResult(URL_GETUSERS, "", typeof(GetUsersResponse), 30, true, false) as GetUsersResponse;
+            GetUsersResponse jsonResp = await EnsureActionResult(URL_GETUSERS, "", typeof(GetUsersResponse), Constants.STANDARD_ACTION_TIMEOUT_SEC, true, false) as GetUsersResponse;
             if (jsonResp != null)
                 return jsonResp.data;
             else
@@ -447,7 +447,7 @@ namespace ContactsPhone.Connector
                 // The fifth placeholder, searchTermsContacts, is always sent as "true".
                 string url = string.Format(URL_GETCALENDAR, userId.ToString(), contactId, accountId, regionsStr, "true", dashStart, dashEnd);
 
-                GetCalendarEventsResponse jsonResp = await EnsureActionResult(url, "", typeof(GetCalendarEventsResponse), 30, true, false) as GetCalendarEventsResponse;
+                GetCalendarEventsResponse jsonResp = await EnsureActionResult(url, "", typeof(GetCalendarEventsResponse), Constants.STANDARD_ACTION_TIMEOUT_SEC, true, false) as GetCalendarEventsResponse;
                 if (jsonResp != null)
                     return jsonResp.data;
                 else
@@ -468,7 +468,7 @@ namespace ContactsPhone.Connector
             else
                 url = URL_SET_HISTORYEVENT;
 
-            return await EnsureActionResult(url, JsonConvert.SerializeObject(calEvent), typeof(JsonResponse), 30, false, silent);
+            return await EnsureActionResult(url, JsonConvert.SerializeObject(calEvent), typeof(JsonResponse), Constants.STANDARD_ACTION_TIMEOUT_SEC, false, silent);
         }
 
         public async Task<GetContactsInCalendarResponse> GetContactsInCalendar()
@@ -478,7 +478,7 @@ namespace ContactsPhone.Connector
             if (this.loggedinUserId == 0)
                 return null;
 
-            return await EnsureActionResult(URL_GET_CALENDARCONTACTS, "", typeof(GetContactsInCalendarResponse), 30, false, false) as GetContactsInCalendarResponse;
+            return await EnsureActionResult(URL_GET_CALENDARCONTACTS, "", typeof(GetContactsInCalendarResponse), Constants.STANDARD_ACTION_TIMEOUT_SEC, false, false) as GetContactsInCalendarResponse;
         }
 
         public async Task<GetScheduledEventsResponse> GetScheduledEvents(long contactId, long userId, DateTime eventDate, long mediumId = 0)
@@ -489,7 +489,7 @@ namespace ContactsPhone.Connector
             if (mediumId > 0) mediumIdString = mediumId.ToString();
             if (eventDate != DateTime.MinValue) eventDateTimeString = Utilities.ConvertDateTimeToIsoDateTime(eventDate);
             String url = string.Format(URL_GET_SCHEDULEDEVENTS, contactId, userId, eventDateTimeString, mediumIdString);
-            return await EnsureActionResult(url, "", typeof(GetScheduledEventsResponse), 30, false, false) as GetScheduledEventsResponse;
+            return await EnsureActionResult(url, "", typeof(GetScheduledEventsResponse), Constants.STANDARD_ACTION_TIMEOUT_SEC, false, false) as GetScheduledEventsResponse;
         }
 
         public async Task<string> Login(string username, string password)
@@ -514,7 +514,7 @@ namespace ContactsPhone.Connector
         {
             // Not awaited: local state is cleared at once and the logoff request finishes in the
             // background, with its errors suppressed. The static ticket is left unchanged.
-            EnsureActionResult(URL_LOGOFF, "", typeof(JsonResponse), 30, false, true);
+            EnsureActionResult(URL_LOGOFF, "", typeof(JsonResponse), Constants.STANDARD_ACTION_TIMEOUT_SEC, false, true);
             loggedinUserId = 0;
             apiUsername = "";
             apiPassword = "";
@@ -529,7 +529,7 @@ namespace ContactsPhone.Connector
             pwpa.Addresses = addresses;
             pwpa.SearchTerms = searchTerms;
             string postString = JsonConvert.SerializeObject(pwpa);
-            return await EnsureActionResult(URL_SETCONTACTFULL, postString, typeof(SetContactFullResponse), 30, false, true) as SetContactFullResponse;
+            return await EnsureActionResult(URL_SETCONTACTFULL, postString, typeof(SetContactFullResponse), Constants.STANDARD_ACTION_TIMEOUT_SEC, false, true) as SetContactFullResponse;
         }
 
         public async Task<GetContactsFullResponse> GetContactsFull(DateTime? lastUpdate)
@@ -545,7 +545,7 @@ namespace ContactsPhone.Connector
                 LastSyncDateIso = dateStr
             };
             string postString = JsonConvert.SerializeObject(l);
-            return await EnsureActionResult(URL_GETCONTACTSFULL, postString, typeof(GetContactsFullResponse), 180, false, true) as GetContactsFullResponse;
+            return await EnsureActionResult(URL_GETCONTACTSFULL, postString, typeof(GetContactsFullResponse), Constants.LONG_ACTION_TIMEOUT_SEC, false, true) as GetContactsFullResponse;
         }
 
         public async Task<GetAccountsFullResponse> GetAccountsFull(DateTime? lastUpdate)
@@ -557,7 +557,7 @@ namespace ContactsPhone.Connector
             }
             // The date is appended straight to the query string after lastSyncDateIso=; null sends
             // an empty value.
-            return await EnsureActionResult(URL_GETACCOUNTSFULL + dateStr, "", typeof(GetAccountsFullResponse), 180, false, true) as GetAccountsFullResponse;
+            return await EnsureActionResult(URL_GETACCOUNTSFULL + dateStr, "", typeof(GetAccountsFullResponse), Constants.LONG_ACTION_TIMEOUT_SEC, false, true) as GetAccountsFullResponse;
         }
 
         public void SubmitLogFile(string filePath)
@@ -568,7 +568,7 @@ namespace ContactsPhone.Connector
             string fileName = Path.GetFileName(filePath);
 
             // Not awaited, so the caller cannot tell whether the upload succeeded.
-            EnsureActionResult(URL_SUBMIT_LOGS + fileName, fileData, typeof(JsonResponse), 180, false);
+            EnsureActionResult(URL_SUBMIT_LOGS + fileName, fileData, typeof(JsonResponse), Constants.LONG_ACTION_TIMEOUT_SEC, false);
         }
 
         public async Task<GetDatabaseDateResponse> GetDatabaseDate()
@@ -620,13 +620,13 @@ namespace ContactsPhone.Connector
         public async Task<GetScheduledEventsResponse> GetScheduledEvents(long contactId)
         {
             String url = string.Format(URL_GET_SCHEDULEDEVENTS_ALL, contactId);
-            return await EnsureActionResult(url, "", typeof(GetScheduledEventsResponse), 30, false, false) as GetScheduledEventsResponse;
+            return await EnsureActionResult(url, "", typeof(GetScheduledEventsResponse), Constants.STANDARD_ACTION_TIMEOUT_SEC, false, false) as GetScheduledEventsResponse;
         }
 
         public async Task<GetHistoryEventsResponse> GetHistoryEvents(long contactId)
         {
             String url = string.Format(URL_GET_HISTORYEVENTS_ALL, contactId);
-            return await EnsureActionResult(url, "", typeof(GetHistoryEventsResponse), 30, false, false) as GetHistoryEventsResponse;
+            return await EnsureActionResult(url, "", typeof(GetHistoryEventsResponse), Constants.STANDARD_ACTION_TIMEOUT_SEC, false, false) as GetHistoryEventsResponse;
         }
     }
 }

@@ -281,7 +281,7 @@ namespace ContactsPhone.DAL
 
         public string GetServerUrl()
         {
-            string result = GetCommonSettingValue(1);
+            string result = GetCommonSettingValue(Constants.SETTINGS_URL_ID);
             if (string.IsNullOrEmpty(result))
             {
                 result = "https://sales.crmvendor.example/live";
@@ -292,7 +292,7 @@ namespace ContactsPhone.DAL
 
         public string GetMaintenanceUrl()
         {
-            string result = GetCommonSettingValue(12);
+            string result = GetCommonSettingValue(Constants.SETTINGS_MAINTENANCE_URL_ID);
             if (string.IsNullOrEmpty(result))
             {
                 result = "https://www.crmvendor.example/crm/maintenance.xml";
@@ -304,7 +304,7 @@ namespace ContactsPhone.DAL
         public bool GetCheckConnection()
         {
             string b;
-            b = GetCommonSettingValue(6);
+            b = GetCommonSettingValue(Constants.SETTINGS_CHECK_CONNECTION_ID);
             // A missing setting means enabled; any text other than "true" in any casing means
             // disabled.
             return (string.IsNullOrEmpty(b) || (string.Compare(b, "true", StringComparison.CurrentCultureIgnoreCase) == 0));
@@ -313,14 +313,14 @@ namespace ContactsPhone.DAL
         public bool GetAutoSync()
         {
             string b;
-            b = GetCommonSettingValue(7);
+            b = GetCommonSettingValue(Constants.SETTINGS_AUTOSYNC_ID);
             return (string.IsNullOrEmpty(b) || (string.Compare(b, "true", StringComparison.CurrentCultureIgnoreCase) == 0));
         }
 
         public Double GetNearContactThreshold()
         {
             string s;
-            s = GetCommonSettingValue(9);
+            s = GetCommonSettingValue(Constants.SETTINGS_NEARTHRESHOLD_ID);
             if (!string.IsNullOrEmpty(s))
             {
                 // The decimal separator is passed as "." so a stored value such as "15.5" does not
@@ -328,29 +328,29 @@ namespace ContactsPhone.DAL
                 return Utilities.StringToDouble(s, ".");
             }
 
-            return (double)15;
+            return Constants.NEAR_CONTACT_THRESHOLD_DEFAULT;
         }
 
         public double GetContactSyncInterval()
         {
             string s;
-            s = GetCommonSettingValue(10);
+            s = GetCommonSettingValue(Constants.SETTINGS_CONTACTSYNCINTERVAL);
             if (!string.IsNullOrEmpty(s))
             {
                 return Utilities.StringToDouble(s, ".");
             }
 
-            return (double)12;
+            return Constants.CONTACT_SYNC_INTERVAL_DEFAULT;
         }
 
         public string GetUsername()
         {
-            return GetCommonSettingValue(2);
+            return GetCommonSettingValue(Constants.SETTINGS_USERNAME_ID);
         }
 
         public string GetPassword()
         {
-            return GetCommonSettingValue(3);
+            return GetCommonSettingValue(Constants.SETTINGS_PASSWORD_ID);
         }
 
         /// <summary>
@@ -361,7 +361,7 @@ namespace ContactsPhone.DAL
         {
             get
             {
-                var tmp = GetCommonSettingValue(8);
+                var tmp = GetCommonSettingValue(Constants.SETTINGS_LOGLEVEL_ID);
                 var tmpNum = 0;
                 if (int.TryParse(tmp, out tmpNum))
                 {
@@ -372,7 +372,7 @@ namespace ContactsPhone.DAL
             }
             set
             {
-                var setting = new Setting() {LocalId = 8, Value = ((int)value).ToString()};
+                var setting = new Setting() {LocalId = Constants.SETTINGS_LOGLEVEL_ID, Value = ((int)value).ToString()};
                 App.GeneralDatabase.SaveSettings(setting);
             }
         }
@@ -380,10 +380,10 @@ namespace ContactsPhone.DAL
         public bool DownloadPromptDisplayed
         {
             // Matches only the exact lowercase "true", which is what the setter writes.
-            get { return GetCommonSettingValue(11) == "true"; }
+            get { return GetCommonSettingValue(Constants.SETTINGS_DOWNLOAD_PROMPT_DISPLAYED_ID) == "true"; }
             set
             {
-                App.GeneralDatabase.SaveSettings(new Setting { LocalId = 11, Value = value.ToString().ToLower() });
+                App.GeneralDatabase.SaveSettings(new Setting { LocalId = Constants.SETTINGS_DOWNLOAD_PROMPT_DISPLAYED_ID, Value = value.ToString().ToLower() });
             }
         }
 
@@ -391,7 +391,7 @@ namespace ContactsPhone.DAL
         {
             get
             {
-                string s = GetCommonSettingValue(5);
+                string s = GetCommonSettingValue(Constants.SETTINGS_LASTCONTACTSYNC_ID);
                 if (string.IsNullOrEmpty(s))
                 {
                     return null;
@@ -408,7 +408,7 @@ namespace ContactsPhone.DAL
                 {
                     sValue = Utilities.ConvertDateTimeToIsoDateTime(Convert.ToDateTime(value));
                 }
-                var s = new Setting() { LocalId = 5, Value = sValue };
+                var s = new Setting() { LocalId = Constants.SETTINGS_LASTCONTACTSYNC_ID, Value = sValue };
                 App.GeneralDatabase.SaveSettings(s);
             }
         }
