@@ -947,7 +947,7 @@ namespace ContactsPhone
             try
             {
                 var mi = ((MenuItem)sender);
-                var evtDtl = (CalendarEventDetail)mi.CommandParameter; ;
+                var evtDtl = (CalendarEventDetail)mi.CommandParameter;
 
                 // A follow-up needs a server-known event. A null or 0 ServerId means the event has
                 // not been synced.
@@ -1012,7 +1012,7 @@ namespace ContactsPhone
                 // selects the lookup method.
                 if (calEvent.IsOwnerIdServerId == 1)
                 {
-                    contact = App.ContactsDatabase.GetContactFull2(calEvent.OwnerId);
+                    contact = App.ContactsDatabase.GetContactFullByServerId(calEvent.OwnerId);
                 }
                 else
                 {

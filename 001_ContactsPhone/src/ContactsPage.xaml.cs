@@ -76,8 +76,8 @@ namespace ContactsPhone
 
         private void PopulatePickers()
         {
-            accounts = Enumerable.Select(App.ContactsDatabase.GetAccountsFull(), a => a).ToList();
-            pckAccounts.AutoCompleteSource = Enumerable.Select(accounts, a => a.Name).ToList();
+            accounts = App.ContactsDatabase.GetAccountsFull();
+            pckAccounts.AutoCompleteSource = accounts.Select(a => a.Name).ToList();
             
             pckOwner.Items.Clear();
             users = App.GeneralDatabase.GetUsers();
@@ -156,7 +156,7 @@ namespace ContactsPhone
                 // Accounts are matched by exact display name typed into the autocomplete;
                 // unmatched or empty text gives 0 through FirstOrDefault, which counts as "no
                 // account". If two accounts share a name, the first one wins.
-                long accountId = Enumerable.Select(Enumerable.Where(accounts, acc => acc.Name==pckAccounts.Text), acc => acc.LocalId).FirstOrDefault();
+                long accountId = accounts.Where(acc => acc.Name==pckAccounts.Text).Select(acc => acc.LocalId).FirstOrDefault();
                 // Returns false only when every criterion is empty, so the caller can show the
                 // input error. Any single field is enough to search.
                 if (string.IsNullOrEmpty(txtCity.Text) 
@@ -173,13 +173,13 @@ namespace ContactsPhone
                 // With the prompt selected, its text matches no codelist title, so FirstOrDefault
                 // yields 0, read as "no referral filter". The same holds for region and owner
                 // below.
-                long referralid = Enumerable.Select(Enumerable.Where(referrals, r => r.Title == pckReferral.Items[pckReferral.SelectedIndex]), r => r.ServerId).FirstOrDefault();
-                long regionid = Enumerable.Select(Enumerable.Where(regions, r => r.Title == pckRegion.Items[pckRegion.SelectedIndex]), r => r.ServerId).FirstOrDefault();
+                long referralid = referrals.Where(r => r.Title == pckReferral.Items[pckReferral.SelectedIndex]).Select(r => r.ServerId).FirstOrDefault();
+                long regionid = regions.Where(r => r.Title == pckRegion.Items[pckRegion.SelectedIndex]).Select(r => r.ServerId).FirstOrDefault();
                 var state = pckState.Items[pckState.SelectedIndex];
                 // State is passed by title rather than id; the prompt text is mapped to an empty
                 // string so it means "any state".
                 if (state == Strings.SelectState) state = "";
-                long ownerid = Enumerable.Select(Enumerable.Where(users, u => u.UserName == pckOwner.Items[pckOwner.SelectedIndex]), u => u.ServerId).FirstOrDefault();
+                long ownerid = users.Where(u => u.UserName == pckOwner.Items[pckOwner.SelectedIndex]).Select(u => u.ServerId).FirstOrDefault();
 
                 ViewModel.InfoText = Strings.SearchingContacts;
                 ViewModel.RunAdvancedSearch(txtFirstname.Text, txtSurname.Text, txtCity.Text,accountId,regionid,referralid,state,ownerid);
@@ -358,7 +358,7 @@ namespace ContactsPhone
                         App.ContactsDatabase.DeleteContactFull_Phones_ByParent(localid);
 
                         // Also remove events that was connected to this contact.
-                        var events = Enumerable.ToList(Enumerable.Where(App.GeneralDatabase.GetCalendarEvents(), x => x.OwnerId == cf.LocalId && x.IsOwnerIdServerId == 0));
+                        var events = App.GeneralDatabase.GetCalendarEvents().Where(x => x.OwnerId == cf.LocalId && x.IsOwnerIdServerId == 0).ToList();
                         if (events.Count>0) { 
                             foreach (var ev in events)
                             {
@@ -419,7 +419,7 @@ namespace ContactsPhone
                 {
                     // The final true marks the popup as a call, so it presumably logs a call
                     // event; the text handler passes false.
-                    Navigation.PushModalAsync(new SelectOptionPopup(Strings.SelectPhoneNumber, Enumerable.ToList(Enumerable.Select(phonenumbers, p => p.PhoneNumber)), Strings.Dial,contactid,(item.ServerId>0),item.Title,true));
+                    Navigation.PushModalAsync(new SelectOptionPopup(Strings.SelectPhoneNumber, phonenumbers.Select(p => p.PhoneNumber).ToList(), Strings.Dial,contactid,(item.ServerId>0),item.Title,true));
                 }
                 CrossSimpleLogger.Current.Debug(string.Format(Strings.MethodFinished, "OnContactCall"));
             }
@@ -451,7 +451,7 @@ namespace ContactsPhone
                 }
                 else
                 {
-                    Navigation.PushModalAsync(new SelectOptionPopup(Strings.SelectPhoneNumber, Enumerable.ToList(Enumerable.Select(phonenumbers, p => p.PhoneNumber)), Strings.Text, contactid, (item.ServerId > 0), item.Title,false));
+                    Navigation.PushModalAsync(new SelectOptionPopup(Strings.SelectPhoneNumber, phonenumbers.Select(p => p.PhoneNumber).ToList(), Strings.Text, contactid, (item.ServerId > 0), item.Title,false));
                 }
                 CrossSimpleLogger.Current.Debug(string.Format(Strings.MethodFinished, "OnContactText"));
             }

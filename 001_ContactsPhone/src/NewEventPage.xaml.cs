@@ -116,7 +116,7 @@ namespace ContactsPhone
             Convert.ToInt64(objectId);
             if (isTheIdServerId)
             {
-                theContact = App.ContactsDatabase.GetContactFull2(Convert.ToInt64(objectId));
+                theContact = App.ContactsDatabase.GetContactFullByServerId(Convert.ToInt64(objectId));
             }
             else
             {
@@ -211,7 +211,7 @@ namespace ContactsPhone
                     if (evt.IsOwnerIdServerId == 1)
                     {
                         theOwnerServerId = evt.OwnerId;
-                        theOwnerId = App.ContactsDatabase.GetContactFull2(Convert.ToInt64(theOwnerServerId))?.LocalId ?? 0;
+                        theOwnerId = App.ContactsDatabase.GetContactFullByServerId(Convert.ToInt64(theOwnerServerId))?.LocalId ?? 0;
                     }
                     ContactFull contact = App.ContactsDatabase.GetContactFull(theOwnerId);
                     string title = contact != null ? contact.Title : "";

@@ -87,7 +87,7 @@ namespace ContactsPhone.Tests
             HeadlessForms.AnswerAlert = alert => alert.SetResult(alert.Message == Resources.Strings.ConfirmContactRemoval);
 
             Search("ann");
-            var annId = db.GetContactFull2(1000).LocalId;
+            var annId = db.GetContactFullByServerId(1000).LocalId;
             Ui.Activate(Action("Smith, Ann", "Remove"));
             Search("lou");
             Ui.Activate(Action("Local, Lou", "Remove"));

@@ -75,7 +75,7 @@ namespace ContactsPhone.Tests
             contacts.Type("txtPhrase", "ann");
             contacts.Click("Search");
             var db = App.ContactsDatabase;
-            var ann = db.GetContactFull2(1000);
+            var ann = db.GetContactFullByServerId(1000);
             ContactListItem Row() => ((ContactsViewModel)contacts.BindingContext).ContactsList.SelectMany(g => g).Single();
 
             contacts.RowAction(Row(), "Detail").Activate();
@@ -105,7 +105,7 @@ namespace ContactsPhone.Tests
             Ui.WaitUntil(() => db.GetContactFull(ann.LocalId)?.IsDirty == 0);
             sync.Click("Pull Down Contacts");
             Ui.WaitUntil(() => HeadlessForms.Alerts.Any(a => a.Message == Resources.Strings.AccountsAndContactsUpdated));
-            Assert.Equal(new[] { "South", "Web" }, db.GetContactFullSearchTermsByParent(db.GetContactFull2(1000).LocalId).Select(t => t.TermName).OrderBy(t => t));
+            Assert.Equal(new[] { "South", "Web" }, db.GetContactFullSearchTermsByParent(db.GetContactFullByServerId(1000).LocalId).Select(t => t.TermName).OrderBy(t => t));
         }
     }
 }

@@ -72,12 +72,12 @@ namespace ContactsPhone.Tests
 
             var db = App.ContactsDatabase;
             Assert.Equal(new[] { "Dee Dawson", "Bob Jones", "Ann Smith-Jones" }, LocalContacts());
-            var ann = db.GetContactFull2(1000);
+            var ann = db.GetContactFullByServerId(1000);
             Assert.Equal(new[] { "555-0101" }, db.GetContactFullPhonesByParent(ann.LocalId).Select(p => p.PhoneNumber));
             Assert.Equal(new[] { "Chicago" }, db.GetContactFullAddressesByParent(ann.LocalId).Select(a => a.City));
             Assert.Equal(new[] { "North" }, db.GetContactFullSearchTermsByParent(ann.LocalId).Select(t => t.TermName));
             Assert.Equal(new[] { "Acme Ltd", "Initech" }, db.GetAccountsFull().Select(a => a.Name));
-            var dee = db.GetContactFull2(1003);
+            var dee = db.GetContactFullByServerId(1003);
             Assert.Equal("Initech", db.GetAccountFull(dee.AccountLocalId.Value).Name);
             Assert.Equal(new[] { "Dayton" }, db.GetContactFullAddressesByParent(dee.LocalId).Select(a => a.City));
             Assert.True(App.GeneralDatabase.LastContactSyncDate >= firstSync);

@@ -104,7 +104,7 @@ namespace ContactsPhone.Tests
         {
             Server.Data.Schedules.Add(new ContactCommunicationSchedule { Id = 960, OwnerId = 1001, UserId = 1, User = "anna", IsActive = true, MediumId = 1, MediumName = "Call", TypeId = 1, TypeName = "One Time", ScheduleDateTimeIso = day.AddHours(9).ToString("yyyy-MM-ddTHH:mm:ss"), OwnerName = "Bob Jones" });
             Server.Data.Schedules.Add(new ContactCommunicationSchedule { Id = 970, OwnerId = 1009, UserId = 1, User = "anna", IsActive = true, MediumId = 2, MediumName = "Email", TypeId = 1, TypeName = "One Time", ScheduleDateTimeIso = day.AddHours(11).ToString("yyyy-MM-ddTHH:mm:ss"), Remarks = "Offer" });
-            var bob = App.ContactsDatabase.GetContactFull2(1001).LocalId;
+            var bob = App.ContactsDatabase.GetContactFullByServerId(1001).LocalId;
             App.GeneralDatabase.SaveCalendarEvent(new CalendarEvent { OwnerId = bob, IsOwnerIdServerId = 0, IsActive = 1, MediumId = 1, MediumName = "Call", Title = "Bob Jones", StartDate = day.AddHours(16), UserId = 1, ScheduledEventId = 960, ScheduleReoccurrenceName = "" });
             var model = (CalendarViewModel)calendar.BindingContext;
             foreach (var arrow in new[] { "right", "left" })

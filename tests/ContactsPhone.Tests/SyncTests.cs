@@ -28,7 +28,7 @@ namespace ContactsPhone.Tests
             db.SaveContactFull_Phone(phone);
             var address = new ContactFull_Address { ParentId = eve.LocalId, City = "Dayton", State = "OH", AddressType = "Billing", IsActive = 1, IsDirty = 1 };
             db.SaveContactFull_Address(address);
-            var bob = db.GetContactFull2(1001);
+            var bob = db.GetContactFullByServerId(1001);
             bob.IsActive = 0;
             bob.IsDirty = 1;
             db.SaveContactFull(bob);
@@ -63,7 +63,7 @@ namespace ContactsPhone.Tests
             var root = LogInWithContactsDatabase();
             App.GeneralDatabase.SaveSettings(new Settings { LocalId = 7, Value = "False" });
             var db = App.ContactsDatabase;
-            var ann = db.GetContactFull2(1000);
+            var ann = db.GetContactFullByServerId(1000);
             ann.IsDirty = 1;
             db.SaveContactFull(ann);
             Server.Data.Contacts.RemoveAll(c => c.Person.Id == 1000);

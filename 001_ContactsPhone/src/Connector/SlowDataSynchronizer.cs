@@ -185,7 +185,7 @@ namespace ContactsPhone.Connector
 
                         // Looks the account up by its server id; the local row keeps its own
                         // LocalId.
-                        AccountFull localAccount = App.ContactsDatabase.GetAccountFull2(Convert.ToInt64(serverOrganization.Id));
+                        AccountFull localAccount = App.ContactsDatabase.GetAccountFullByServerId(Convert.ToInt64(serverOrganization.Id));
                         if (localAccount != null)
                         {
                             // exists
@@ -264,7 +264,7 @@ namespace ContactsPhone.Connector
                             // a local account link.
                             if (dtoContactFull.Person.AccountId != null && dtoContactFull.Person.AccountId > 0)
                             {
-                                AccountFull curAccount = App.ContactsDatabase.GetAccountFull2(Convert.ToInt64(dtoContactFull.Person.AccountId));
+                                AccountFull curAccount = App.ContactsDatabase.GetAccountFullByServerId(Convert.ToInt64(dtoContactFull.Person.AccountId));
                                 if (curAccount != null)
                                 {
                                     curAccountLocalId = curAccount.LocalId;
@@ -272,7 +272,7 @@ namespace ContactsPhone.Connector
                             }
 
                             // find current contact in db ------------------------------------
-                            ContactFull curLocalContact = App.ContactsDatabase.GetContactFull2(Convert.ToInt64(dtoContactFull.Person.Id));
+                            ContactFull curLocalContact = App.ContactsDatabase.GetContactFullByServerId(Convert.ToInt64(dtoContactFull.Person.Id));
 
                             // save modified contact to db ------------------------------------
                             ContactFull upsertLocalContact = ContactFull.LoadFromDTO(dtoContactFull.Person);

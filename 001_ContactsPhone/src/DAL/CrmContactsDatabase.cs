@@ -78,25 +78,23 @@ namespace ContactsPhone.DAL
 
         public static string GetFullDatabaseFileName()
         {
-            var fileName = DependencyService.Get<IDatabase>().GetFileName(DatabaseFileName);
-            return fileName;
+            return DependencyService.Get<IDatabase>().GetFileName(DatabaseFileName);
         }
 
         public int SaveContactFull(ContactFull contact)
         {
             // Convert.ToInt32 throws OverflowException if the saved value exceeds the int range.
-            int res = Convert.ToInt32(SaveObjectSql(contact));
-            return res;
+            return Convert.ToInt32(SaveObjectSql(contact));
         }
 
         public int DeleteContactFull(long id)
         {
-            return (int)DeleteObject<ContactFull>(id);
+            return DeleteObject<ContactFull>(id);
         }
 
         public int DeleteContactsFull()
         {
-            return (int)DeleteObjects<ContactFull>();
+            return DeleteObjects<ContactFull>();
         }
 
         /// <summary>
@@ -149,7 +147,7 @@ namespace ContactsPhone.DAL
         /// Looks up by ServerId among active rows only. If there are duplicates, the first returned
         /// row wins.
         /// </summary>
-        public ContactFull GetContactFull2(long serverId)
+        public ContactFull GetContactFullByServerId(long serverId)
         {
             lock (locker)
             {
@@ -496,18 +494,17 @@ namespace ContactsPhone.DAL
 
         public int SaveAccountFull(AccountFull account)
         {
-            int res = (int)SaveObject(account);
-            return res;
+            return SaveObject(account);
         }
 
         public int DeleteAccountFull(long id)
         {
-            return (int)DeleteObject<AccountFull>(id);
+            return DeleteObject<AccountFull>(id);
         }
 
         public int DeleteAccountsFull()
         {
-            return (int)DeleteObjects<AccountFull>();
+            return DeleteObjects<AccountFull>();
         }
 
         public List<AccountFull> GetAccountsFull()
@@ -517,10 +514,10 @@ namespace ContactsPhone.DAL
 
         public AccountFull GetAccountFull(long id)
         {
-            return (AccountFull)GetObject<AccountFull>(id);
+            return GetObject<AccountFull>(id);
         }
 
-        public AccountFull GetAccountFull2(long serverId)
+        public AccountFull GetAccountFullByServerId(long serverId)
         {
             lock (locker)
             {

@@ -66,7 +66,7 @@ namespace ContactsPhone.DAL
         {
             lock (locker)
             {
-                return database.Table<T>().Select(rec => rec).ToList();
+                return database.Table<T>().ToList();
             }
         }
 
