@@ -26,27 +26,27 @@ namespace Plugin.JmContacts
 		/// names taken from the first row, then one line per row. For an empty cursor only the
 		/// caption is written, with no header.
 		/// </summary>
-		private string ProcessCursor (string caption, ICursor cursor2)
+		private string ProcessCursor (string caption, ICursor cursor)
 		{
 			var dataDump = new StringBuilder ();
 			int count = 0;
 			dataDump.AppendLine (caption);
 			string fields = "";
 
-			while (cursor2.MoveToNext ()) {
+			while (cursor.MoveToNext ()) {
 				if (count == 0) {
-					for (int i = 0; i < cursor2.ColumnCount; i++) {
+					for (int i = 0; i < cursor.ColumnCount; i++) {
 						// Newlines in names and values become spaces so that each row stays on one
 						// line of the dump.
-						fields += cursor2.GetColumnName (i).Replace ("\n", " ") + "\t";
+						fields += cursor.GetColumnName (i).Replace ("\n", " ") + "\t";
 					}
 					dataDump.AppendLine (fields);
 				}
 				count++;
 
 				string item = "";
-				for (int i = 0; i < cursor2.ColumnCount; i++) {
-					string newStr = cursor2.GetString (i);
+				for (int i = 0; i < cursor.ColumnCount; i++) {
+					string newStr = cursor.GetString (i);
 					// Null or empty values are appended as empty fields, which keeps the columns
 					// aligned.
 					if (!string.IsNullOrEmpty (newStr)) {
@@ -230,21 +230,21 @@ namespace Plugin.JmContacts
 			var dataDump = "";
 			// Each table is queried with all columns and no filter, so the dump holds every row,
 			// including rows marked as deleted.
-			ICursor cursor2 = (ICursor)new CursorLoader (context, ContactsContract.RawContacts.ContentUri, null, null, null, null).LoadInBackground ();
-			dataDump += ProcessCursor ("RawContacts", cursor2);
-			cursor2.Close ();
+			ICursor cursor = (ICursor)new CursorLoader (context, ContactsContract.RawContacts.ContentUri, null, null, null, null).LoadInBackground ();
+			dataDump += ProcessCursor ("RawContacts", cursor);
+			cursor.Close ();
 
-			cursor2 = (ICursor)new CursorLoader (context, ContactsContract.Contacts.ContentUri, null, null, null, null).LoadInBackground ();
-			dataDump += ProcessCursor ("Contacts", cursor2);
-			cursor2.Close ();
+			cursor = (ICursor)new CursorLoader (context, ContactsContract.Contacts.ContentUri, null, null, null, null).LoadInBackground ();
+			dataDump += ProcessCursor ("Contacts", cursor);
+			cursor.Close ();
 
-			cursor2 = (ICursor)new CursorLoader (context, ContactsContract.Data.ContentUri, null, null, null, null).LoadInBackground ();
-			dataDump += ProcessCursor ("Data", cursor2);
-			cursor2.Close ();
+			cursor = (ICursor)new CursorLoader (context, ContactsContract.Data.ContentUri, null, null, null, null).LoadInBackground ();
+			dataDump += ProcessCursor ("Data", cursor);
+			cursor.Close ();
 
-			cursor2 = (ICursor)new CursorLoader (context, ContactsContract.Groups.ContentUri, null, null, null, null).LoadInBackground ();
-			dataDump += ProcessCursor ("Groups", cursor2);
-			cursor2.Close ();
+			cursor = (ICursor)new CursorLoader (context, ContactsContract.Groups.ContentUri, null, null, null, null).LoadInBackground ();
+			dataDump += ProcessCursor ("Groups", cursor);
+			cursor.Close ();
 
 			// Loading runs synchronously on the calling thread; the text is only wrapped in a
 			// completed task.
@@ -322,7 +322,7 @@ namespace Plugin.JmContacts
 						if (email.EmailAddress.IsDirty) {
 							op.WithValue ("data1", email.EmailAddress.Value);
 						}
-						op.WithSelection ("_id=?", new string[] { email.DataId.ToString () });
+						op.WithSelection ("_id=?", new string[] { email.DataId });
 						ops.Add (op.Build ());
 					}
 				}
@@ -360,7 +360,7 @@ namespace Plugin.JmContacts
 						if (phone.Number.IsDirty) {
 							op.WithValue ("data1", phone.Number.Value);
 						}
-						op.WithSelection ("_id=?", new string[] { phone.DataId.ToString () });
+						op.WithSelection ("_id=?", new string[] { phone.DataId });
 						ops.Add (op.Build ());
 					}
 				}
@@ -391,7 +391,7 @@ namespace Plugin.JmContacts
 						if (web.Url.IsDirty) {
 							op.WithValue ("data1", web.Url.Value);
 						}
-						op.WithSelection ("_id=?", new string[] { web.DataId.ToString () });
+						op.WithSelection ("_id=?", new string[] { web.DataId });
 						ops.Add (op.Build ());
 					}
 				}
@@ -438,7 +438,7 @@ namespace Plugin.JmContacts
 						if (address.Country.IsDirty) {
 							op.WithValue ("data10", address.Country.Value);
 						}
-						op.WithSelection ("_id=?", new string[] { address.DataId.ToString () });
+						op.WithSelection ("_id=?", new string[] { address.DataId });
 						ops.Add (op.Build ());
 					}
 				}
