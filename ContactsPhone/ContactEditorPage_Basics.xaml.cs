@@ -442,8 +442,7 @@ namespace ContactsPhone {
                 // Index 0 is the placeholder entry, so a row left on it gets the placeholder text
                 // as PhoneType. Such a row only passes validation when its number is also blank,
                 // and then Save skips it.
-                var sType = type.Items[type.SelectedIndex];
-                r.PhoneType = sType;
+                r.PhoneType = type.Items[type.SelectedIndex];
                 CrossSimpleLogger.Current.Debug(string.Format(Strings.MethodFinished, "GetPhoneFromContainer"));
                 return r;
             } catch (Exception ex) {

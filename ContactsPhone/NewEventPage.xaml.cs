@@ -306,17 +306,17 @@ namespace ContactsPhone
                 // The user picker has no prompt row, so its index matches userList directly, and
                 // OnSaveBtnClick relies on that. It stays -1, meaning no selection, if the
                 // logged-in user is not in the list.
-                int selectedIndexes = -1;
+                int selectedIndex = -1;
                 foreach (var rec in userList)
                 {
                     if (rec.ServerId == currentlyLoggedinUserServerId)
                     {
-                        selectedIndexes = userIndex;
+                        selectedIndex = userIndex;
                     }
                     pckUser.Items.Add(rec.UserName);
                     userIndex++;
                 }
-                pckUser.SelectedIndex = selectedIndexes;
+                pckUser.SelectedIndex = selectedIndex;
                 userValidator.Validate(pckUser);
 
                 //Scheduled event picker

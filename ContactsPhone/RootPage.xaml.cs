@@ -50,10 +50,10 @@ namespace ContactsPhone
                 // The flag is stored before the dialog is awaited, so the prompt counts as shown
                 // even if it is never answered.
                 App.GeneralDatabase.DownloadPromptDisplayed = true;
-                bool downloadHide = await DisplayAlert(Strings.ContactsDatabase, Strings.ConfirmContactsDatabaseDownload, Strings.Yes, Strings.No);
+                bool doDownload = await DisplayAlert(Strings.ContactsDatabase, Strings.ConfirmContactsDatabaseDownload, Strings.Yes, Strings.No);
 
                 //Change to Setting Sync tab and then download
-                if (downloadHide)
+                if (doDownload)
                 {
                     // Passing true makes SettingsPage open on its Sync tab and hands the flag to
                     // that tab to start the download.

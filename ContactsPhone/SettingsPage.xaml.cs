@@ -24,19 +24,19 @@ namespace ContactsPhone
         {
             InitializeComponent();
 
-            //Contacts database
-            bool contactDb = true;
+            //Remember me
+            bool rememberMe = true;
             Settings setting = App.GeneralDatabase.GetSetting(Constants.SETTINGS_REMEMBERLOGIN_ID);
             if (setting != null)
             {
                 // Convert.ToBoolean accepts only "True"/"False" in any case; other stored text
                 // throws.
-                contactDb = Convert.ToBoolean(setting.Value);
+                rememberMe = Convert.ToBoolean(setting.Value);
             }
 
             BindingContext = new SettingsViewModel(
                  App.GeneralDatabase.GetServerUrl(),
-                 contactDb,
+                 rememberMe,
                  App.GeneralDatabase.GetMaintenanceUrl());
 
             //Show the sub pages

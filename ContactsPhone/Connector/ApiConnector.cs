@@ -540,11 +540,11 @@ namespace ContactsPhone.Connector
                 // A null lastUpdate sends an empty LastSyncDateIso.
                 dateStr = Utilities.ConvertDateTimeToIsoDateTime(Convert.ToDateTime(lastUpdate));
             }
-            var l = new
+            var request = new
             {
                 LastSyncDateIso = dateStr
             };
-            string postString = JsonConvert.SerializeObject(l);
+            string postString = JsonConvert.SerializeObject(request);
             return await EnsureActionResult(URL_GETCONTACTSFULL, postString, typeof(GetContactsFullResponse), Constants.LONG_ACTION_TIMEOUT_SEC, false, true) as GetContactsFullResponse;
         }
 

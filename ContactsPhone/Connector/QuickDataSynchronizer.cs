@@ -429,11 +429,11 @@ namespace ContactsPhone.Connector
                     var phones = new List<PersonPhone>();
                     // Only the first phone of each contact is passed true, so exactly one phone
                     // per contact gets that flag.
-                    var phoneType = 1;
+                    var phoneIndex = 1;
                     foreach (var contactPhone in contact.Phones)
                     {
-                        phones.Add(PersonPhone.LoadFromDeviceContact(contactPhone, phoneType == 1));
-                        phoneType++;
+                        phones.Add(PersonPhone.LoadFromDeviceContact(contactPhone, phoneIndex == 1));
+                        phoneIndex++;
                     }
 
                     fullContact.Phones = phones;

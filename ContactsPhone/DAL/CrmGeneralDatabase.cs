@@ -271,10 +271,10 @@ namespace ContactsPhone.DAL
         /// </summary>
         private string GetCommonSettingValue(long id)
         {
-            Setting url = GetSetting(id);
-            if (url != null)
+            Setting setting = GetSetting(id);
+            if (setting != null)
             {
-                return url.Value;
+                return setting.Value;
             }
             return "";
         }

@@ -193,14 +193,14 @@ namespace ContactsPhone.ViewModel
         public void RefreshLastUpdateDate()
         {
             // Null means no contact sync has ever been recorded, which shows as "Never".
-            var alldate = App.GeneralDatabase.LastContactSyncDate;
-            if (!alldate.HasValue)
+            var lastSyncDate = App.GeneralDatabase.LastContactSyncDate;
+            if (!lastSyncDate.HasValue)
             {
                 LastUpdateDate = string.Format(Strings.LastUpdateDateLabel, Strings.Never);
             }
             else
             {
-                LastUpdateDate = string.Format(Strings.LastUpdateDateLabel, Utilities.DateTimeToSlashed_YYYYMMDDHHMM(Convert.ToDateTime(alldate)));
+                LastUpdateDate = string.Format(Strings.LastUpdateDateLabel, Utilities.DateTimeToSlashed_YYYYMMDDHHMM(Convert.ToDateTime(lastSyncDate)));
             }
         }
     }
